@@ -1,0 +1,43 @@
+using Xamarin.Forms;
+
+namespace valrevan.WebCam {
+    public class ContentPage2 : Xamarin.Forms.ContentPage {
+        private volatile bool close = false;
+        private System.Timers.Timer closeTimer;
+        /// <summary>
+        /// The back press is always consumed. The page pops either when the 500 ms one-shot timer
+        /// elapses or immediately on a second press within that window.
+        /// </summary>
+        protected override bool OnBackButtonPressed() {
+            if (closeTimer == null) {
+                closeTimer = new System.Timers.Timer(500);
+                closeTimer.AutoReset = false;
+                closeTimer.Elapsed += (o, e) => {
+                    if (close) {
+                        // Elapsed runs on a thread-pool thread, so navigation is marshalled to the
+                        // UI thread.
+                        Device.BeginInvokeOnMainThread(async () => {
+                            await Navigation.PopAsync();
+                        });
+                    }
+                    // Cleared after a second press already popped, so the timer does not pop
+                    // again.
+                    close = false;
+                };
+            }
+
+            if (!close) {
+                closeTimer.Start();
+                close = true;
+                return true;
+            } else {
+                Device.BeginInvokeOnMainThread(async () => {
+                    await Navigation.PopAsync();
+                });
+
+                close = false;
+                return true;
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace valrevan.WebCam
+{
+    public partial class VideoPreview : ContentPage2
+    {
+    }
+}
