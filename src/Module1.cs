@@ -268,8 +268,49 @@ internal class Module1
         Marshal.FreeHGlobal(pszName);
     }
 
+    /// <summary>
+    /// Reads one setting of the capture library's INI file; a setting never saved reads as "".
+    /// </summary>
+    internal static unsafe string GetINIValue(string sKey)
+    {
+        Char* szValue = stackalloc Char[260];
+        szValue[0] = '\0';
+        fixed (Char* pszKey = sKey)
+            iecGetINIValue(pszKey, szValue);
+        return new string(szValue);
+    }
+
+    /// <summary>
+    /// A numeric setting; one never saved reads as 0.
+    /// </summary>
+    internal static int GetINIInt(string sKey)
+    {
+        int n;
+        int.TryParse(GetINIValue(sKey), out n);
+        return n;
+    }
+
+    internal static unsafe void SetINIValue(string sKey, string sValue)
+    {
+        // The value goes as UTF-16, the same width as the key.
+        IntPtr pszValue = Marshal.StringToHGlobalUni(sValue);
+        fixed (Char* pszKey = sKey)
+            iecSetINIValue(pszKey, pszValue);
+        Marshal.FreeHGlobal(pszValue);
+    }
+
+    /// <summary>
+    /// The folder that snapshots and recordings go to.
+    /// </summary>
+    internal static unsafe string GetFolder()
+    {
+        Char* szFolder = stackalloc Char[260];
+        iecGetFolder(szFolder);
+        return new string(szFolder);
+    }
+
     [STAThread]
-    internal static int main(string[] args)
+    internal static int Main(string[] args)
     {
         Process[] all_process;
 

@@ -241,11 +241,11 @@ namespace lanvoBex
             }
             if (m_resources != null)
             {
-                ((IDisposable)m_resources).Dispose();
+                m_resources.ReleaseAllResources();
             }
             if (m_resString != null)
             {
-                ((IDisposable)m_resString).Dispose();
+                m_resString.ReleaseAllResources();
             }
 
             if (m_player != null)
@@ -825,7 +825,7 @@ namespace lanvoBex
             {
                 if (btnCapture.Enabled)
                     VideoCapture(false, true);
-                if (btnSndRec.Enabled)
+                else if (btnSndRec.Enabled)
                     AudioCapture(false, true);
                 else
                 {
