@@ -1,7 +1,6 @@
 using Android.OS;
 using DLToolkit.Forms.Controls;
 using valrevan.WebCam.Controls;
-using valrevan.WebCam.Variables;
 using Plugin.InAppBilling;
 using System;
 using Xamarin.Forms;

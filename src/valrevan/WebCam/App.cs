@@ -20,6 +20,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using Stream = System.IO.Stream;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -207,7 +208,7 @@ namespace valrevan.WebCam
                 }
                 else
                 {
-                    if (App.Instance.MyDeviceInfo.rule == Rule.Unknown)
+                    if (App.Instance.MyDeviceInfo.rule == Rule.NS)
                     {
                         mainPage.LoginWaitModus = valrevan.WebCam.MainPage.LoginWaitModusEnum.Login;
                     }
@@ -917,8 +918,8 @@ namespace valrevan.WebCam
                     }
                     else
                     {
-                        var myDrive = (newDi.drive == DriveEnum.Unknown) ? DriveEnum.DropBox : newDi.drive;
-                        var deviceDrive = (MyDeviceInfo.drive == DriveEnum.Unknown) ? DriveEnum.DropBox : MyDeviceInfo.drive;
+                        var myDrive = (newDi.drive == DriveEnum.NS) ? DriveEnum.DropBox : newDi.drive;
+                        var deviceDrive = (MyDeviceInfo.drive == DriveEnum.NS) ? DriveEnum.DropBox : MyDeviceInfo.drive;
 
                         if (myDrive != deviceDrive)
                         {
@@ -1160,7 +1161,7 @@ namespace valrevan.WebCam
             ServiceFunctionsDroid.GetSetting("RuleCameraOrViewer", out int ruleInt);
             if (ruleInt == -1)
             {
-                ruleInt = (int)Rule.Unknown;
+                ruleInt = (int)Rule.NS;
             }
             MyDeviceInfo.rule = (Rule)ruleInt;
 

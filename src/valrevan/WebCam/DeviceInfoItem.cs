@@ -1,6 +1,5 @@
 using DLToolkit.Forms.Controls;
 using Microsoft.AspNet.SignalR.Client;
-using valrevan.WebCam.Core.netGlobal;
 using Rg.Plugins.Popup.Extensions;
 using System;
 using System.ComponentModel;
@@ -215,7 +214,7 @@ namespace valrevan.WebCam
         {
             get
             {
-                if (this.MotionOrBabyphone == MotionOrBabyphoneEnum.motion)
+                if (this.MotionOrBabyphone == MotionOrBabyphoneEnum.Motion)
                 {
                     return App.Instance.GetTranslation("lblBtnMotionDetection");
                 }
@@ -467,7 +466,7 @@ namespace valrevan.WebCam
         {
             get
             {
-                if (this.MotionOrBabyphone == MotionOrBabyphoneEnum.motion)
+                if (this.MotionOrBabyphone == MotionOrBabyphoneEnum.Motion)
                 {
                     if (this.MotionDetection)
                     {

@@ -7,8 +7,6 @@ using Google.Apis.Drive.v3.Data;
 using Google.Apis.Http;
 using Google.Apis.Services;
 using Newtonsoft.Json.Linq;
-using valrevan.Helpers;
-using valrevan.Popups;
 using Rg.Plugins.Popup.Extensions;
 using SkiaSharp;
 using System;
@@ -54,7 +52,10 @@ namespace valrevan.WebCam
 
         private bool createFolderDone = false;
 
-        public string AccessToken { get; set; } = "";
+        /// <summary>
+        /// The signed-in drive account's token, which the hub calls carry.
+        /// </summary>
+        public string AccessToken => ds.AccessToken;
 
         public CancelTokenClass CancelToken { get; set; } = new CancelTokenClass();
 

@@ -139,7 +139,7 @@ namespace valrevan.WebCam
 
 				userCredential = new UserCredential(flow, user, token);
 
-				driveService = new DriveService(new Google.Apis.Services.BaseClientService.Initializer
+				driveService = new Google.Apis.Drive.v3.DriveService(new Google.Apis.Services.BaseClientService.Initializer
 				{
 					HttpClientInitializer = userCredential,
 					ApplicationName = "Telbeno Cam"
@@ -208,7 +208,7 @@ namespace valrevan.WebCam
 		private static GoogleDriveService googleDriveService;
 
 		private UserCredential userCredential;
-		private DriveService driveService;
+		private Google.Apis.Drive.v3.DriveService driveService;
 		private string google_accessToken;
 		private long google_expiresInSeconds;
 		private DateTime google_tokenCreated;
@@ -232,6 +232,7 @@ namespace valrevan.WebCam
 			set { isConnected = value; }
 		}
 		public ulong FreeSpace { get; set; }
+		public string AccessToken => google_accessToken;
 
 		public async Task<string> GetEMailAndIsConnectStateAndFreeSpaceAsync()
 		{

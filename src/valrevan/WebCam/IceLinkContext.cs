@@ -117,7 +117,8 @@ namespace valrevan.WebCam
 
         #region Private Fields
 
-        private const string _webSyncServerUrl = "https://signal.example:80/websync.ashx";
+        // TELBENO_WEBSYNC_URL points the signalling at another server, e.g. one on this machine.
+        private static readonly string _webSyncServerUrl = System.Environment.GetEnvironmentVariable("TELBENO_WEBSYNC_URL") ?? "https://signal.example:80/websync.ashx";
 
         private object oLock = new object();
 
@@ -706,7 +707,7 @@ namespace valrevan.WebCam
                 {
                     return false;
                 }
-                if (App.Instance.MyDeviceInfo.motionDetectionAction == MotionDetectionActionEnum.RecordVideo)
+                if (App.Instance.MyDeviceInfo.motionDetectionAction == MotionDetectionActionEnum.Video)
                 {
                     return  (LocalCameraMedia.IsRecordingVideo);
                 } 
@@ -719,7 +720,7 @@ namespace valrevan.WebCam
 
         internal bool StartRecord()
         {
-            if (App.Instance.MyDeviceInfo.motionDetectionAction == MotionDetectionActionEnum.RecordVideo)
+            if (App.Instance.MyDeviceInfo.motionDetectionAction == MotionDetectionActionEnum.Video)
             {
                 if (!LocalCameraMedia.IsRecordingVideo)
                 {
@@ -978,7 +979,7 @@ namespace valrevan.WebCam
         }
 
 
-        internal void StartCameraAndJoin(AbsoluteLayout alPreview, Action cameraStarted)
+        internal void StartCameraAndJoin(AbsoluteLayout alPreview, Action cameraStarted = null)
         {
             // Guards against a second start while one is in progress or the camera is already
             // running.
@@ -1057,11 +1058,15 @@ namespace valrevan.WebCam
                 // An empty URL falls back to the built-in signalling server.
                 webSyncServerUrl = _webSyncServerUrl;
             }
+            // IceLinkManualSignalling is not part of this program, and SIGNAL_MANUALLY is always
+            // false, so the manual branch is compiled only with the symbol SIGNAL_MANUALLY.
+#if SIGNAL_MANUALLY
             if (SIGNAL_MANUALLY)
             {
                 _signalling = ManualSignalling();
             }
             else
+#endif
             {
                 _signalling = AutoSignalling(webSyncServerUrl);
             }
@@ -1104,6 +1109,7 @@ namespace valrevan.WebCam
                     );
         }
 
+#if SIGNAL_MANUALLY
         public IceLinkManualSignalling ManualSignalling()
         {
             return new IceLinkManualSignalling(
@@ -1114,6 +1120,7 @@ namespace valrevan.WebCam
                         (n, m) => { OnMessageReceived(new MessageReceivedArgs(n, m)); }
                     );
         }
+#endif
 
         #endregion
         private Connection Connection(PeerClient remoteClient)

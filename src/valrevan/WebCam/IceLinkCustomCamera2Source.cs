@@ -19,6 +19,7 @@ using System.Timers;
 using static valrevan.ServiceFunctions;
 using LibYuvSharp;
 using Size = Android.Util.Size;
+using Rect = Android.Graphics.Rect;
 
 namespace valrevan.WebCam
 {
@@ -1356,7 +1357,7 @@ namespace valrevan.WebCam
                     isCapturing = false;
                     while (isRaising) ManagedThread.Sleep(10);
 
-                    preview.SetCamera(null);
+                    preview.SetCamera((IceLinkCustomCamera2Source)null);
 
                     if (orientationEventListener != null)
                     {

@@ -19,7 +19,7 @@ namespace valrevan.WebCam
         /// <param name="disableAudio">Disable audio.</param>
         /// <param name="disableVideo">Disable video.</param>
         /// <param name="aecContext">The AEC context, if AEC is enabled.</param>
-        public IceLinkRemoteMedia(Context context, bool disableAudio, bool disableVideo, AecContext aecContext)
+        public IceLinkRemoteMedia(Context context, bool disableAudio, bool disableVideo, AecContext aecContext = null)
             : base(disableAudio, disableVideo, aecContext)
         {
             this.context = context;

@@ -2,7 +2,6 @@ using System.Text;
 using Android.Content;
 using FM.IceLink;
 using FM.IceLink.Android;
-using FM.IceLink.Matroska;
 using Java.Lang;
 
 using FM.IceLink.Opus;

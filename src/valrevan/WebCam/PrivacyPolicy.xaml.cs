@@ -1,4 +1,3 @@
-using valrevan.WebCam.Services;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -54,7 +54,8 @@ namespace valrevan.WebCam
 
         public SignalRService()
         {
-            connection = new HubConnection(CONNECTION_URL);
+            // TELBENO_SIGNALR_URL points the hub connection at another server, e.g. one on this machine.
+            connection = new HubConnection(System.Environment.GetEnvironmentVariable("TELBENO_SIGNALR_URL") ?? CONNECTION_URL);
 
             connection.StateChanged += connection_StateChanged;
             connection.ConnectionSlow += connection_ConnectionSlow;

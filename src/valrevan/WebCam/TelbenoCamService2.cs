@@ -2,7 +2,6 @@ using Android.App;
 using Android.Content;
 using Android.OS;
 using AndroidX.Core.App;
-using com.QuareRen.TelbenoCam;
 using valrevan.WebCam;
 namespace valrevan.WebCam
 {

@@ -5,19 +5,13 @@ using Xamarin.Forms.Xaml;
 
 namespace valrevan.WebCam
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class VideoListViewPage : ContentPage
     {
-        public VideoListViewPage()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Builds the per-camera tile template; the lambda runs once per tile, so every tile gets
         /// its own element tree bound to that camera's item.
         /// </summary>
-        private static DataTemplate CreateVideoItemTemplate()
+        private static DataTemplate CreateDeviceItemTemplate()
         {
             return new DataTemplate(() =>
             {

@@ -5,9 +5,7 @@ using DLToolkit.Forms.Controls;
 using FM.IceLink;
 using FM.WebSync;
 using FM.WebSync.Subscribers;
-using FormsIceLink;
 using Newtonsoft.Json;
-using valrevan.WebCam.Model;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using Xamarin.Essentials;
@@ -28,7 +26,6 @@ using WebClient = System.Net.WebClient;
 
 namespace valrevan.WebCam
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class VideoListViewPage : ContentPage
     {
         private DataTemplate CreateGroupHeaderTemplate()

@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 namespace valrevan.WebCam {
-    [XamlCompilation (XamlCompilationOptions.Compile)]
     public partial class VideoListViewPage : ContentPage {
 
         #region Property: IValueConverter ShortDateConverter

@@ -100,7 +100,7 @@ namespace valrevan.WebCam
 
             var deviceinfoitem = (DeviceInfoItem)BindingContext;
 
-            if ((ZoomReset)App.Instance.GlobalOptions.zoomReset == ZoomReset.Off)
+            if (App.Instance.GlobalOptions.zoomReset == ZoomResetEnum.Off)
             {
                 deviceinfoitem.pinchPanVideo.ResetView(false, openTransX, openTransY, openZoomPercent);
             }

@@ -3,8 +3,6 @@ using Android.Media;
 using Android.Widget;
 using Newtonsoft.Json.Linq;
 using valrevan.WebCam.Droid;
-using valrevan.WebCam.Entities;
-using valrevan.WebCam.Resources.Pages;
 using Plugin.InAppBilling;
 using Rg.Plugins.Popup.Services;
 using System;

@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 using valrevan.WebCam.Controls;
 using FM;
 using FM.IceLink;
-using static valrevan.WebCam.BLTools;
 
 namespace valrevan.WebCam
 {

@@ -200,8 +200,8 @@ namespace valrevan.WebCam
             List< VideoListItem> vliList = new List<VideoListItem>();
 
             ObservableCollection<VideoListGrouping> obcVlgList;
-            if ((VisibleRecordsEnum)App.Instance.VideoListModelHolder.OptVideoOrSnapshot ==
-                VisibleRecordsEnum.Video)
+            if (App.Instance.VideoListModelHolder.OptVideoOrSnapshot ==
+                VideoListModel.VideoOrSnapshotEnum.video)
             {
                 obcVlgList = App.Instance.VideoListModelHolder.ItemsVideoListGroupingOC;
             }
@@ -298,8 +298,8 @@ namespace valrevan.WebCam
                 // The list is read again here because the timer path above does not read it.
                 vliList = GetVideoListItemList();
 
-                if ((VisibleRecordsEnum)App.Instance.VideoListModelHolder.OptVideoOrSnapshot ==
-                    VisibleRecordsEnum.Video)
+                if (App.Instance.VideoListModelHolder.OptVideoOrSnapshot ==
+                    VideoListModel.VideoOrSnapshotEnum.video)
                 {
                     stackLayoutSnapshotDownloadError.IsVisible = false;
                     stackLayoutSnapshotTitle.IsVisible = false;

@@ -257,7 +257,7 @@ namespace valrevan.WebCam
         {
             get
             {
-                if (MotionOrBabyphone == MotionOrBabyphoneEnum.motion)
+                if (MotionOrBabyphone == MotionOrBabyphoneEnum.Motion)
                 {
                     return App.Instance.GetTranslation("lblBtnMotionDetection");
                 }
@@ -908,7 +908,7 @@ namespace valrevan.WebCam
                 {
                     LblRecIsVisible = false;
                 }
-                if (MotionOrBabyphone == MotionOrBabyphoneEnum.motion)
+                if (MotionOrBabyphone == MotionOrBabyphoneEnum.Motion)
                 {
                     BtnMotionIconSource = "motionInactive.png";
                 }
@@ -919,7 +919,7 @@ namespace valrevan.WebCam
             }
             else
             {
-                if (MotionOrBabyphone == MotionOrBabyphoneEnum.motion)
+                if (MotionOrBabyphone == MotionOrBabyphoneEnum.Motion)
                 {
                     BtnMotionIconSource = "motionActive.png";
                 }
@@ -933,7 +933,7 @@ namespace valrevan.WebCam
                     LblMotionStartIsVisible = true;
                     LblMotionDetectionOnIsVisible = false;
                     LblRecIsVisible = false;
-                    if (App.Instance.MyDeviceInfo.motionOrBabyphone == MotionOrBabyphoneEnum.motion)
+                    if (App.Instance.MyDeviceInfo.motionOrBabyphone == MotionOrBabyphoneEnum.Motion)
                     {
                         LblMotionStartTimeTxt = App.Instance.GetTranslation("startMotionDetectionTime", startMotionDetectionSec.ToString());
                     }
@@ -956,7 +956,7 @@ namespace valrevan.WebCam
                     {
                         LblMotionDetectionOnIsVisible = true;
 
-                        if (App.Instance.MyDeviceInfo.motionOrBabyphone == MotionOrBabyphoneEnum.motion)
+                        if (App.Instance.MyDeviceInfo.motionOrBabyphone == MotionOrBabyphoneEnum.Motion)
                         {
                             LblMotionDetectionOnTxt = App.Instance.GetTranslation("motionDetectionOn");
 
@@ -984,7 +984,7 @@ namespace valrevan.WebCam
                 ProgressConnectionIsVisible = true;
             }
             Name = App.Instance.MyDeviceInfo.name;
-            if (App.Instance.MyDeviceInfo.motionOrBabyphone == MotionOrBabyphoneEnum.motion)
+            if (App.Instance.MyDeviceInfo.motionOrBabyphone == MotionOrBabyphoneEnum.Motion)
             {
                 LblMotionDetectionDescription = App.Instance.GetTranslation("lblMotionDetectionDescription");
             }
@@ -1482,9 +1482,9 @@ namespace valrevan.WebCam
                 // Cleared before the possibly blocking wait, so the UI and callers already see the
                 // recording as stopping.
                 Record = false;
-                // Only the SaveRecording action writes a video file. For the other actions,
+                // Only the Video action writes a video file. For the other actions,
                 // stopping just halts the ShTimer.
-                if (App.Instance.MyDeviceInfo.motionDetectionAction == MotionDetectionActionEnum.SaveRecording)
+                if (App.Instance.MyDeviceInfo.motionDetectionAction == MotionDetectionActionEnum.Video)
                 {
                     lock (StoppingLock)
                     {

@@ -11,7 +11,6 @@ using System.Threading;
 using Android.Runtime;
 using System.Timers;
 using Plugin.InAppBilling;
-using DLToolkit.Forms.Controls.FlowListView;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms.Xaml;
 using SkiaSharp;

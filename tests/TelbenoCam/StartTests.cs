@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Android;
+using Android.App;
+using Android.Content.PM;
+using valrevan.WebCam;
+using valrevan.WebCam.Droid;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xunit;
+using Xunit.Abstractions;
+
+// The app, once started, stays in the process: its tests run alone and after the others.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("TelbenoCam.Tests.AppStartsLast", "TelbenoCam.Tests")]
+
+namespace TelbenoCam.Tests
+{
+    public class AppStartsLast : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) => collections.OrderBy(c => c.DisplayName == "App" ? 1 : 0);
+    }
+
+    [CollectionDefinition("App")]
+    public class AppCollection { }
+
+    [Collection("App")]
+    public class StartTests
+    {
+        static readonly Instrumentation system = new Instrumentation();
+        static readonly List<string> bindingErrors = new List<string>();
+
+        static StartTests()
+        {
+            var data = Directory.CreateTempSubdirectory("telbeno-start").FullName;
+            Environment.SetEnvironmentVariable("ANDROID_DATA", Path.Combine(data, "android"));
+            Environment.SetEnvironmentVariable("TELBENO_DRIVE_ROOT", Path.Combine(data, "drive"));
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(data, true); } catch (IOException) { } };
+            Log.Listeners.Add(new DelegateLogListener((category, message) => { if (category == "Binding") lock (bindingErrors) bindingErrors.Add(message); }));
+            PackageManager.Grant(Manifest.Permission.Camera, Manifest.Permission.RecordAudio, Manifest.Permission.WriteExternalStorage, Manifest.Permission.ReadExternalStorage);
+        }
+
+        static MainActivity Start()
+        {
+            var activity = new MainActivity();
+            system.CallActivityOnCreate(activity, null);
+            system.CallActivityOnStart(activity);
+            system.CallActivityOnResume(activity);
+            return activity;
+        }
+
+        static T OnMain<T>(Func<T> f)
+        {
+            T result = default;
+            system.RunOnMainSync(() => result = f());
+            return result;
+        }
+
+        static Page CurrentPage => OnMain(() => ((NavigationPage)Xamarin.Forms.Application.Current.MainPage).CurrentPage);
+
+        static void WaitUntil(Func<bool> condition, string what)
+        {
+            for (var i = 0; i < 150 && !OnMain(condition); i++)
+                Thread.Sleep(100);
+            Assert.True(OnMain(condition), what);
+        }
+
+        [Fact]
+        public void StartThroughMainActivityOpensThePageOfTheChosenRole()
+        {
+            Start();
+            var main = OnMain(() => App.Instance.mainPage);
+            WaitUntil(() => main.LoginWaitModus == MainPage.LoginWaitModusEnum.Login, "MainPage asks for a role");
+
+            // Start with no role chosen keeps MainPage.
+            system.RunOnMainSync(() => ((IButtonController)main.FindByName<Button>("btnStart")).SendClicked());
+            Thread.Sleep(1000);
+            Assert.Same(main, CurrentPage);
+
+            system.RunOnMainSync(() =>
+            {
+                var camera = main.FindByName<Label>("lblCamera");
+                camera.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(camera);
+                var google = main.FindByName<View>("optGoogle");
+                google.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(google);
+                Assert.Equal(1, main.FindByName<Image>("imgCheckedCamera").Opacity);
+                ((IButtonController)main.FindByName<Button>("btnStart")).SendClicked();
+            });
+            WaitUntil(() => CurrentPage is VideoRecorderPage, "Camera opens VideoRecorderPage");
+
+            // The next start reads the choice back and opens the camera's page at once.
+            Start();
+            WaitUntil(() => CurrentPage is VideoRecorderPage && App.Instance.MyDeviceInfo.rule == Rule.Camera && App.Instance.MyDeviceInfo.drive == DriveEnum.Google, "the choice is read back");
+        }
+
+        [Fact]
+        public void EveryPageIsShownWithItsBindingsResolved()
+        {
+            if (App.Instance == null)
+                Start();
+            WaitUntil(() => App.Instance.MyDeviceInfo != null && App.Instance.mainPage != null, "the app has started");
+            lock (bindingErrors) bindingErrors.Clear();
+
+            foreach (var create in new Func<Page>[] { () => new VideoRecorderPage(), () => new VideoListViewPage(), () => new VideoLive(new DeviceInfoItem(App.Instance.MyDeviceInfo)), () => new VideoPreview() })
+            {
+                var page = OnMain(create);
+                OnMain(() => App.Instance.MainPage.Navigation.PushAsync(page, false)).Wait();
+                WaitUntil(() => CurrentPage == page, page.GetType().Name + " is up");
+                if (page is VideoRecorderPage recorder)
+                    // The camera's menu opens the other pages.
+                    foreach (var (command, type) in new[] { ("menuItemOptions", typeof(Options)), ("menuItemHelp", typeof(Help)), ("menuItemPrivacyPolicy", typeof(PrivacyPolicy)), ("menuItemAbout", typeof(About)) })
+                    {
+                        system.RunOnMainSync(() => recorder.menuService.ClickMenuListItem(command));
+                        WaitUntil(() => CurrentPage.GetType() == type, type.Name + " is up");
+                        OnMain(() => App.Instance.MainPage.Navigation.PopAsync(false)).Wait();
+                    }
+                OnMain(() => App.Instance.MainPage.Navigation.PopAsync(false)).Wait();
+            }
+            Assert.True(VideoPlayer_CustomRenderer.Instance != null, "VideoPreview's player has its renderer");
+            lock (bindingErrors) Assert.True(bindingErrors.Count == 0, string.Join("\n", bindingErrors.Distinct()));
+        }
+    }
+}
