@@ -92,7 +92,7 @@ namespace Android.Graphics
 
     public static class BitmapFactory
     {
-        public static Task<Bitmap> DecodeFileAsync(string pathName) => Task.Run(() => { try { using (var f = File.OpenRead(pathName)) return Bitmap.Decode(f); } catch (IOException) { return null; } });
+        public static Task<Bitmap> DecodeFileAsync(string pathName) => Task.Run(() => { try { using (var f = File.OpenRead(pathName)) return Bitmap.Decode(f); } catch (System.Exception e) when (e is IOException || e is System.ArgumentException) { return null; } });
         public static Task<Bitmap> DecodeStreamAsync(Stream stream) => Task.Run(() => Bitmap.Decode(stream));
     }
 }

@@ -186,6 +186,7 @@ namespace Xamarin.Forms.Platform.Android
     static class FormsPlatform
     {
         static readonly ConditionalWeakTable<VisualElement, IRenderer> renderers = new ConditionalWeakTable<VisualElement, IRenderer>();
+        static readonly ConditionalWeakTable<NavigationPage, object> navigations = new ConditionalWeakTable<NavigationPage, object>();
 
         internal static void Attach(Application application)
         {
@@ -199,6 +200,13 @@ namespace Xamarin.Forms.Platform.Android
         {
             if (page == null) return;
             AddRenderers(page);
+            // The navigation renderer tells the page it shows that it appears and the page it hides or pops that it disappears.
+            if (page is NavigationPage nav && !navigations.TryGetValue(nav, out _))
+            {
+                navigations.Add(nav, null);
+                nav.Pushed += (s, e) => { var stack = nav.Navigation.NavigationStack; if (stack.Count > 1) ((IPageController)stack[stack.Count - 2]).SendDisappearing(); ((IPageController)e.Page).SendAppearing(); };
+                nav.Popped += (s, e) => { ((IPageController)e.Page).SendDisappearing(); ((IPageController)nav.CurrentPage).SendAppearing(); };
+            }
             var screen = Device.Info.ScaledScreenSize;
             Device.BeginInvokeOnMainThread(() => page.Layout(new Rectangle(0, 0, screen.Width, screen.Height)));
         }
@@ -243,6 +251,14 @@ namespace Xamarin.Forms.Platform.Android
         {
             base.OnStop();
             application?.SendSleep();
+        }
+
+        /// <summary>The activity's pages leave the screen with it.</summary>
+        protected override void OnDestroy()
+        {
+            base.OnDestroy();
+            var page = application?.MainPage is NavigationPage navigation ? navigation.CurrentPage : application?.MainPage;
+            if (page != null) ((IPageController)page).SendDisappearing();
         }
     }
 }

@@ -28,12 +28,13 @@ namespace CamHub
         static string[] turnServers;
         static Timer sweeper;
 
-        // CamHub [http://127.0.0.1:8765/]  (or CAMHUB_URL); CAMHUB_WEBSYNC_URL and CAMHUB_TURN_SERVERS ("url" or "url;user;password", space separated) are handed out by ServerAddressRequest
+        // CamHub [http://127.0.0.1:8765/]  (or CAMHUB_URL); CAMHUB_WEBSYNC_URL (default the next port's /websync.ashx) and CAMHUB_TURN_SERVERS ("url" or "url;user;password", space separated) are handed out by ServerAddressRequest
         static async Task Main(string[] args)
         {
             string url = args.Length > 0 ? args[0] : Environment.GetEnvironmentVariable("CAMHUB_URL") ?? "http://127.0.0.1:8765/";
             if (!url.EndsWith("/")) url += "/";
-            webSyncUrl = Environment.GetEnvironmentVariable("CAMHUB_WEBSYNC_URL") ?? url + "websync.ashx";
+            // The WebSync relay is hosted by the first app that finds its port free: the next port by default, not the hub's own.
+            webSyncUrl = Environment.GetEnvironmentVariable("CAMHUB_WEBSYNC_URL") ?? new UriBuilder(url) { Port = new Uri(url).Port + 1, Path = "websync.ashx" }.ToString();
             turnServers = (Environment.GetEnvironmentVariable("CAMHUB_TURN_SERVERS") ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
             var listener = new HttpListener();
             listener.Prefixes.Add(url + "signalr/");

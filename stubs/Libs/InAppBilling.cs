@@ -1,5 +1,5 @@
 // Stands in for Plugin.InAppBilling: there is no store here, so it answers unpaid (no product details, no purchases, a purchase
-// that does not go through); only a test's own call to CrossInAppBilling.SetPurchased marks a product bought, for that process.
+// refused as billing unavailable); only a test's own call to CrossInAppBilling.SetPurchased marks a product bought, for that process.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -66,10 +66,10 @@ namespace Plugin.InAppBilling
             {
                 lock (Purchases) return Task.FromResult<IEnumerable<InAppBillingPurchase>>(Purchases.ToList());
             }
-            // Nobody can pay here: the purchase does not go through (null), unless a test marked the product bought.
+            // Nobody can pay here: billing is unavailable, unless a test marked the product bought.
             public Task<InAppBillingPurchase> PurchaseAsync(string productId, ItemType itemType, string obfuscatedAccountId = null, string obfuscatedProfileId = null)
             {
-                lock (Purchases) return Task.FromResult(Purchases.FirstOrDefault(p => p.ProductId == productId));
+                lock (Purchases) return Task.FromResult(Purchases.FirstOrDefault(p => p.ProductId == productId) ?? throw new InAppBillingPurchaseException(PurchaseError.BillingUnavailable));
             }
             public Task<IEnumerable<(string Id, bool Success)>> FinalizePurchaseAsync(params string[] transactionIdentifier)
             {

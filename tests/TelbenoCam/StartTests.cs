@@ -30,7 +30,7 @@ namespace TelbenoCam.Tests
     [Collection("App")]
     public class StartTests
     {
-        static readonly Instrumentation system = new Instrumentation();
+        internal static readonly Instrumentation system = new Instrumentation();
         static readonly List<string> bindingErrors = new List<string>();
 
         static StartTests()
@@ -38,12 +38,14 @@ namespace TelbenoCam.Tests
             var data = Directory.CreateTempSubdirectory("telbeno-start").FullName;
             Environment.SetEnvironmentVariable("ANDROID_DATA", Path.Combine(data, "android"));
             Environment.SetEnvironmentVariable("TELBENO_DRIVE_ROOT", Path.Combine(data, "drive"));
+            // The app's send, receive and temp folders are under MyVideos, "" (the root) when that folder is missing.
+            Environment.SetEnvironmentVariable("XDG_VIDEOS_DIR", Directory.CreateDirectory(Path.Combine(data, "Videos")).FullName);
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(data, true); } catch (IOException) { } };
             Log.Listeners.Add(new DelegateLogListener((category, message) => { if (category == "Binding") lock (bindingErrors) bindingErrors.Add(message); }));
             PackageManager.Grant(Manifest.Permission.Camera, Manifest.Permission.RecordAudio, Manifest.Permission.WriteExternalStorage, Manifest.Permission.ReadExternalStorage);
         }
 
-        static MainActivity Start()
+        internal static MainActivity Start()
         {
             var activity = new MainActivity();
             system.CallActivityOnCreate(activity, null);
@@ -52,16 +54,25 @@ namespace TelbenoCam.Tests
             return activity;
         }
 
-        static T OnMain<T>(Func<T> f)
+        /// <summary>The user leaves the app (the system ends its activity): the page goes, and with it the camera.</summary>
+        internal static void Leave(Activity activity)
+        {
+            system.CallActivityOnPause(activity);
+            system.CallActivityOnStop(activity);
+            system.CallActivityOnDestroy(activity);
+            WaitUntil(() => !IceLinkContext.Instance.cameraStarted, "leaving the app stops the camera");
+        }
+
+        internal static T OnMain<T>(Func<T> f)
         {
             T result = default;
             system.RunOnMainSync(() => result = f());
             return result;
         }
 
-        static Page CurrentPage => OnMain(() => ((NavigationPage)Xamarin.Forms.Application.Current.MainPage).CurrentPage);
+        internal static Page CurrentPage => OnMain(() => ((NavigationPage)Xamarin.Forms.Application.Current.MainPage).CurrentPage);
 
-        static void WaitUntil(Func<bool> condition, string what)
+        internal static void WaitUntil(Func<bool> condition, string what)
         {
             for (var i = 0; i < 150 && !OnMain(condition); i++)
                 Thread.Sleep(100);
@@ -71,7 +82,7 @@ namespace TelbenoCam.Tests
         [Fact]
         public void StartThroughMainActivityOpensThePageOfTheChosenRole()
         {
-            Start();
+            var first = Start();
             var main = OnMain(() => App.Instance.mainPage);
             WaitUntil(() => main.LoginWaitModus == MainPage.LoginWaitModusEnum.Login, "MainPage asks for a role");
 
@@ -90,8 +101,10 @@ namespace TelbenoCam.Tests
                 ((IButtonController)main.FindByName<Button>("btnStart")).SendClicked();
             });
             WaitUntil(() => CurrentPage is VideoRecorderPage, "Camera opens VideoRecorderPage");
+            WaitUntil(() => IceLinkContext.Instance.cameraStarted, "the page starts the camera");
 
-            // The next start reads the choice back and opens the camera's page at once.
+            // The next start reads the choice back and opens the camera's page at once; leaving the app stops the camera.
+            Leave(first);
             Start();
             WaitUntil(() => CurrentPage is VideoRecorderPage && App.Instance.MyDeviceInfo.rule == Rule.Camera && App.Instance.MyDeviceInfo.drive == DriveEnum.Google, "the choice is read back");
         }
@@ -103,6 +116,10 @@ namespace TelbenoCam.Tests
                 Start();
             WaitUntil(() => App.Instance.MyDeviceInfo != null && App.Instance.mainPage != null, "the app has started");
             lock (bindingErrors) bindingErrors.Clear();
+            // Another camera page comes up only after this one has let the camera go (its start stops a running camera on the main thread).
+            if (CurrentPage is VideoRecorderPage)
+                OnMain(() => App.Instance.MainPage.Navigation.PopAsync(false)).Wait();
+            WaitUntil(() => !IceLinkContext.Instance.cameraStarted, "the camera is let go");
 
             foreach (var create in new Func<Page>[] { () => new VideoRecorderPage(), () => new VideoListViewPage(), () => new VideoLive(new DeviceInfoItem(App.Instance.MyDeviceInfo)), () => new VideoPreview() })
             {

@@ -44,7 +44,7 @@ namespace valrevan.WebCam
             errorMsgUploadError = "UploadError##",
             errorMsgCameraError = "CameraError##";
 
-        public List<DeviceInfo> deviceInfos;
+        public List<DeviceInfo> deviceInfos = new List<DeviceInfo>();
         
         System.Timers.Timer timerActualSendMyDeviceInfo;
         System.Timers.Timer timerRestart;
@@ -494,7 +494,8 @@ namespace valrevan.WebCam
                     diffenece = Math.Abs(diffenece);
                     timerEndTime = timerStartTime + diffenece;
 
-                    if ((time >= timerStartTime) && time < timerEndTime)
+                    // A window over midnight holds the hours after midnight too (time + 24).
+                    if ((time >= timerStartTime && time < timerEndTime) || (time + 24 >= timerStartTime && time + 24 < timerEndTime))
                         withinTime = true;
 
                 }

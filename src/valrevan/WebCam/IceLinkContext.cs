@@ -855,6 +855,12 @@ namespace valrevan.WebCam
         internal void StartTranscodeThread()
         {
             abortTranscodeThread = false;
+            // A loop of an earlier start of the app ends, so that one loop at a time uses the shared temp file.
+            transcodeThreadTs?.Cancel();
+            lock (oLock)
+            {
+                Monitor.PulseAll(oLock);
+            }
             transcodeThreadTs = new CancellationTokenSource();
             CancellationToken ct = transcodeThreadTs.Token;
             Task.Run(async () => {
@@ -941,7 +947,7 @@ namespace valrevan.WebCam
                             ServiceFunctions.LogWriteLine("StartTranscodeThread Monitor.Wait end");
                         }
                     }
-                } while (!abortTranscodeThread);
+                } while (!abortTranscodeThread && !ct.IsCancellationRequested);
             }, ct);
         }
         #region Helper Methods
@@ -1014,6 +1020,8 @@ namespace valrevan.WebCam
                 }, ex =>
                 {
                     ServiceFunctions.LogWriteLine("Error: Could not start local media.".ToString() + ex);
+                    // A failed start must not keep later starts out.
+                    startCamera = false;
                 }).Fail(ex =>
                 {
                     ServiceFunctions.LogWriteLine("Error: Could not join conference.".ToString() + ex);
@@ -1035,10 +1043,12 @@ namespace valrevan.WebCam
                 return;
             }).Fail(ex => {
                 ServiceFunctions.LogWriteLine("Failed to stop local media." + ex);
+                // A failed stop must not keep the waits below and later stops waiting.
+                stoppingLocalMedia = false;
             });
-            // This blocks the calling thread until the stop chain finishes; if it's called on the
-            // main thread while the cleanup waits for the main thread, it never returns.
-            while (Instance.stoppingLocalMedia)
+            // This blocks the calling thread until the stop chain finishes. The chain's cleanup runs
+            // on the main thread, so the main thread does not wait (it would never return).
+            while (Instance.stoppingLocalMedia && Device.IsInvokeRequired)
             {
                 ServiceFunctions.Sleep(10);
             }

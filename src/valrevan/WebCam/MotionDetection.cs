@@ -259,7 +259,7 @@ namespace valrevan.WebCam
                         int yWidth = y * width;
                         for (x = 0; x < blocksize2; x++)
                         {
-                            i = (int)(yWidth * stepx + x * stepy);
+                            i = (int)(yWidth * stepy + x * stepx);
                             // The index is clamped to the last pixel so the sampling grid never
                             // reads past the buffer.
                             if (i >= numpixel)

@@ -438,10 +438,9 @@ namespace valrevan.WebCam
                     // has been bought.
                     dii.LicenseTimeOver = App.Instance.LiveLicenseTime < spanTime;
 
-                    // The current zoom is stored in ZoomSetFromCode before Zoom is assigned,
-                    // presumably so the change can be told apart from a user pinch. That rests on
-                    // DeviceInfoItem, which is not shown.
-                    dii.ZoomSetFromCode = dii.Zoom;
+                    // The zoom about to be assigned is stored in ZoomSetFromCode, so the zoom
+                    // slider tells this change apart from a user's move and does not send it back.
+                    dii.ZoomSetFromCode = di.zoomPercent;
                     dii.Zoom = di.zoomPercent;
                     dii.ZoomMax = di.zoomMax;
                     dii.TransX = di.transX;
@@ -503,7 +502,9 @@ namespace valrevan.WebCam
         {
             // Only acts when a notification was stored in MainActivity, for example when the app
             // was started from it.
-            if (string.IsNullOrEmpty(MainActivity.Instance.NotificationVideoFileName))
+            // The page of this start has to be up (it is pushed half a second after the start) to
+            // open anything on it; until then the notification stays stored.
+            if (string.IsNullOrEmpty(MainActivity.Instance.NotificationVideoFileName) || VideoListViewPage.Instance?.BindingContext != this)
             {
                 return;
             }
@@ -1118,14 +1119,15 @@ namespace valrevan.WebCam
 
         public Task StopLoadThumbsFromDriveThreadAsync()
         {
+            // Set the abort flag before pulsing, so the woken loop sees it at the while test and
+            // exits instead of waiting again. It is set at once, not on the pool thread, so a
+            // StartLoadThumbsFromDriveThread that follows (the page shown again) is not undone.
+            abortThread = true;
+
             return Task.Run(() =>
             {
                 try
                 {
-                    // Set the abort flag before pulsing, so the woken loop sees it at the while
-                    // test and exits instead of waiting again.
-                    abortThread = true;
-
                     lock (this)
                     {
                         Monitor.Pulse(this);

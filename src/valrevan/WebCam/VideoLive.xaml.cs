@@ -102,6 +102,8 @@ namespace valrevan.WebCam
 
             if (App.Instance.GlobalOptions.zoomReset == ZoomResetEnum.Off)
             {
+                // Not sent: the zoom slider takes this change as the code's.
+                deviceinfoitem.ZoomSetFromCode = openZoomPercent;
                 deviceinfoitem.pinchPanVideo.ResetView(false, openTransX, openTransY, openZoomPercent);
             }
 
@@ -272,6 +274,8 @@ namespace valrevan.WebCam
                 deviceInfoItem.ZoomSetFromCode = -1;
                 return;
             }
+            // A move of the user's is sent to the camera as a pinch's end is.
+            deviceInfoItem.pinchPanVideo.ResetView(true, deviceInfoItem.TransX, deviceInfoItem.TransY, (float)e.NewValue);
         }
 
         /// <summary>

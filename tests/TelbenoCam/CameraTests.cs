@@ -1,0 +1,418 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Linq;
+using System.Threading;
+using Microsoft.AspNet.SignalR.Client;
+using Newtonsoft.Json;
+using valrevan;
+using valrevan.WebCam;
+using valrevan.WebCam.Controls;
+using Xamarin.Forms;
+using Xunit;
+using static TelbenoCam.Tests.StartTests;
+
+namespace TelbenoCam.Tests
+{
+    /// <summary>
+    /// The camera's jobs (issue 12) on VideoRecorderPage, on frames handed to the camera stand-in and sound handed to the
+    /// microphone: with settings of its own, the app is started as a camera on Google, as a user does on MainPage.
+    /// </summary>
+    [Collection("App")]
+    public class CameraTests : IClassFixture<CameraTests.Session>
+    {
+        /// <summary>The camera's settings in a folder of its own and the CamHub replacement (a child process) the app's hub address points at.</summary>
+        public sealed class Session : IDisposable
+        {
+            readonly string data = Directory.CreateTempSubdirectory("telbeno-camera").FullName;
+            readonly string otherData;
+            readonly Process hub;
+
+            public Session()
+            {
+                _ = system;
+                otherData = Environment.GetEnvironmentVariable("ANDROID_DATA");
+                Environment.SetEnvironmentVariable("ANDROID_DATA", data);
+                var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/CamHub/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0/CamHub.dll"));
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                hubUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
+                listener.Stop();
+                hub = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {hubUrl}") { RedirectStandardOutput = true });
+                Assert.StartsWith("CamHub listening", hub.StandardOutput.ReadLine());
+                Environment.SetEnvironmentVariable("TELBENO_SIGNALR_URL", hubUrl);
+            }
+
+            public void Dispose()
+            {
+                if (app != null && CurrentPage is VideoRecorderPage)
+                    Leave(Xamarin.Essentials.Platform.CurrentActivity);
+                viewer?.Connection.Stop();
+                viewer = null;
+                hub.Kill();
+                Environment.SetEnvironmentVariable("TELBENO_SIGNALR_URL", null);
+                Environment.SetEnvironmentVariable("ANDROID_DATA", otherData);
+                try { Directory.Delete(data, true); } catch (IOException) { }
+            }
+        }
+
+        static string hubUrl;
+        static Viewer viewer;
+
+        /// <summary>A viewer of the camera's group: a second client of the hub, speaking as SignalRService does.</summary>
+        sealed class Viewer
+        {
+            public readonly HubConnection Connection = new HubConnection(hubUrl);
+            readonly IHubProxy proxy;
+            public readonly BlockingCollection<CamMessage> Messages = new BlockingCollection<CamMessage>();
+            public readonly BlockingCollection<string> Thumbs = new BlockingCollection<string>();
+            static string Group => app.SignalRService.GroupName;
+            const string Name = "Viewer-j12";
+
+            public Viewer()
+            {
+                proxy = Connection.CreateHubProxy("CamHub");
+                proxy.On<string, string, string, string>("addCamMessage", (g, device, file, json) =>
+                {
+                    Messages.Add(JsonConvert.DeserializeObject<CamMessage>(json));
+                    proxy.Invoke("CamMessageSuccessfulReceived", g, "", device, file);
+                });
+                proxy.On<string, string, string>("addThumb", (g, device, json) => Thumbs.Add(device));
+                Connection.Start().Wait();
+                var info = new DeviceInfo { rule = Rule.Viewer, deviceName = Name, name = "Viewer", drive = DriveEnum.Google, connected = true };
+                proxy.Invoke("JoinGroup", Group, "", info.deviceName, JsonConvert.SerializeObject(info)).Wait();
+            }
+
+            public System.Threading.Tasks.Task RequestSnapshot() => proxy.Invoke("SendShRequest", Group, "", Name, app.MyDeviceInfo.deviceName);
+
+            /// <summary>Sends the camera its settings changed, as a viewer's controls do.</summary>
+            public void Command(Action<DeviceInfo> change)
+            {
+                var info = JsonConvert.DeserializeObject<DeviceInfo>(JsonConvert.SerializeObject(app.MyDeviceInfo));
+                change(info);
+                proxy.Invoke("SendDeviceInfo", Group, "", Name, JsonConvert.SerializeObject(info)).Wait();
+            }
+
+            public CamMessage Message(Func<CamMessage, bool> which, string what)
+            {
+                var until = DateTime.Now.AddSeconds(20);
+                while (Messages.TryTake(out var m, Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds)))
+                    if (which(m))
+                        return m;
+                Assert.Fail(what + " does not reach the viewer");
+                return null;
+            }
+        }
+
+        static App app => App.Instance;
+        static VideoRecorderModel Model => App.Instance.VideoRecorderModelHolder;
+        static VideoRecorderPage Page => (VideoRecorderPage)CurrentPage;
+        const int W = 640, H = 480;
+
+        /// <summary>The app as a camera with its camera running: started through MainActivity, Camera and Google chosen on MainPage.</summary>
+        static void EnsureCamera()
+        {
+            if (app?.MyDeviceInfo?.rule == Rule.Camera && OnMain(() => CurrentPage is VideoRecorderPage) && IceLinkContext.Instance.cameraStarted && IceLinkContext.Instance.LocalCameraMedia != null && viewer != null && app.SignalRService.ConnectionState == ConnectionState.Connected)
+                return;
+            if (app != null && (CurrentPage is VideoRecorderPage || IceLinkContext.Instance.cameraStarted))
+                Leave(Xamarin.Essentials.Platform.CurrentActivity);
+            Start();
+            WaitUntil(() => app.mainPage?.LoginWaitModus == MainPage.LoginWaitModusEnum.Login || CurrentPage is VideoRecorderPage, "the app has started");
+            if (!(CurrentPage is VideoRecorderPage))
+                system.RunOnMainSync(() =>
+                {
+                    var main = app.mainPage;
+                    Tap(main.FindByName<View>("lblCamera"));
+                    Tap(main.FindByName<View>("optGoogle"));
+                    ((IButtonController)main.FindByName<Button>("btnStart")).SendClicked();
+                });
+            WaitUntil(() => CurrentPage is VideoRecorderPage && IceLinkContext.Instance.cameraStarted, "the camera's page starts the camera");
+            WaitUntil(() => app.SignalRService.ConnectionState == ConnectionState.Connected, "the camera is connected to the hub");
+            // Pages of the app's earlier starts in this process may still stop and restart the camera once (3 s later).
+            Thread.Sleep(4000);
+            WaitUntil(() => IceLinkContext.Instance.cameraStarted && IceLinkContext.Instance.LocalCameraMedia != null, "the camera keeps running");
+            viewer?.Connection.Stop();
+            viewer = new Viewer();
+        }
+
+        /// <summary>
+        /// Lets the hub hand back the device's own last states first: the app takes each DeviceInfo of its own that the hub
+        /// relays (its receipt) as the device's state, so a button pressed meanwhile would be undone by an older one.
+        /// </summary>
+        static void Settle() => Thread.Sleep(1500);
+
+        static void Tap(View v) => v.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(v);
+        static void Click(PictureButtonControlWithoutBorder b) => system.RunOnMainSync(() => ((IButtonController)b.But).SendClicked());
+        static PictureButtonControlWithoutBorder Button(Func<string, bool> icon) => OnMain(() => Page.Descendants().OfType<PictureButtonControlWithoutBorder>().First(b => icon(b.IconSource)));
+        static PictureButtonControlWithoutBorder Button(string name) => OnMain(() => Page.FindByName<PictureButtonControlWithoutBorder>(name));
+
+        /// <summary>An NV21 picture of one grey (chroma neutral) whose rows from top to bottom (fractions of the height) are lit to other.</summary>
+        static byte[] Picture(byte grey, double top = 0, double bottom = 0, byte other = 0)
+        {
+            var f = new byte[W * H * 3 / 2];
+            Array.Fill(f, grey, 0, W * H);
+            Array.Fill(f, other, (int)(top * H) * W, (int)((bottom - top) * H) * W);
+            Array.Fill(f, (byte)128, W * H, W * H / 2);
+            return f;
+        }
+
+        /// <summary>Shows the camera the picture for a while, at 15 frames a second.</summary>
+        static void Show(byte[] picture, int frames = 15)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                Android.Hardware.Camera.DeliverFrame(picture, W, H);
+                Thread.Sleep(66);
+            }
+        }
+
+        static void ShowUntil(byte[] picture, Func<bool> condition, string what)
+        {
+            for (int i = 0; i < 300 && !condition(); i++)
+                Show(picture, 1);
+            Assert.True(condition(), what);
+        }
+
+        static string[] Drive(string pattern) => Directory.GetFiles(Environment.GetEnvironmentVariable("TELBENO_DRIVE_ROOT"), pattern, SearchOption.AllDirectories);
+
+        /// <summary>Sound of 440 Hz at the given loudness (0..1) for the given seconds, in the microphone's format.</summary>
+        static void Hear(double loudness, double seconds)
+        {
+            var format = IceLinkContext.Instance.LocalCameraMedia.AudioSource.OutputFormat;
+            int samples = (int)(format.ClockRate * seconds) * format.ChannelCount;
+            var pcm = new byte[samples * 2];
+            for (int i = 0; i < samples; i++)
+                BitConverter.TryWriteBytes(new Span<byte>(pcm, i * 2, 2), (short)(loudness * short.MaxValue * Math.Sin(2 * Math.PI * 440 * (i / format.ChannelCount) / format.ClockRate)));
+            Android.Media.AudioRecord.DeliverSound(pcm);
+            Thread.Sleep((int)(seconds * 1000) + 300);
+        }
+
+        [Fact]
+        public void DetectionAlertsTheViewerAndRecordsAClipThatIsTranscodedAndUploaded()
+        {
+            EnsureCamera();
+            var motion = Button(icon => icon.StartsWith("motion") || icon.StartsWith("babyphone"));
+
+            // A viewer sets babyphone and switches detection on: a quiet sound is let be, a loud one for 2 s alerts the viewer.
+            viewer.Command(di => { di.setFromOptions = true; di.motionOrBabyphone = MotionOrBabyphoneEnum.Babyphone; di.motionDetection = true; di.motionDetectionSensitivity = 50; });
+            WaitUntil(() => Model.IsMotionDetectionRunning && Model.BtnMotionIconSource == "babyphoneActive.png", "the viewer switches the babyphone on");
+            Hear(0.1, 2.5);
+            Assert.Empty(viewer.Messages);
+            Hear(0.4, 2.5);
+            var alert = viewer.Message(m => m.videoFileName == SignalRService.NotificationTypeDirect, "the babyphone's alert");
+            Assert.Equal(app.GetTranslation("notificationBabyBody"), alert.notificationTitle);
+            viewer.Command(di => { di.setFromOptions = true; di.motionOrBabyphone = MotionOrBabyphoneEnum.Motion; di.motionDetection = false; });
+            WaitUntil(() => !Model.IsMotionDetectionRunning, "the viewer switches it off");
+
+            // Motion detection from its button, after a 10 s countdown.
+            var before = Drive("*video*.mkv").Length;
+            Click(motion);
+            WaitUntil(() => Model.LblMotionStartIsVisible && Model.LblMotionStartTimeTxt.Contains("10"), "the countdown starts at 10 s");
+            var still = Picture(100);
+            ShowUntil(still, () => Model.IsMotionDetectionRunning, "detection runs after the countdown");
+            Assert.Equal("motionActive.png", motion.IconSource);
+            Assert.True(app.MyDeviceInfo.motionDetection);
+
+            // Noise (a difference under 20) and a change of a small part of the picture stay under the threshold.
+            Show(Picture(110), 30);
+            Show(Picture(100, 0.9, 0.94, 200), 30);
+            Assert.False(IceLinkContext.Instance.IsRecording);
+            Assert.NotEmpty(viewer.Thumbs);
+
+            // A person walks into the lower half: a recording with its thumbnail starts.
+            ShowUntil(Picture(100, 0.5, 1, 200), () => IceLinkContext.Instance.IsRecording, "motion starts a recording");
+            Assert.True(File.Exists(Model.ThumbnailPathFileName));
+            WaitUntil(() => Model.LblRecIsVisible, "the page shows the recording");
+
+            // Two seconds without motion end the clip; it goes through the transcoder to the drive, and the viewer hears of it.
+            ShowUntil(still, () => !IceLinkContext.Instance.IsRecording, "the recording stops when the motion ends");
+            ShowUntil(still, () => Drive("*video*.mkv").Length > before, "the clip is uploaded");
+            var clip = Path.GetFileName(Drive("*video*.mkv").OrderBy(File.GetLastWriteTime).Last());
+            Assert.NotNull(viewer.Message(m => m.videoFileName == clip, "the clip's message").thumbnailArray);
+
+            Click(motion);
+            WaitUntil(() => !Model.IsMotionDetectionRunning && Model.BtnMotionIconSource == "motionInactive.png", "detection is switched off");
+        }
+
+        [Fact]
+        public void ButtonsSnapshotAndSwitchFlashNightVisionAmplifierAndLock()
+        {
+            EnsureCamera();
+            var still = Picture(100);
+
+            // Snapshot: the picture and its thumbnail go to the drive.
+            var (before, thumbs) = (Drive("*_snapshot_*.jpg").Length, Drive("*_thumbnailSnapshot_*.jpg").Length);
+            Click(Button("btnSh"));
+            ShowUntil(still, () => Drive("*_snapshot_*.jpg").Length > before, "the snapshot is uploaded");
+            WaitUntil(() => Drive("*_thumbnailSnapshot_*.jpg").Length > thumbs, "its thumbnail is uploaded");
+
+            // Record by hand: a clip of at least 4 s, uploaded when stopped.
+            var clips = Drive("*video*.mkv").Length;
+            Settle();
+            Click(Button("btnRec"));
+            ShowUntil(still, () => IceLinkContext.Instance.IsRecording && Model.LblRecIsVisible, "the button starts a recording");
+            if (Model.Record)
+                Click(Button("btnRec"));
+            ShowUntil(still, () => Drive("*video*.mkv").Length > clips, "the clip is uploaded");
+            Assert.False(app.MyDeviceInfo.record);
+
+            // Flash: the back camera's torch.
+            var camera = ((IceLinkCustomCameraSource)IceLinkContext.Instance.LocalCameraMedia.VideoSource).Camera;
+            Click(Button("btnFlash"));
+            Assert.True(app.MyDeviceInfo.flash);
+            Assert.Equal(("torch", "flashActive.png"), (camera.GetParameters().FlashMode, Button("btnFlash").IconSource));
+            Click(Button("btnFlash"));
+            Assert.Equal("off", camera.GetParameters().FlashMode);
+
+            // Night vision goes off -> auto -> on -> off.
+            OnMain(() => Model.NightVision2 = app.MyDeviceInfo.nightVision2 = NightVisionEnum.off);
+            foreach (var (mode, icon) in new[] { (NightVisionEnum.auto, "nightvisionAuto.png"), (NightVisionEnum.on, "nightvisionActive.png"), (NightVisionEnum.off, "nightvision.png") })
+            {
+                Click(Button("btnNightVision"));
+                Assert.Equal((mode, icon), (app.MyDeviceInfo.nightVision2, Button("btnNightVision").IconSource));
+            }
+
+            // The amplifier doubles the microphone's sound (as the VU meter shows).
+            Assert.False(Model.AmpOn);
+            Click(Button("btnAmp"));
+            Assert.True(Model.AmpOn && app.MyDeviceInfo.amp);
+            Assert.Equal("earActive.png", Button("btnAmp").IconSource);
+            Click(Button("btnAmp"));
+            Assert.False(app.MyDeviceInfo.amp);
+
+            // Lock darkens the screen behind a black cover; a tap on it unlocks.
+            Click(Button("btnLockScreen"));
+            var cover = OnMain(() => Page.FindByName<StackLayout>("lockScreen"));
+            var window = Xamarin.Essentials.Platform.CurrentActivity.Window;
+            Assert.True(Page.ScreenLock && cover.IsVisible);
+            Assert.Equal(0.01f, window.Attributes.ScreenBrightness);
+            system.RunOnMainSync(() => Tap(cover));
+            Assert.False(Page.ScreenLock || cover.IsVisible);
+            Assert.NotEqual(0.01f, window.Attributes.ScreenBrightness);
+        }
+
+        [Fact]
+        public void AViewerControlsTheCamera()
+        {
+            EnsureCamera();
+            var camera = ((IceLinkCustomCameraSource)IceLinkContext.Instance.LocalCameraMedia.VideoSource).Camera;
+            Settle();
+            viewer.Command(di => { di.flash = true; di.nightVision2 = NightVisionEnum.on; di.amp = true; di.motionDetectionSensitivity = 70; });
+            WaitUntil(() => Model.Flash && Model.NightVision2 == NightVisionEnum.on && Model.AmpOn && Model.MotionDetectionSensitivity == 70, "the camera takes the viewer's settings");
+            Assert.Equal("torch", camera.GetParameters().FlashMode);
+            Assert.Equal("70%", Model.LblMotionDetectionPercent);
+            Show(Picture(150), 5);
+            Assert.True(Model.NightVisionYuvLight);
+
+            // The viewer's snapshot button: the camera's next picture goes to the drive.
+            var before = Drive("*_snapshot_*.jpg").Length;
+            system.RunOnMainSync(() => _ = viewer.RequestSnapshot());
+            ShowUntil(Picture(150), () => Drive("*_snapshot_*.jpg").Length > before, "the requested snapshot is uploaded");
+
+            viewer.Command(di => { di.flash = false; di.nightVision2 = NightVisionEnum.off; di.amp = false; di.motionDetectionSensitivity = 50; });
+            WaitUntil(() => !Model.Flash && Model.NightVision2 == NightVisionEnum.off, "and its settings back");
+        }
+
+        [Fact]
+        public void TheSendFolderIsUploadedOldestFirst()
+        {
+            EnsureCamera();
+            // Two snapshots whose names sort the other way round than they were made.
+            string Name(int minutes) { ServiceFunctions.GetVideoAndThumbAndShFileName(out _, out _, out _, out var sh, DateTime.Now.AddMinutes(minutes)); return sh; }
+            var (older, newer) = (Name(10), Name(-10));
+            var send = ServiceFunctionsDroid.GetLocalFolderSend();
+            var made = Directory.CreateDirectory(Path.Combine(send, "../j12-made")).FullName;
+            File.WriteAllBytes(Path.Combine(made, older), new byte[100]);
+            Thread.Sleep(50);
+            File.WriteAllBytes(Path.Combine(made, newer), new byte[100]);
+            File.Move(Path.Combine(made, older), Path.Combine(send, older));
+            File.Move(Path.Combine(made, newer), Path.Combine(send, newer));
+            Directory.Delete(made);
+            DriveService.Instance.UploadFileToDriveAndSendNotification(send + older);
+
+            Assert.Equal(older, viewer.Message(m => m.videoFileName == older || m.videoFileName == newer, "the snapshots' messages").videoFileName);
+            viewer.Message(m => m.videoFileName == newer, "the newer snapshot's message");
+            Assert.Single(Drive(older));
+            Assert.Single(Drive(newer));
+        }
+
+        [Fact]
+        public void TheCameraIsRestartedWhenItsFramesStop()
+        {
+            EnsureCamera();
+            Show(Picture(100), 5);
+            var source = (IceLinkCustomCameraSource)IceLinkContext.Instance.LocalCameraMedia.VideoSource;
+            var camera = source.Camera;
+            WaitUntil(() => source.Camera != null && source.Camera != camera, "5 s without frames reopen the camera");
+            WaitUntil(() => Android.Hardware.Camera.DeliverFrame(Picture(100), W, H) == 1, "the reopened camera takes frames");
+        }
+
+        [Fact]
+        public void NightVisionAutoLightsOnlyADarkPicture()
+        {
+            EnsureCamera();
+            OnMain(() => Model.NightVision2 = app.MyDeviceInfo.nightVision2 = NightVisionEnum.auto);
+            Show(Picture(150), 5);
+            Assert.False(Model.NightVisionYuvLight);
+            ShowUntil(Picture(20), () => Model.NightVisionYuvLight, "a dark picture (8 %) turns the light on");
+            // Brighter by less than 5 points stays lit; bright turns it off.
+            Show(Picture(30), 10);
+            Assert.True(Model.NightVisionYuvLight);
+            ShowUntil(Picture(150), () => !Model.NightVisionYuvLight, "a bright picture turns it off");
+            OnMain(() => Model.NightVision2 = app.MyDeviceInfo.nightVision2 = NightVisionEnum.off);
+        }
+
+        [Fact]
+        public void TimerNeedsItsPurchaseAndSwitchesDetectionInItsWindows()
+        {
+            EnsureCamera();
+            var timer = Button(icon => icon.StartsWith("timer"));
+            var options = app.GlobalOptions;
+            options.daySu = options.dayMo = options.dayTu = options.dayWe = options.dayTh = options.dayFr = options.daySa = true;
+            options.motionDetectionTimers.Clear();
+            var now = DateTime.Now.TimeOfDay;
+            TimeSpan At(double hours) => TimeSpan.FromHours((now.TotalHours + hours + 24) % 24);
+
+            // Unpaid, the button does nothing (unless another test of this process has bought the timer).
+            OnMain(() => { Model.UpdateUI(); return 0; });
+            if (!options.productTimerPurchased)
+            {
+                Assert.False(timer.Enabled);
+                Click(timer);
+                Assert.False(Model.IsTimerOn);
+            }
+
+            Plugin.InAppBilling.CrossInAppBilling.SetPurchased(App.ProductIdTimer);
+            app.UpdatePurchasedProductStatesAsync(false, true).Wait();
+            WaitUntil(() => options.productTimerPurchased, "the purchase is read");
+            OnMain(() => { Model.UpdateUI(); return 0; });
+            Assert.True(timer.Enabled);
+
+            // On, in a window around now: detection runs.
+            options.motionDetectionTimers.Add(new OptionMotionDetectionTimer { start = At(-1), stop = At(1) });
+            Click(timer);
+            Assert.True(Model.IsTimerOn);
+            Assert.Equal("timerActive.png", timer.IconSource);
+            WaitUntil(() => Model.IsMotionDetectionRunning, "the window switches detection on");
+
+            // Windows: one that has not begun yet, one that ended, one over midnight that began yesterday.
+            foreach (var (start, stop, within) in new[] { (2, 3, false), (-3, -2, false), (2, 1, true) })
+            {
+                options.motionDetectionTimers.Clear();
+                options.motionDetectionTimers.Add(new OptionMotionDetectionTimer { start = At(start), stop = At(stop) });
+                app.UpdateDetectionTimer();
+                Assert.True(app.MyDeviceInfo.motionDetection == within, $"{At(start)}-{At(stop)} at {now}");
+            }
+            WaitUntil(() => Model.IsMotionDetectionRunning, "the page follows the timer");
+
+            Click(timer);
+            Assert.False(Model.IsTimerOn);
+            options.motionDetectionTimers.Clear();
+            OnMain(() => Model.StartMotionDetectionTimerOrStopMotionDetectionAsync()).Wait();
+            WaitUntil(() => !Model.IsMotionDetectionRunning, "detection is off again");
+        }
+    }
+}

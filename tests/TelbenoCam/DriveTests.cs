@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using valrevan;
+using valrevan.WebCam;
+using Xamarin.Forms;
+using Xunit;
+using static TelbenoCam.Tests.StartTests;
+
+namespace TelbenoCam.Tests
+{
+    /// <summary>
+    /// The cloud drive through DriveService on the Google Drive replacement (issue 11). Dropbox's sign-in cannot finish here
+    /// (it opens a browser), so only Google is run.
+    /// </summary>
+    [Collection("App")]
+    public class DriveTests
+    {
+        /// <summary>
+        /// The app started and signed in on Google: on MainPage the user picks Google (and Camera when no role is chosen yet)
+        /// and taps Start, which signs in and opens the role's page.
+        /// </summary>
+        internal static void SignIn()
+        {
+            if (App.Instance == null)
+                Start();
+            WaitUntil(() => App.Instance.mainPage?.LoginWaitModus == MainPage.LoginWaitModusEnum.Login || !(CurrentPage is MainPage), "the app has started");
+            if (CurrentPage is MainPage main)
+                system.RunOnMainSync(() =>
+                {
+                    foreach (var name in App.Instance.MyDeviceInfo.rule == Rule.NS ? new[] { "lblCamera", "optGoogle" } : new[] { "optGoogle" })
+                    {
+                        var view = main.FindByName<View>(name);
+                        view.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(view);
+                    }
+                    ((IButtonController)main.FindByName<Button>("btnStart")).SendClicked();
+                });
+            WaitUntil(() => DriveService.Instance.IsConnected, "signed in on Google");
+        }
+
+        [Fact]
+        public async Task UploadedFileIsListedDownloadedAndDeletedWithinTheFreeSpace()
+        {
+            SignIn();
+            var drive = DriveService.Instance;
+            string name = "Cam_snapshot_" + ServiceFunctions.GetPostFileName(DateTime.Now) + ".jpg";
+            string dir = Directory.CreateTempSubdirectory("telbeno-drive").FullName, file = Path.Combine(dir, name);
+            var bytes = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+            File.WriteAllBytes(file, bytes);
+            try
+            {
+                // An account of 1 GB: the free space is what its files leave.
+                const ulong quota = 1UL << 30;
+                Environment.SetEnvironmentVariable("TELBENO_DRIVE_QUOTA", quota.ToString());
+                Assert.NotNull(await drive.GetEMailAndIsConnectStateAndFreeSpaceAsync());
+                var free = drive.FreeSpace;
+
+                // 50 MB free or less: nothing is uploaded, the file stays and the camera reports the full drive.
+                Environment.SetEnvironmentVariable("TELBENO_DRIVE_QUOTA", (quota - free + (40UL << 20)).ToString());
+                await drive.GetEMailAndIsConnectStateAndFreeSpaceAsync();
+                Assert.False(await drive.UploadFileToDriveAsync(file, true, new DriveService.CancelTokenClass()));
+                Assert.True(File.Exists(file));
+                Assert.Equal(App.errorMsgDropBoxDiskQuotaError, App.Instance.MyDeviceInfo.errorMsg);
+
+                // With room the file goes up, the local copy is removed, the error is cleared and the free space shrinks by its size.
+                Environment.SetEnvironmentVariable("TELBENO_DRIVE_QUOTA", quota.ToString());
+                await drive.GetEMailAndIsConnectStateAndFreeSpaceAsync();
+                Assert.True(await drive.UploadFileToDriveAsync(file, true, new DriveService.CancelTokenClass()));
+                Assert.False(File.Exists(file));
+                Assert.Equal("", App.Instance.MyDeviceInfo.errorMsg);
+                await drive.GetEMailAndIsConnectStateAndFreeSpaceAsync();
+                Assert.Equal(free - (ulong)bytes.Length, drive.FreeSpace);
+
+                var items = new List<VideoListItem>();
+                Assert.True(await drive.GetThumbListItemsFromDriveAsync(items));
+                var item = Assert.Single(items, i => i.VideoFileName == name);
+                Assert.Equal(DriveService.GetThumbFileNameFromSnapshotFileName(name), item.ThumbFileName);
+
+                var local = await drive.DownloadFileFromDriveAsync(name, true, new DriveService.CancelTokenClass(), false);
+                Assert.Equal(bytes, File.ReadAllBytes(local));
+                File.Delete(local);
+
+                var progress = new List<string>();
+                await drive.DeleteFilesAsync(progress.Add);
+                Assert.Equal(new[] { "Video", "Snapshot", "Done" }, progress);
+                items.Clear();
+                Assert.True(await drive.GetThumbListItemsFromDriveAsync(items));
+                Assert.Empty(items);
+                // A file that is not on the drive is not downloaded: an empty path after the tries.
+                Assert.Equal("", await drive.DownloadFileFromDriveAsync(DriveService.GetThumbFileNameFromSnapshotFileName(name), true, new DriveService.CancelTokenClass(), true));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TELBENO_DRIVE_QUOTA", null);
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}

@@ -1,0 +1,256 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Plugin.InAppBilling;
+using Plugin.InputKit.Shared.Controls;
+using valrevan;
+using valrevan.WebCam;
+using valrevan.WebCam.Controls;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xunit;
+using static TelbenoCam.Tests.StartTests;
+
+namespace TelbenoCam.Tests
+{
+    /// <summary>The camera's menu pages (Options, About, Help, Privacy policy) and the purchases and rating prompt they rest on.</summary>
+    [Collection("App")]
+    public class MenuTests : IDisposable
+    {
+        // The message boxes the app shows, answered as the user would (true = the first button).
+        readonly List<AlertArguments> alerts = new List<AlertArguments>();
+        Func<AlertArguments, bool> answer = a => false;
+
+        public MenuTests()
+        {
+            MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (p, a) => { lock (alerts) alerts.Add(a); a.SetResult(answer(a)); });
+        }
+
+        public void Dispose() => MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
+
+        static App app => App.Instance;
+        static string T(string key) => app.GetTranslation(key);
+        bool Shown(string message) { lock (alerts) return alerts.Any(a => a.Message == message); }
+
+        static IEnumerable<Element> All(Element e) => new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(All));
+        static void Click(Button b) => OnMain(() => { ((IButtonController)b).SendClicked(); return 0; });
+        static void Click(PictureButtonControlWithoutBorder b) => Click(b.FindByName<Button>("btn"));
+        static void Tap(View v) => OnMain(() => { v.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(v); return 0; });
+
+        /// <summary>Opens a page from the camera's menu, through its hamburger button and list (the camera's page is pushed if the app stands elsewhere).</summary>
+        static TPage Open<TPage>(string command) where TPage : Page
+        {
+            if (app == null)
+                Start();
+            WaitUntil(() => app.MyDeviceInfo != null && app.mainPage != null, "the app has started");
+            if (!(CurrentPage is VideoRecorderPage))
+                OnMain(() => app.MainPage.Navigation.PushAsync(new VideoRecorderPage(), false)).Wait();
+            var recorder = (VideoRecorderPage)CurrentPage;
+            Click(All(recorder).OfType<PictureButtonControlWithoutBorder>().First(b => b.IconSource == "hamburger.png"));
+            var menu = All(recorder).OfType<MenuPopUp>().Single().MenuListView;
+            OnMain(() => menu.SelectedItem = menu.ItemsSource.Cast<MenuListItem>().Single(i => i.Cmd == command));
+            WaitUntil(() => CurrentPage is TPage, typeof(TPage).Name + " is up");
+            // As a user would, let the camera's page finish leaving (it stops the camera) before going back to it.
+            WaitUntil(() => app.VideoRecorderModelHolder.pinchPanVideo == null, "the camera's page has gone");
+            return (TPage)CurrentPage;
+        }
+
+        static void Back(Page page)
+        {
+            Click(All(page).OfType<PictureButtonControlWithoutBorder>().First(b => b.IconSource == "back.png"));
+            WaitUntil(() => CurrentPage != page, page.GetType().Name + " goes back");
+        }
+
+        [Fact]
+        public void RatingIsAskedOnTheFourthAndEleventhStart()
+        {
+            int Asked() { lock (alerts) return alerts.Count(a => a.Title == T("messageBoxRequestForRatingTitle")); }
+            // A start counts when it opens the page of the chosen role; the role is chosen as StartTests does, and unchosen after.
+            var chosenHere = app?.MyDeviceInfo?.rule != Rule.Camera;
+            if (chosenHere)
+                new StartTests().StartThroughMainActivityOpensThePageOfTheChosenRole();
+            try
+            {
+                foreach (var (before, asked) in new[] { (3, true), (4, false), (10, true) })
+                {
+                    ServiceFunctionsDroid.SaveSetting("RequestForRating", before);
+                    var n = Asked();
+                    Start();
+                    WaitUntil(() => { ServiceFunctionsDroid.GetSetting("RequestForRating", out int count); return count == before + 1; }, "the start is counted");
+                    if (asked)
+                        WaitUntil(() => Asked() == n + 1, "rating is asked at start " + (before + 1));
+                    else
+                        Assert.Equal(n, OnMain(() => Asked()));
+                }
+            }
+            finally
+            {
+                if (chosenHere)
+                    app.SaveMyDeviceInfoRule(Rule.NS);
+            }
+        }
+
+        [Fact]
+        public void OptionsAreWrittenToTheDeviceAndSaved()
+        {
+            var options = Open<Options>("menuItemOptions");
+            var model = app.OptionsModelHolder;
+            var di = app.MyDeviceInfo;
+            var (name, duration, resolution, compression, zoomReset) = (di.name, di.videoDuration, di.selectedResolution, di.selectedCompressionID, app.GlobalOptions.zoomReset);
+            Assert.Equal(app.CameraResolutionsHolder.SupportedVideoResolutions.Count, model.Resolutions.Count);
+            Assert.Equal(3, model.Compressions.Count);
+            Assert.Equal(640, model.GetNormalResolution().Width);
+            Assert.Equal(resolution.Width, model.SelectedResolution.Width);
+
+            var entries = All(options).OfType<Entry>().ToArray();
+            var pickers = All(options).OfType<Picker>().ToArray();
+            OnMain(() =>
+            {
+                entries[0].Text = "Garden";
+                entries[1].Text = "30";
+                pickers[0].SelectedIndex = 3;
+                pickers[1].SelectedIndex = 2;
+                All(options).OfType<RadioButtonGroupView>().Last().SelectedIndex = (int)ZoomResetEnum.On;
+                return 0;
+            });
+            Back(options);
+
+            Assert.Equal(("Garden", 30, 320, 3), (di.name, di.videoDuration, di.selectedResolution.Width, di.selectedCompressionID));
+            ServiceFunctionsDroid.GetSetting("DeviceName", out string savedName);
+            ServiceFunctionsDroid.GetSetting("GlobalOptions", out string savedGlobal);
+            Assert.Equal("Garden", savedName);
+            Assert.Contains("\"zoomReset\":" + (int)ZoomResetEnum.On, savedGlobal);
+
+            (di.name, di.videoDuration, di.selectedResolution, di.selectedCompressionID, app.GlobalOptions.zoomReset) = (name, duration, resolution, compression, zoomReset);
+            app.SaveMyDeviceInfo();
+            app.SaveGlobalOptions();
+        }
+
+        [Fact]
+        public void ANonDigitTypedIntoTheDurationIsDropped()
+        {
+            var options = Open<Options>("menuItemOptions");
+            var duration = All(options).OfType<Entry>().Single(e => e.Keyboard == Keyboard.Numeric);
+            var before = duration.Text;
+            OnMain(() => duration.Text = before + "x");
+            Assert.Equal(before, OnMain(() => duration.Text));
+            Assert.Equal(before, app.OptionsModelHolder.VideoDuration);
+            Back(options);
+        }
+
+        [Fact]
+        public void BabyphoneIsRefusedWithoutItsPurchase()
+        {
+            answer = a => true; // "Buy"
+            var options = Open<Options>("menuItemOptions");
+            var mode = All(options).OfType<RadioButtonGroupView>().First();
+            Tap(mode.Children.OfType<Plugin.InputKit.Shared.Controls.RadioButton>().ElementAt(1));
+            WaitUntil(() => Shown(T("messageBillingUnavailable")), "the store's refusal is shown");
+            Assert.True(Shown(T("inAppBabyphoneActivation")), "the purchase is offered");
+            WaitUntil(() => mode.SelectedIndex == 0, "the mode goes back to motion detection");
+            Assert.False(app.GlobalOptions.productBabyphonePurchased);
+            Back(options);
+        }
+
+        [Fact]
+        public void APurchaseRefusedByTheStoreUnlocksNothing()
+        {
+            answer = a => true;
+            var about = Open<About>("menuItemAbout");
+            var resolution = about.FindByName<Button>("btnBuyResolution");
+            Click(resolution);
+            WaitUntil(() => Shown(T("messageBillingUnavailable")), "the store's refusal is shown");
+            Assert.False(app.GlobalOptions.productResolutionPurchased);
+            Assert.True(OnMain(() => resolution.IsEnabled));
+            Back(about);
+        }
+
+        [Fact]
+        public void ATimerBoughtInAboutUnlocksTimeWindowsAndDays()
+        {
+            CrossInAppBilling.SetPurchased(App.ProductIdTimer);
+            var about = Open<About>("menuItemAbout");
+            var timer = about.FindByName<Button>("btnBuyTimer");
+            Click(timer);
+            WaitUntil(() => timer.Text == T("btnBuyTimerPurchased") && !timer.IsEnabled, "the purchase shows");
+            Assert.True(app.GlobalOptions.productTimerPurchased);
+            ServiceFunctionsDroid.GetSetting("GlobalOptions", out string saved);
+            Assert.Contains("\"productTimerPurchased\":true", saved);
+            Back(about);
+
+            var options = Open<Options>("menuItemOptions");
+            var model = app.OptionsModelHolder;
+            var windows = app.GlobalOptions.motionDetectionTimers.Count;
+            var (start, stop) = (model.Start, model.Stop);
+            Click(All(options).OfType<Button>().Single(b => b.Text == "+"));
+            Assert.Equal(windows + 1, app.GlobalOptions.motionDetectionTimers.Count);
+            Assert.Contains(model.MotionDetectionsOC, t => t.Start == start && t.Stop == stop);
+
+            var monday = options.FindByName<StackLayout>("stackDays").Children.OfType<Label>().First();
+            var mo = app.GlobalOptions.dayMo;
+            Tap(monday);
+            Assert.NotEqual(mo, app.GlobalOptions.dayMo);
+
+            var list = options.FindByName<ListView>("listMotionDetectionTimes");
+            var row = OnMain(() => (ViewCell)((ITemplatedItemsView<Cell>)list).TemplatedItems[model.MotionDetectionsOC.ToList().FindIndex(t => t.Start == start)]);
+            Tap(((Grid)row.View).Children.OfType<Image>().Single());
+            Assert.Equal(windows, app.GlobalOptions.motionDetectionTimers.Count);
+            Back(options);
+            ServiceFunctionsDroid.GetSetting("GlobalOptions", out saved);
+            Assert.Contains("\"dayMo\":" + (!mo).ToString().ToLowerInvariant(), saved);
+        }
+
+        [Fact]
+        public void DeletingAllFilesNeedsTheConnection()
+        {
+            var options = Open<Options>("menuItemOptions");
+            Assert.NotEqual(Microsoft.AspNet.SignalR.Client.ConnectionState.Connected, app.SignalRService.ConnectionState);
+            Click(options.FindByName<Button>("btnDelete"));
+            WaitUntil(() => Shown(T("msgBoxDeleteNoConntectionText")), "the missing connection is told");
+            Back(options);
+        }
+
+        [Fact]
+        public void AboutShowsTheVersionAndMailsSupport()
+        {
+            var about = Open<About>("menuItemAbout");
+            var version = Android.App.Application.Context.PackageManager.GetPackageInfo(Android.App.Application.Context.PackageName, 0).VersionName;
+            Assert.Equal(version, about.FindByName<Label>("AboutFlyoutContentVersion").Text);
+            var console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try { Tap(about.FindByName<Label>("AboutFlyoutContentInfo")); }
+            finally { Console.SetOut(console); }
+            Assert.Contains("android.intent.action.SEND", output.ToString());
+            Assert.Contains(About.eMail, output.ToString());
+            Back(about);
+        }
+
+        [Fact]
+        public void HelpJumpsToTheCamerasPartAndPrivacyPolicyShows()
+        {
+            var privacy = Open<PrivacyPolicy>("menuItemPrivacyPolicy");
+            Assert.Equal(app.HtmlPrivacyPolicy, ((HtmlWebViewSource)privacy.FindByName<WebView>("webViewPrivacyPolicy").Source).Html);
+            Back(privacy);
+
+            var recorder = (VideoRecorderPage)CurrentPage;
+            var scripts = new List<string>();
+            var navigation = (NavigationPage)OnMain(() => app.MainPage);
+            EventHandler<NavigationEventArgs> pushed = (s, e) => { if (e.Page is Help h) h.FindByName<WebView>("webViewHelp").EvalRequested += (w, r) => scripts.Add(r.Script); };
+            navigation.Pushed += pushed;
+            try
+            {
+                Click(All(recorder).OfType<PictureButtonControlWithoutBorder>().First(b => b.IconSource == "helpWhite.png"));
+                WaitUntil(() => scripts.Count > 0, "Help jumps to an anchor");
+            }
+            finally { navigation.Pushed -= pushed; }
+            var help = (Help)CurrentPage;
+            Assert.Equal(app.HtmlHelp, ((HtmlWebViewSource)help.FindByName<WebView>("webViewHelp").Source).Html);
+            Assert.Equal("sethref('#camera');", scripts.Single());
+            Assert.Contains("id=\"camera\"", app.HtmlHelp);
+            Assert.Contains("function sethref(", app.HtmlHelp);
+            Back(help);
+        }
+    }
+}
