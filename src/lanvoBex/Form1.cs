@@ -829,8 +829,8 @@ namespace lanvoBex
                     AudioCapture(false, true);
                 else
                 {
-                    // With sound recording disabled, the end of the limit takes the photo, resets
-                    // the title text and stops the timer.
+                    // With both capture buttons disabled (a countdown), the end of the limit takes
+                    // the photo, resets the title text and stops the timer.
                     SnapShot(false);
                     lblStatus.Text = "WebCam Studio";
                     timer1.Enabled = false;
