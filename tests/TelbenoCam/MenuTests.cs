@@ -1,7 +1,13 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.AspNet.SignalR.Client;
+using Newtonsoft.Json;
 using Plugin.InAppBilling;
 using Plugin.InputKit.Shared.Controls;
 using valrevan;
@@ -209,6 +215,77 @@ namespace TelbenoCam.Tests
             Click(options.FindByName<Button>("btnDelete"));
             WaitUntil(() => Shown(T("msgBoxDeleteNoConntectionText")), "the missing connection is told");
             Back(options);
+        }
+
+        [Fact]
+        public void OptionsReachTheOtherDevicesThroughTheHubAndDeleteAllEmptiesTheDrive()
+        {
+            // The CamHub replacement (a child process) as the app's hub; the app started as a camera on Google connects to it.
+            var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/CamHub/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0/CamHub.dll"));
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var hubUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
+            listener.Stop();
+            using var hub = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {hubUrl}") { RedirectStandardOutput = true });
+            var viewer = new HubConnection(hubUrl);
+            var mo = app?.GlobalOptions?.dayMo;
+            try
+            {
+                Assert.StartsWith("CamHub listening", hub.StandardOutput.ReadLine());
+                Environment.SetEnvironmentVariable("TELBENO_SIGNALR_URL", hubUrl);
+                // The camera's page takes up the purchase (3 s after it shows, and again each time it shows).
+                CrossInAppBilling.SetPurchased(App.ProductIdTimer);
+                new StartTests().StartThroughMainActivityOpensThePageOfTheChosenRole();
+                WaitUntil(() => app.SignalRService.ConnectionState == ConnectionState.Connected && app.GlobalOptions.productTimerPurchased, "the camera is connected to the hub");
+                mo = app.GlobalOptions.dayMo;
+                // A viewer of the camera's group: a second client of the hub.
+                var received = new BlockingCollection<GlobalOptions>();
+                var proxy = viewer.CreateHubProxy("CamHub");
+                proxy.On<string, string, string>("sendOptionsResponse", (g, from, json) => received.Add(JsonConvert.DeserializeObject<GlobalOptions>(json)));
+                viewer.Start().Wait();
+                var info = new valrevan.WebCam.DeviceInfo { rule = Rule.Viewer, deviceName = "Viewer-j14", name = "Viewer", drive = DriveEnum.Google, connected = true };
+                proxy.Invoke("JoinGroup", app.SignalRService.GroupName, "", info.deviceName, JsonConvert.SerializeObject(info)).Wait();
+                // The camera's page sends them with its purchases 3 s after it shows: that send is let through first.
+                var until = DateTime.Now.AddSeconds(8);
+                while (received.TryTake(out var sent, Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds)) && !sent.productTimerPurchased) { }
+                System.Threading.Thread.Sleep(1000);
+                while (received.TryTake(out _)) { }
+
+                var options = Open<Options>("menuItemOptions");
+                Tap(options.FindByName<StackLayout>("stackDays").Children.OfType<Label>().First());
+                Back(options);
+                // Leaving Options sends them at once, before the camera's page sends them again with its purchases.
+                until = DateTime.Now.AddSeconds(2.5);
+                GlobalOptions go = null;
+                while (received.TryTake(out go, Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds)) && go.dayMo == mo) { }
+                Assert.True(go != null && go.dayMo != mo && go.productTimerPurchased, "the changed day and the timer purchase reach the viewer");
+
+                // Connected, "delete all" (answered "Yes") empties the drive's video and snapshot folders.
+                var folders = new[] { DriveService.folderNameVideo, DriveService.folderNameSnapshot }.Select(f => Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("TELBENO_DRIVE_ROOT"), "GoogleDrive", "TelbenoCam", f)).FullName).ToArray();
+                foreach (var folder in folders)
+                    File.WriteAllBytes(Path.Combine(folder, "old.jpg"), new byte[] { 1 });
+                answer = a => true;
+                options = Open<Options>("menuItemOptions");
+                Click(options.FindByName<Button>("btnDelete"));
+                WaitUntil(() => app.OptionsModelHolder.LblProgress?.EndsWith("Done") == true && app.OptionsModelHolder.BtnDeleteIsEnable, "the files are deleted");
+                Assert.All(folders, f => Assert.Empty(Directory.GetFiles(f)));
+                Back(options);
+            }
+            finally
+            {
+                viewer.Stop();
+                hub.Kill();
+                Environment.SetEnvironmentVariable("TELBENO_SIGNALR_URL", null);
+                if (app?.MyDeviceInfo?.rule == Rule.Camera)
+                {
+                    app.GlobalOptions.dayMo = mo ?? app.GlobalOptions.dayMo;
+                    app.SaveGlobalOptions();
+                    app.SaveMyDeviceInfoRule(Rule.NS);
+                    // Started again, the app has no role and no hub connection, as the other tests expect.
+                    Leave(Xamarin.Essentials.Platform.CurrentActivity);
+                    Start();
+                }
+            }
         }
 
         [Fact]
