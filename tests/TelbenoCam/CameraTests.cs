@@ -2,8 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Linq;
 using System.Threading;
 using Microsoft.AspNet.SignalR.Client;
@@ -36,14 +34,7 @@ namespace TelbenoCam.Tests
                 _ = system;
                 otherData = Environment.GetEnvironmentVariable("ANDROID_DATA");
                 Environment.SetEnvironmentVariable("ANDROID_DATA", data);
-                var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/CamHub/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0/CamHub.dll"));
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                hubUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
-                listener.Stop();
-                hub = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {hubUrl}") { RedirectStandardOutput = true });
-                Assert.StartsWith("CamHub listening", hub.StandardOutput.ReadLine());
-                Environment.SetEnvironmentVariable("TELBENO_SIGNALR_URL", hubUrl);
+                hub = StartHub(out hubUrl);
             }
 
             public void Dispose()

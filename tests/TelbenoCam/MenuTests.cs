@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json;
 using Plugin.InAppBilling;
@@ -221,18 +218,11 @@ namespace TelbenoCam.Tests
         public void OptionsReachTheOtherDevicesThroughTheHubAndDeleteAllEmptiesTheDrive()
         {
             // The CamHub replacement (a child process) as the app's hub; the app started as a camera on Google connects to it.
-            var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/CamHub/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0/CamHub.dll"));
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var hubUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
-            listener.Stop();
-            using var hub = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {hubUrl}") { RedirectStandardOutput = true });
+            using var hub = StartHub(out var hubUrl);
             var viewer = new HubConnection(hubUrl);
             var mo = app?.GlobalOptions?.dayMo;
             try
             {
-                Assert.StartsWith("CamHub listening", hub.StandardOutput.ReadLine());
-                Environment.SetEnvironmentVariable("TELBENO_SIGNALR_URL", hubUrl);
                 // The camera's page takes up the purchase (3 s after it shows, and again each time it shows).
                 CrossInAppBilling.SetPurchased(App.ProductIdTimer);
                 new StartTests().StartThroughMainActivityOpensThePageOfTheChosenRole();

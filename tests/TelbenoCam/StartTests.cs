@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Android;
 using Android.App;
@@ -68,6 +70,20 @@ namespace TelbenoCam.Tests
             T result = default;
             system.RunOnMainSync(() => result = f());
             return result;
+        }
+
+        /// <summary>The CamHub replacement (built beside the tests) as a child process on a free port of 127.0.0.1, the app's hub address pointed at it.</summary>
+        internal static System.Diagnostics.Process StartHub(out string url)
+        {
+            var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/CamHub/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0/CamHub.dll"));
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
+            listener.Stop();
+            var hub = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet", $"\"{dll}\" {url}") { RedirectStandardOutput = true });
+            Assert.StartsWith("CamHub listening", hub.StandardOutput.ReadLine());
+            Environment.SetEnvironmentVariable("TELBENO_SIGNALR_URL", url);
+            return hub;
         }
 
         internal static Page CurrentPage => OnMain(() => ((NavigationPage)Xamarin.Forms.Application.Current.MainPage).CurrentPage);

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json;
@@ -70,16 +68,8 @@ namespace TelbenoCam.Tests
         /// <summary>CamHub on a free port of 127.0.0.1, the app's hub address pointed at it.</summary>
         static Process StartHub()
         {
-            // Built beside the tests (TelbenoCam.Tests.csproj references it).
-            var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/CamHub/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0/CamHub.dll"));
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
-            listener.Stop();
-            var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {url}") { RedirectStandardOutput = true });
+            var p = StartTests.StartHub(out hubUrl);
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { p.Kill(); } catch (InvalidOperationException) { } };
-            Assert.StartsWith("CamHub listening", p.StandardOutput.ReadLine());
-            Environment.SetEnvironmentVariable("TELBENO_SIGNALR_URL", hubUrl = url);
             return p;
         }
 
