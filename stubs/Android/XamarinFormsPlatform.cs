@@ -1,4 +1,5 @@
-// Stand-in for Xamarin.Forms.Platform.Android and the Android part of Xamarin.Essentials: runs Xamarin.Forms off a phone on the stand-in main looper.
+// Stand-in for Xamarin.Forms.Platform.Android and Xamarin.Essentials (its Platform and Launcher): runs Xamarin.Forms off a phone on the stand-in main looper;
+// the Launcher opens addresses in the stand-in phone's browser (AngleSharp with its script engine).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,6 +10,8 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
+using AngleSharp;
+using AngleSharp.Js;
 using Android.Content;
 using Android.OS;
 using Xamarin.Forms.Internals;
@@ -273,5 +276,37 @@ namespace Xamarin.Essentials
         public static Context AppContext => global::Android.App.Application.Context;
         public static void Init(global::Android.App.Activity activity, Bundle bundle) => Current = activity;
         public static void OnRequestPermissionsResult(int requestCode, string[] permissions, global::Android.Content.PM.Permission[] grantResults) { }
+    }
+
+    /// <summary>
+    /// Xamarin.Essentials' Launcher: the phone's browser comes to the front (the app's activity pauses and stops), loads the address
+    /// and the pages its scripts go on to; the user reads the last page and goes back to the app, which starts and resumes again.
+    /// </summary>
+    public static class Launcher
+    {
+        public static Task OpenAsync(Uri uri)
+        {
+            var app = Platform.Current;
+            var system = new global::Android.App.Instrumentation();
+            system.CallActivityOnPause(app);
+            system.CallActivityOnStop(app);
+            Task.Run(async () =>
+            {
+                try
+                {
+                    var browser = BrowsingContext.New(Configuration.Default.WithDefaultLoader().WithJs());
+                    await browser.OpenAsync(uri.AbsoluteUri);
+                    var page = browser.Active;
+                    Console.WriteLine("Browser: " + page.Url + ": " + page.Body?.TextContent.Trim());
+                    await Task.Delay(1000);
+                }
+                finally
+                {
+                    system.CallActivityOnStart(app);
+                    system.CallActivityOnResume(app);
+                }
+            });
+            return Task.CompletedTask;
+        }
     }
 }

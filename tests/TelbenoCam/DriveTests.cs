@@ -12,17 +12,16 @@ using static TelbenoCam.Tests.StartTests;
 namespace TelbenoCam.Tests
 {
     /// <summary>
-    /// The cloud drive through DriveService on the Google Drive replacement (issue 11). Dropbox's sign-in cannot finish here
-    /// (it opens a browser), so only Google is run.
+    /// The cloud drive through DriveService on the Google Drive replacement (issue 11); DropboxTests runs the same on Dropbox.
     /// </summary>
     [Collection("App")]
     public class DriveTests
     {
         /// <summary>
-        /// The app started and signed in on Google: on MainPage the user picks Google (and Camera when no role is chosen yet)
+        /// The app started and signed in on a drive: on MainPage the user picks the drive (and Camera when no role is chosen yet)
         /// and taps Start, which signs in and opens the role's page.
         /// </summary>
-        internal static void SignIn()
+        internal static void SignIn(string drive = "optGoogle")
         {
             if (App.Instance == null)
                 Start();
@@ -30,20 +29,25 @@ namespace TelbenoCam.Tests
             if (CurrentPage is MainPage main)
                 system.RunOnMainSync(() =>
                 {
-                    foreach (var name in App.Instance.MyDeviceInfo.rule == Rule.NS ? new[] { "lblCamera", "optGoogle" } : new[] { "optGoogle" })
+                    foreach (var name in App.Instance.MyDeviceInfo.rule == Rule.NS ? new[] { "lblCamera", drive } : new[] { drive })
                     {
                         var view = main.FindByName<View>(name);
                         view.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(view);
                     }
                     ((IButtonController)main.FindByName<Button>("btnStart")).SendClicked();
                 });
-            WaitUntil(() => DriveService.Instance.IsConnected, "signed in on Google");
+            WaitUntil(() => DriveService.Instance.IsConnected, "signed in on " + drive);
         }
 
         [Fact]
-        public async Task UploadedFileIsListedDownloadedAndDeletedWithinTheFreeSpace()
+        public Task UploadedFileIsListedDownloadedAndDeletedWithinTheFreeSpace()
         {
             SignIn();
+            return RoundTrip();
+        }
+
+        internal static async Task RoundTrip()
+        {
             var drive = DriveService.Instance;
             string name = "Cam_snapshot_" + ServiceFunctions.GetPostFileName(DateTime.Now) + ".jpg";
             string dir = Directory.CreateTempSubdirectory("telbeno-drive").FullName, file = Path.Combine(dir, name);
@@ -84,7 +88,8 @@ namespace TelbenoCam.Tests
 
                 var progress = new List<string>();
                 await drive.DeleteFilesAsync(progress.Add);
-                Assert.Equal(new[] { "Video", "Snapshot", "Done" }, progress);
+                // Dropbox's folders are emptied file by file, counting; the other drive deletes each folder.
+                Assert.Equal(App.Instance.MyDeviceInfo.drive == DriveEnum.DropBox ? new[] { "1/1" } : new[] { "Video", "Snapshot", "Done" }, progress);
                 items.Clear();
                 Assert.True(await drive.GetThumbListItemsFromDriveAsync(items));
                 Assert.Empty(items);
