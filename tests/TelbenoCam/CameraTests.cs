@@ -77,6 +77,9 @@ namespace TelbenoCam.Tests
                 proxy.Invoke("JoinGroup", Group, "", info.deviceName, JsonConvert.SerializeObject(info)).Wait();
             }
 
+            /// <summary>Zooms the camera's picture live, as a viewer's pinch does.</summary>
+            public void Zoom(float percent) => proxy.Invoke("SendZoom", Group, "", app.MyDeviceInfo.deviceName, JsonConvert.SerializeObject(new ZoomInfo { zoomPercent = percent })).Wait();
+
             public System.Threading.Tasks.Task RequestSnapshot() => proxy.Invoke("SendShRequest", Group, "", Name, app.MyDeviceInfo.deviceName);
 
             /// <summary>Sends the camera its settings changed, as a viewer's controls do.</summary>
@@ -303,9 +306,69 @@ namespace TelbenoCam.Tests
             system.RunOnMainSync(() => _ = viewer.RequestSnapshot());
             ShowUntil(Picture(150), () => Drive("*_snapshot_*.jpg").Length > before, "the requested snapshot is uploaded");
 
-            viewer.Command(di => { di.flash = false; di.nightVision2 = NightVisionEnum.off; di.amp = false; di.motionDetectionSensitivity = 50; });
-            WaitUntil(() => !Model.Flash && Model.NightVision2 == NightVisionEnum.off, "and its settings back");
+            // Its record button: a clip, uploaded once the viewer stops it.
+            var clips = Drive("*video*.mkv").Length;
+            viewer.Command(di => di.record = true);
+            ShowUntil(Picture(150), () => IceLinkContext.Instance.IsRecording && Model.Record, "the viewer starts a recording");
+            viewer.Command(di => di.record = false);
+            ShowUntil(Picture(150), () => Drive("*video*.mkv").Length > clips, "the viewer's clip is uploaded");
+
+            // Its zoom slider and live pinch zoom the camera.
+            viewer.Command(di => di.zoomPercent = 50);
+            ShowUntil(Picture(150), () => camera.GetParameters().Zoom == 15 && Model.LblZoom == "2.5X", "the viewer's zoom reaches the camera");
+            viewer.Zoom(100);
+            ShowUntil(Picture(150), () => camera.GetParameters().Zoom == 30, "the viewer's pinch zooms the camera");
+
+            viewer.Command(di => { di.flash = false; di.nightVision2 = NightVisionEnum.off; di.amp = false; di.motionDetectionSensitivity = 50; di.zoomPercent = 0; });
+            ShowUntil(Picture(150), () => !Model.Flash && Model.NightVision2 == NightVisionEnum.off && camera.GetParameters().Zoom == 0, "and its settings back");
         }
+
+        [Fact]
+        public void SlidersPinchAndPanZoomAndSetTheSensitivity()
+        {
+            EnsureCamera();
+            var camera = ((IceLinkCustomCameraSource)IceLinkContext.Instance.LocalCameraMedia.VideoSource).Camera;
+            var sliders = OnMain(() => Page.Descendants().OfType<Slider>().ToList());
+            var grid = OnMain(() => Page.FindByName<Grid>("gridMain"));
+            // Frames go on (else the camera is reopened) while the hub hands back the device's last states.
+            void Rest() => Show(Picture(100), 23);
+            Rest();
+
+            // The sensitivity slider is stored and sent once it rests (moved again if a state the hub hands back meanwhile set it back).
+            system.RunOnMainSync(() => sliders[0].Value = 30);
+            Assert.Equal("30%", Model.LblMotionDetectionPercent);
+            WaitUntil(() => (sliders[0].Value = 30) == app.MyDeviceInfo.motionDetectionSensitivity, "the sensitivity is stored");
+            Rest();
+            // The zoom slider zooms the camera (4x at most) and is stored at once.
+            system.RunOnMainSync(() => sliders[1].Value = 50);
+            Assert.Equal((15, "2.5X", 50f), (camera.GetParameters().Zoom, Model.LblZoom, app.MyDeviceInfo.zoomPercent));
+
+            // Spreading two fingers by half zooms in further; panning moves the picture; a double tap resets both.
+            system.RunOnMainSync(() =>
+            {
+                grid.Layout(new Rectangle(0, 0, W, H));
+                var pinch = (IPinchGestureController)grid.GestureRecognizers.OfType<PinchGestureRecognizer>().Single();
+                pinch.SendPinchStarted(grid, new Point(0.5, 0.5));
+                pinch.SendPinch(grid, 1.5, new Point(0.5, 0.5));
+                pinch.SendPinchEnded(grid);
+            });
+            Assert.True(camera.GetParameters().Zoom > 15 && app.MyDeviceInfo.zoomPercent > 50);
+            Rest();
+            system.RunOnMainSync(() =>
+            {
+                var pan = (IPanGestureController)grid.GestureRecognizers.OfType<PanGestureRecognizer>().Single();
+                pan.SendPanStarted(grid, 1);
+                pan.SendPan(grid, W / 4, 0, 1);
+                pan.SendPanCompleted(grid, 1);
+            });
+            Assert.True(app.MyDeviceInfo.transX > 0);
+            system.RunOnMainSync(() => grid.GestureRecognizers.OfType<TapGestureRecognizer>().Single(t => t.NumberOfTapsRequired == 2).SendTapped(grid));
+            Assert.Equal((0, 0f, 0f), (camera.GetParameters().Zoom, app.MyDeviceInfo.zoomPercent, app.MyDeviceInfo.transX));
+            Rest();
+            WaitUntil(() => (sliders[0].Value = 50) == app.MyDeviceInfo.motionDetectionSensitivity, "the sensitivity is set back");
+            Rest();
+        }
+
 
         [Fact]
         public void TheSendFolderIsUploadedOldestFirst()
@@ -360,6 +423,7 @@ namespace TelbenoCam.Tests
         public void TimerNeedsItsPurchaseAndSwitchesDetectionInItsWindows()
         {
             EnsureCamera();
+            Settle();
             var timer = Button(icon => icon.StartsWith("timer"));
             var options = app.GlobalOptions;
             options.daySu = options.dayMo = options.dayTu = options.dayWe = options.dayTh = options.dayFr = options.daySa = true;
@@ -379,6 +443,8 @@ namespace TelbenoCam.Tests
             Plugin.InAppBilling.CrossInAppBilling.SetPurchased(App.ProductIdTimer);
             app.UpdatePurchasedProductStatesAsync(false, true).Wait();
             WaitUntil(() => options.productTimerPurchased, "the purchase is read");
+            // The options the purchase sends come back from the hub and would undo a switch made meanwhile.
+            Settle();
             OnMain(() => { Model.UpdateUI(); return 0; });
             Assert.True(timer.Enabled);
 

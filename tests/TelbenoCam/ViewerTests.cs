@@ -230,6 +230,15 @@ namespace TelbenoCam.Tests
         static void Press(Element root, Func<PictureButtonControlWithoutBorder, bool> which) => system.RunOnMainSync(() =>
             ((IButtonController)Descendants(root).OfType<PictureButtonControlWithoutBorder>().First(which).FindByName<Button>("btn")).SendClicked());
 
+        /// <summary>The texts of the list's template made for the item, as its rows show them.</summary>
+        static string[] Shown(string list, Func<DLToolkit.Forms.Controls.FlowListView, DataTemplate> template, object item) => OnMain(() =>
+        {
+            var content = template(Page.FindByName<DLToolkit.Forms.Controls.FlowListView>(list)).CreateContent();
+            var view = content as View ?? ((ViewCell)content).View;
+            view.BindingContext = item;
+            return Descendants(view).OfType<Label>().Select(l => l.Text).ToArray();
+        });
+
         static IEnumerable<Element> Descendants(Element e) => new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(Descendants));
 
         /// <summary>What the app writes to the console (the stand-ins' toasts, share intents) while the action runs and the condition is awaited.</summary>
@@ -291,6 +300,7 @@ namespace TelbenoCam.Tests
             cam.Send(di => di.batteryCharche = 55);
             var tile = Tile(cam);
             WaitUntil(() => tile.Name == "Garden" && tile.BatterySource == "mobileBattery50Percenticon.png" && tile.ConnectionColor == Color.LightGreen, "name, battery and connection");
+            Assert.Contains("Garden", Shown("listDevices", l => l.FlowColumnTemplate, tile));
 
             cam.Send(di => di.batteryCharche = 10);
             WaitUntil(() => tile.BatterySource == "mobileEmptyBatteryicon.png", "the battery follows the camera's DeviceInfo");
@@ -322,6 +332,11 @@ namespace TelbenoCam.Tests
             Assert.Equal(new[] { b, a }, groups[1].Item2);
             Assert.Equal(new[] { sh }, Items(Model.ItemsSnapshotListGroupingOC).Select(i => i.VideoFileName));
             Assert.Equal("Garden", Items(Model.ItemsVideoListGroupingOC)[0].Detail);
+            // The lists show each day's date over its items' titles and cameras.
+            Assert.Equal(new[] { today.ToShortDateString() }, Shown("MyListView", l => l.GroupHeaderTemplate, OnMain(() => Model.ItemsVideoListGroupingOC[0])));
+            Assert.Contains("Garden", Shown("MyListView", l => l.FlowColumnTemplate, Items(Model.ItemsVideoListGroupingOC)[0]));
+            Assert.Equal(new[] { today.ToShortDateString() }, Shown("MyListViewSh", l => l.GroupHeaderTemplate, OnMain(() => Model.ItemsSnapshotListGroupingOC[0])));
+            Assert.Contains("Garden", Shown("MyListViewSh", l => l.FlowColumnTemplate, Items(Model.ItemsSnapshotListGroupingOC)[0]));
         }
 
         [Fact]

@@ -494,6 +494,11 @@ namespace valrevan.WebCam
                 if (ItemsDeviceInfoOC.Count > 0)
                 {
                     await DoActionAfterNotification(MotionOrBabyphoneEnum.Babyphone);
+                    // A clip's notification whose list was loaded before its camera was known opens now.
+                    if (ItemsVideoListGroupingOC.Count > 0)
+                    {
+                        await DoActionAfterNotification(MotionOrBabyphoneEnum.Motion);
+                    }
                 }
             });
         }

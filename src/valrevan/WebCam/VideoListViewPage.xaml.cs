@@ -24,6 +24,11 @@ namespace valrevan.WebCam
         public VideoListViewPage()
         {
             InitializeComponent();
+            listDevices.FlowColumnTemplate = CreateDeviceItemTemplate();
+            MyListView.GroupHeaderTemplate = CreateGroupHeaderTemplate();
+            MyListView.FlowColumnTemplate = CreateVideoItemTemplate();
+            MyListViewSh.GroupHeaderTemplate = GroupHeaderTemplate();
+            MyListViewSh.FlowColumnTemplate = ItemTemplate();
 
             NavigationPage.SetHasNavigationBar(this, false);
 

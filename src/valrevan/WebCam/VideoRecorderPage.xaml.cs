@@ -509,6 +509,8 @@ namespace valrevan.WebCam
 				App.Instance.VideoRecorderModelHolder.ZoomSetFromCode = -1;
 				return;
 			}
+			// A move of the user's is stored and sent as a pinch's end is.
+			App.Instance.VideoRecorderModelHolder.pinchPanVideo.ResetView(true, App.Instance.VideoRecorderModelHolder.TransX, App.Instance.VideoRecorderModelHolder.TransY, (float)e.NewValue);
 		}
 
 		/// <summary>
