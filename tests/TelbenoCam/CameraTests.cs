@@ -60,6 +60,7 @@ namespace TelbenoCam.Tests
             readonly IHubProxy proxy;
             public readonly BlockingCollection<CamMessage> Messages = new BlockingCollection<CamMessage>();
             public readonly BlockingCollection<string> Thumbs = new BlockingCollection<string>();
+            public readonly BlockingCollection<DeviceInfo> Infos = new BlockingCollection<DeviceInfo>();
             static string Group => app.SignalRService.GroupName;
             const string Name = "Viewer-j12";
 
@@ -72,6 +73,7 @@ namespace TelbenoCam.Tests
                     proxy.Invoke("CamMessageSuccessfulReceived", g, "", device, file);
                 });
                 proxy.On<string, string, string>("addThumb", (g, device, json) => Thumbs.Add(device));
+                proxy.On<string, string, string, string, bool>("addDeviceInfo", (g, device, from, json, connected) => Infos.Add(JsonConvert.DeserializeObject<DeviceInfo>(json)));
                 Connection.Start().Wait();
                 var info = new DeviceInfo { rule = Rule.Viewer, deviceName = Name, name = "Viewer", drive = DriveEnum.Google, connected = true };
                 proxy.Invoke("JoinGroup", Group, "", info.deviceName, JsonConvert.SerializeObject(info)).Wait();
@@ -391,6 +393,20 @@ namespace TelbenoCam.Tests
             viewer.Message(m => m.videoFileName == newer, "the newer snapshot's message");
             Assert.Single(Drive(older));
             Assert.Single(Drive(newer));
+        }
+
+        [Fact]
+        public void TheBatteryIsReadAndSentToTheViewersEveryMinute()
+        {
+            EnsureCamera();
+            // A level the phone no longer has: within a minute the status is read again and sent, unasked.
+            app.MyDeviceInfo.batteryCharche = -1;
+            Settle();
+            while (viewer.Infos.TryTake(out _)) { }
+            var until = DateTime.Now.AddSeconds(75);
+            DeviceInfo info = null;
+            while (viewer.Infos.TryTake(out info, Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds)) && (info.deviceName != app.MyDeviceInfo.deviceName || info.batteryCharche == -1)) { }
+            Assert.Equal(ServiceFunctionsDroid.GetBatteryCharching(), info?.batteryCharche);
         }
 
         [Fact]
