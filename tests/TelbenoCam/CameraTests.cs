@@ -291,6 +291,36 @@ namespace TelbenoCam.Tests
         }
 
         [Fact]
+        public void UntouchedTheScreenLocksItselfAndATouchPutsThatOff()
+        {
+            EnsureCamera();
+            var page = Page;
+            var idle = (System.Timers.Timer)typeof(VideoRecorderPage).GetField("timerLockScreen", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(page);
+            Assert.Equal(3 * 60 * 1000, idle.Interval);
+            var grid = OnMain(() => page.FindByName<Grid>("gridMain"));
+            void Touch() => system.RunOnMainSync(() => { foreach (var t in grid.GestureRecognizers.OfType<TapGestureRecognizer>().Where(t => t.NumberOfTapsRequired == 1).ToList()) t.SendTapped(grid); });
+            // The three minutes, shortened to three seconds: each touch starts them anew.
+            idle.Interval = 3000;
+            try
+            {
+                page.RestartLockScreenTimer();
+                Thread.Sleep(1500);
+                Touch();
+                Thread.Sleep(1500);
+                Touch();
+                Thread.Sleep(1500);
+                Assert.False(page.ScreenLock);
+                WaitUntil(() => page.ScreenLock && OnMain(() => page.FindByName<StackLayout>("lockScreen").IsVisible), "untouched, the screen locks");
+                system.RunOnMainSync(() => Tap(page.FindByName<StackLayout>("lockScreen")));
+                Assert.False(page.ScreenLock);
+            }
+            finally
+            {
+                idle.Interval = 3 * 60 * 1000;
+            }
+        }
+
+        [Fact]
         public void AViewerControlsTheCamera()
         {
             EnsureCamera();
