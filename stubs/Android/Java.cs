@@ -60,7 +60,9 @@ namespace Java.Lang
     {
         /// <summary>Loads lib{name}.so when it can be found; Debian's FFmpeg libraries carry versioned names, so a missing one is left to the dynamic linker.</summary>
         public static void LoadLibrary(string name) { NativeLibrary.TryLoad("lib" + name + ".so", out _); }
-        public static void Exit(int status) => System.Environment.Exit(status);
+        /// <summary>Ends the process; only a test sets OnExit, to see the app end and go on running.</summary>
+        public static Action<int> OnExit = System.Environment.Exit;
+        public static void Exit(int status) => OnExit(status);
     }
 
     public sealed class Runtime : Object

@@ -321,6 +321,28 @@ namespace TelbenoCam.Tests
         }
 
         [Fact]
+        public void BackTwiceStopsTheCameraAndEndsTheApp()
+        {
+            EnsureCamera();
+            using var ended = new ManualResetEventSlim();
+            Java.Lang.JavaSystem.OnExit = status => ended.Set();
+            try
+            {
+                // The phone's back key goes to the navigation page, as Android hands it on: once a toast, twice the end.
+                system.RunOnMainSync(() => Xamarin.Forms.Application.Current.MainPage.SendBackButtonPressed());
+                Assert.True(app.CloseApp && CurrentPage is VideoRecorderPage);
+                system.RunOnMainSync(() => Xamarin.Forms.Application.Current.MainPage.SendBackButtonPressed());
+                Assert.True(ended.Wait(20000), "the app ends");
+                Assert.False(IceLinkContext.Instance.cameraStarted || app.IsConnectedMyDevice, "the camera, SignalR and the drive are stopped");
+            }
+            finally
+            {
+                Java.Lang.JavaSystem.OnExit = Environment.Exit;
+                app.CloseApp = false;
+            }
+        }
+
+        [Fact]
         public void AViewerControlsTheCamera()
         {
             EnsureCamera();
@@ -511,6 +533,7 @@ namespace TelbenoCam.Tests
             }
             WaitUntil(() => Model.IsMotionDetectionRunning, "the page follows the timer");
 
+            Settle();
             Click(timer);
             Assert.False(Model.IsTimerOn);
             options.motionDetectionTimers.Clear();
