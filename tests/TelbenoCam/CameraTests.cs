@@ -138,7 +138,11 @@ namespace TelbenoCam.Tests
         /// Lets the hub hand back the device's own last states first: the app takes each DeviceInfo of its own that the hub
         /// relays (its receipt) as the device's state, so a button pressed meanwhile would be undone by an older one.
         /// </summary>
-        static void Settle() => Thread.Sleep(1500);
+        static void Settle()
+        {
+            Thread.Sleep(1500);
+            Delivered();
+        }
 
         static void Tap(View v) => v.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(v);
         static void Click(PictureButtonControlWithoutBorder b) => system.RunOnMainSync(() => ((IButtonController)b.But).SendClicked());
@@ -352,8 +356,7 @@ namespace TelbenoCam.Tests
             WaitUntil(() => Model.Flash && Model.NightVision2 == NightVisionEnum.on && Model.AmpOn && Model.MotionDetectionSensitivity == 70, "the camera takes the viewer's settings");
             Assert.Equal("torch", camera.GetParameters().FlashMode);
             Assert.Equal("70%", Model.LblMotionDetectionPercent);
-            Show(Picture(150), 5);
-            Assert.True(Model.NightVisionYuvLight);
+            ShowUntil(Picture(150), () => Model.NightVisionYuvLight, "night vision on lights the picture");
 
             // The viewer's snapshot button: the camera's next picture goes to the drive.
             var before = Drive("*_snapshot_*.jpg").Length;

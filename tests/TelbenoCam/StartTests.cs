@@ -95,6 +95,16 @@ namespace TelbenoCam.Tests
             Assert.True(OnMain(condition), what);
         }
 
+        /// <summary>
+        /// Waits until the hub has handed back all the app has sent: an answer still on its way drops the app's later
+        /// queued DeviceInfo of the same device and brings back the older state, as for a user pressing faster than the hub answers.
+        /// </summary>
+        internal static void Delivered()
+        {
+            var queue = (System.Collections.IList)typeof(SignalRService).GetField("listMessageR", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(App.Instance.SignalRService);
+            WaitUntil(() => { lock (App.Instance.SignalRService) return queue.Count == 0; }, "the hub has answered all the app sent");
+        }
+
         [Fact]
         public void StartThroughMainActivityOpensThePageOfTheChosenRole()
         {

@@ -181,7 +181,10 @@ namespace TelbenoCam.Tests
                 var until = DateTime.Now.AddSeconds(10);
                 while (Commands.TryTake(out var di, Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds)))
                     if (change(di))
+                    {
+                        Delivered();
                         return;
+                    }
                 Assert.Fail(what + " does not reach the camera");
             }
         }
