@@ -44,7 +44,7 @@ namespace TelbenoCam.Tests
                 viewer?.Connection.Stop();
                 viewer = null;
                 hub.Kill();
-                Environment.SetEnvironmentVariable("TELBENO_SIGNALR_URL", null);
+                Environment.SetEnvironmentVariable("TELBENO_SIGNALR_URL", NoHub);
                 Environment.SetEnvironmentVariable("ANDROID_DATA", otherData);
                 try { Directory.Delete(data, true); } catch (IOException) { }
             }

@@ -265,7 +265,7 @@ namespace TelbenoCam.Tests
             {
                 viewer.Stop();
                 hub.Kill();
-                Environment.SetEnvironmentVariable("TELBENO_SIGNALR_URL", null);
+                Environment.SetEnvironmentVariable("TELBENO_SIGNALR_URL", NoHub);
                 if (app?.MyDeviceInfo?.rule == Rule.Camera)
                 {
                     app.GlobalOptions.dayMo = mo ?? app.GlobalOptions.dayMo;

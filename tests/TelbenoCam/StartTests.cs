@@ -33,6 +33,7 @@ namespace TelbenoCam.Tests
     public class StartTests
     {
         internal static readonly Instrumentation system = new Instrumentation();
+        internal const string NoHub = "http://127.0.0.1:9/";
         static readonly List<string> bindingErrors = new List<string>();
 
         static StartTests()
@@ -40,6 +41,9 @@ namespace TelbenoCam.Tests
             var data = Directory.CreateTempSubdirectory("telbeno-start").FullName;
             Environment.SetEnvironmentVariable("ANDROID_DATA", Path.Combine(data, "android"));
             Environment.SetEnvironmentVariable("TELBENO_DRIVE_ROOT", Path.Combine(data, "drive"));
+            // No hub unless a test starts one: the hub and WebSync addresses go to a closed port of this machine, not to the code's own.
+            Environment.SetEnvironmentVariable("TELBENO_SIGNALR_URL", NoHub);
+            Environment.SetEnvironmentVariable("TELBENO_WEBSYNC_URL", NoHub + "websync.ashx");
             // The app's send, receive and temp folders are under MyVideos, "" (the root) when that folder is missing.
             Environment.SetEnvironmentVariable("XDG_VIDEOS_DIR", Directory.CreateDirectory(Path.Combine(data, "Videos")).FullName);
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(data, true); } catch (IOException) { } };

@@ -48,7 +48,7 @@ namespace TelbenoCam.Tests
                 if (hub.IsValueCreated)
                 {
                     hub.Value.Kill();
-                    Environment.SetEnvironmentVariable("TELBENO_SIGNALR_URL", null);
+                    Environment.SetEnvironmentVariable("TELBENO_SIGNALR_URL", NoHub);
                 }
                 Environment.SetEnvironmentVariable("ANDROID_DATA", otherData);
                 try { Directory.Delete(data, true); } catch (IOException) { }

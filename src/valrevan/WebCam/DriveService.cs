@@ -77,24 +77,30 @@ namespace valrevan.WebCam
         {
             get
             {
-                if (driveService == null)
+                // Threads of the app's start ask at once: one backend, made once.
+                lock (instanceLock)
                 {
-                    driveService = new DriveService();
-                }
+                    if (driveService == null)
+                    {
+                        driveService = new DriveService();
+                    }
 
-                if(App.Instance.MyDeviceInfo.drive == DriveEnum.DropBox)
-                {
-                    if(!(driveService.ds is DropBoxService))
-                        driveService.ds = new DropBoxService();
-                } else
-                {
-                    if (!(driveService.ds is GoogleDriveService))
-                        driveService.ds = new GoogleDriveService();
+                    if(App.Instance.MyDeviceInfo.drive == DriveEnum.DropBox)
+                    {
+                        if(!(driveService.ds is DropBoxService))
+                            driveService.ds = new DropBoxService();
+                    } else
+                    {
+                        if (!(driveService.ds is GoogleDriveService))
+                            driveService.ds = new GoogleDriveService();
 
+                    }
+                    return driveService;
                 }
-                return driveService;
             }
         }
+
+        static readonly object instanceLock = new object();
 
         /// <summary>
         /// The trailing underscore in "_thumbnail_" keeps snapshot thumbnails
