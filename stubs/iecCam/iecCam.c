@@ -8,6 +8,9 @@
  * extension (IMG_0001.bmp ...); a recording is an empty file (VID_0001.avi, SND_0001.wav ...) created
  * at the start and closed at StopCapture. Strings are UTF-16, as the program's char* buffers hold them
  * (OutputDebugString's, marshalled by Mono as CharSet.Auto, is UTF-8).
+ * Left plain, as they belong to the device and to Windows' display and device messages: the four
+ * configuration dialogs (ShowVideoSourceConfig, ShowAudioSourceConfig, ShowAviConfig, ShowAsfConfig) show
+ * nothing, and iecDisplayChange, iecDeviceChange and NotifyWindowsProc answer "nothing changed".
  * Built by src/WebCamStudio.csproj with gcc into libiecCam.so, mapped with <dllmap> in App.config.
  */
 #include <stdint.h>
