@@ -145,6 +145,12 @@ namespace TelbenoCam.Tests
         }
 
         static void Tap(View v) => v.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(v);
+        /// <summary>Presses the button once the hub has answered the last press (a late answer would bring back the older state).</summary>
+        static void Press(string name)
+        {
+            Delivered();
+            Click(Button(name));
+        }
         static void Click(PictureButtonControlWithoutBorder b) => system.RunOnMainSync(() => ((IButtonController)b.But).SendClicked());
         static PictureButtonControlWithoutBorder Button(Func<string, bool> icon) => OnMain(() => Page.Descendants().OfType<PictureButtonControlWithoutBorder>().First(b => icon(b.IconSource)));
         static PictureButtonControlWithoutBorder Button(string name) => OnMain(() => Page.FindByName<PictureButtonControlWithoutBorder>(name));
@@ -255,36 +261,36 @@ namespace TelbenoCam.Tests
             Click(Button("btnRec"));
             ShowUntil(still, () => IceLinkContext.Instance.IsRecording && Model.LblRecIsVisible, "the button starts a recording");
             if (Model.Record)
-                Click(Button("btnRec"));
+                Press("btnRec");
             ShowUntil(still, () => Drive("*video*.mkv").Length > clips, "the clip is uploaded");
             Assert.False(app.MyDeviceInfo.record);
 
             // Flash: the back camera's torch.
             var camera = ((IceLinkCustomCameraSource)IceLinkContext.Instance.LocalCameraMedia.VideoSource).Camera;
-            Click(Button("btnFlash"));
+            Press("btnFlash");
             Assert.True(app.MyDeviceInfo.flash);
             Assert.Equal(("torch", "flashActive.png"), (camera.GetParameters().FlashMode, Button("btnFlash").IconSource));
-            Click(Button("btnFlash"));
+            Press("btnFlash");
             Assert.Equal("off", camera.GetParameters().FlashMode);
 
             // Night vision goes off -> auto -> on -> off.
             OnMain(() => Model.NightVision2 = app.MyDeviceInfo.nightVision2 = NightVisionEnum.off);
             foreach (var (mode, icon) in new[] { (NightVisionEnum.auto, "nightvisionAuto.png"), (NightVisionEnum.on, "nightvisionActive.png"), (NightVisionEnum.off, "nightvision.png") })
             {
-                Click(Button("btnNightVision"));
+                Press("btnNightVision");
                 Assert.Equal((mode, icon), (app.MyDeviceInfo.nightVision2, Button("btnNightVision").IconSource));
             }
 
             // The amplifier doubles the microphone's sound (as the VU meter shows).
             Assert.False(Model.AmpOn);
-            Click(Button("btnAmp"));
+            Press("btnAmp");
             Assert.True(Model.AmpOn && app.MyDeviceInfo.amp);
             Assert.Equal("earActive.png", Button("btnAmp").IconSource);
-            Click(Button("btnAmp"));
+            Press("btnAmp");
             Assert.False(app.MyDeviceInfo.amp);
 
             // Lock darkens the screen behind a black cover; a tap on it unlocks.
-            Click(Button("btnLockScreen"));
+            Press("btnLockScreen");
             var cover = OnMain(() => Page.FindByName<StackLayout>("lockScreen"));
             var window = Xamarin.Essentials.Platform.CurrentActivity.Window;
             Assert.True(Page.ScreenLock && cover.IsVisible);
