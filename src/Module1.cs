@@ -171,7 +171,7 @@ internal class Module1
 
     [DllImport("Kernel32.dll",
         EntryPoint = "OutputDebugString",
-        CallingConvention = CallingConvention.Cdecl,
+        CallingConvention = CallingConvention.StdCall,
         CharSet = CharSet.Auto)]
     public static extern void OutputDebugString(String lpOutputString);
 

@@ -194,6 +194,7 @@ namespace WebCam
             WriteableBitmap img = new WriteableBitmap(im);
             // The pixels are cloned so the Graphic owns its own array apart from the bitmap.
             Graphic g = new Graphic(img.PixelWidth, img.PixelHeight, (int[])img.Pixels.Clone());
+            imginfo.Stream.Dispose();
 
             return g;
         }

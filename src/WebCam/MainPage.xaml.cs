@@ -283,6 +283,7 @@ namespace WebCam {
               captureSource.Start();
             } catch (Exception ex) {
               MessageBox.Show(ex.Message, "error", MessageBoxButton.OK);
+              return;
             }
             
             //表示系

@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Ink;
@@ -43,10 +44,11 @@ namespace WebCam
 
             for (int y = 0; y < wbm.PixelHeight; y++)
             {
-                int sy = (int)(y * scale);
+                // Pixels past the last whole cell (a size not a multiple of 10) take the last cell.
+                int sy = Math.Min((int)(y * scale), mosaic_height - 1);
                 for (int x = 0; x < wbm.PixelWidth; x++)
                 {
-                    int sx = (int)(x * scale);
+                    int sx = Math.Min((int)(x * scale), mosaic_width - 1);
                     // Motion is judged per cell from one sampled pixel, so a whole 10x10 block
                     // switches at once.
                     if (mask[sx + mosaic_width * sy] != 0)

@@ -63,7 +63,7 @@ namespace WebApp.Tests
                 var body = new MemoryStream();
                 using (var bmp = new Bitmap(image.Size.Width, image.Size.Height)) bmp.Save(body, image.Format);
                 string answer = System.Text.Encoding.UTF8.GetString(new WebClient().UploadData(web.Url + "setImg.ashx", body.ToArray()));
-                Assert.Matches(@"^Uploads/\d{18}\.jpg$", answer);
+                Assert.Matches(@"^Uploads/\d{18}_[0-9a-f]{32}\.jpg$", answer);
                 using (var saved = Image.FromFile(Path.Combine(web.Dir, answer))) Assert.Equal(image.Size, saved.Size);
             }
         }
