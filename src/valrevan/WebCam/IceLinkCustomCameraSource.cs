@@ -586,6 +586,19 @@ namespace valrevan.WebCam
                 }
                 catch (System.Exception ex)
                 {
+                    // A camera opened before the failure is let go again, so a later start can
+                    // open it.
+                    if (camera != null)
+                    {
+                        preview.SetCamera((Camera)null);
+                        lock (managedCondition)
+                        {
+                            camera.Release();
+                            camera = null;
+                        }
+                    }
+                    orientationEventListener.Disable();
+
                     // The error text is stored in the device info as well as rejecting the
                     // promise.
                     App.Instance.MyDeviceInfo.errorCamera = "Camera 1 error: " + ex.Message;
