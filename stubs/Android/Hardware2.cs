@@ -17,7 +17,7 @@ namespace Android.Hardware.Camera2
     public enum FlashMode { Off = 0, Single = 1, Torch = 2 }
     public enum ControlSceneMode { Disabled = 0, Night = 5 }
     public enum NoiseReductionMode { Off = 0, Fast = 1, HighQuality = 2 }
-    public enum ControlMode { Off = 0, Auto = 1 }
+    public enum ControlMode { Off = 0, Auto = 1, UseSceneMode = 2 }
     public enum ControlAFMode { Off = 0, Auto = 1, ContinuousVideo = 3, ContinuousPicture = 4 }
     public enum ControlAEMode { Off = 0, On = 1 }
     public enum ControlAEAntibandingMode { Off = 0, Auto = 3 }

@@ -142,6 +142,7 @@ namespace Android.Views
     {
         internal readonly Android.Media.ImageReader Reader;
         public Surface(SurfaceTexture surfaceTexture) { }
+        public void Release() { }
         internal Surface(Android.Media.ImageReader reader) { Reader = reader; }
     }
 

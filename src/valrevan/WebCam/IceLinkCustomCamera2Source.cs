@@ -58,6 +58,7 @@ namespace valrevan.WebCam
         private Size selectedSize = new Size(0, 0);
         private Size fullSize;
         private SurfaceTexture previewTexture = null;
+        private List<Surface> previewSurfaces = new List<Surface>();
 
         private bool mirrorPreview = true;
 
@@ -311,6 +312,7 @@ namespace valrevan.WebCam
                 videoSizes = map.GetOutputSizes(Java.Lang.Class.FromType(typeof(SurfaceTexture)));
             } catch (System.Exception ex) {
                 Log.Error("Error setting up camera2.", ex);
+                throw;
             }
         }
 
@@ -394,6 +396,13 @@ namespace valrevan.WebCam
                 cameraDevice.Close();
                 cameraDevice = null;
             }
+
+            // The preview surfaces of the closed sessions are released.
+            foreach (var surface in previewSurfaces)
+            {
+                surface.Release();
+            }
+            previewSurfaces.Clear();
         }
 
         public class CameraStateListener : CameraDevice.StateCallback
@@ -431,6 +440,9 @@ namespace valrevan.WebCam
             //it simple for the sake of beginning.
             public override void OnError(CameraDevice cameraDevice, [GeneratedEnum] CameraError error)
             {
+                // An error before OnOpened (e.g. the camera is in use) hands the device to DoStop
+                // too, so it is closed and the handler thread quits.
+                me.cameraDevice = cameraDevice;
                 me.DoStop();
                 Log.Error("Camera 2 device errored.");
             }
@@ -903,6 +915,8 @@ namespace valrevan.WebCam
             {
                 // The auto setting also turns on the night scene mode.
                 ControlSceneMode sceneMode = (nightVision2 == NightVisionEnum.on || nightVision2 == NightVisionEnum.auto) ? ControlSceneMode.Night : ControlSceneMode.Disabled;
+                // The scene mode is used only in the use-scene-mode control mode.
+                _captureRequestBuilder.Set(CaptureRequest.ControlMode, (int)(sceneMode == ControlSceneMode.Night ? ControlMode.UseSceneMode : ControlMode.Auto));
                 _captureRequestBuilder.Set(CaptureRequest.ControlSceneMode, (int)sceneMode);
                 CaptureRequest request = _captureRequestBuilder.Build();
                 cameraCaptureSession.SetRepeatingRequest(request, capCB, backgroundCameraHandler);
@@ -994,11 +1008,6 @@ namespace valrevan.WebCam
 
             try
             {
-                // The request is built before the regions are set, so the repeating request sent
-                // here does not yet carry them. They take effect with the next Build of the
-                // builder.
-                CaptureRequest request = _captureRequestBuilder.Build();
-
                 if (IsMeteringAreaAFSupported())
                 {
                     _captureRequestBuilder.Set(CaptureRequest.ControlAfRegions, new MeteringRectangle[] { modeAFRectangle });
@@ -1007,6 +1016,10 @@ namespace valrevan.WebCam
                 {
                     _captureRequestBuilder.Set(CaptureRequest.ControlAeRegions, new MeteringRectangle[] { modeAeRectangle });
                 }
+
+                // The request is built after the regions are set, so the repeating request sent
+                // here carries them.
+                CaptureRequest request = _captureRequestBuilder.Build();
 
                 cameraCaptureSession.SetRepeatingRequest(request, capCB, backgroundCameraHandler);
             }
@@ -1043,6 +1056,7 @@ namespace valrevan.WebCam
                 {
                     previewTexture.SetDefaultBufferSize(selectedSize.Width, selectedSize.Height);
                     Surface previewSurface = new Surface(previewTexture);
+                    previewSurfaces.Add(previewSurface);
 
                     var list = new List<Surface>();
                     list.Add(previewSurface);
