@@ -24,6 +24,7 @@ namespace valrevan.WebCam
 		    // The channel with this id must already exist, or on Android 8+ the notification is
 		    // not shown.
 		    NotificationCompat.Builder builder = new NotificationCompat.Builder(this, ANDROID_CHANNEL_ID)
+			    .SetSmallIcon(Resource.Drawable.icon)
 			    .SetContentTitle("Telbeno Cam")
 			    .SetContentText($"Telbeno Cam is running")
 			    .SetAutoCancel(true)
