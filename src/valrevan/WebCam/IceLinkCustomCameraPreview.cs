@@ -210,7 +210,8 @@ namespace valrevan.WebCam
                         sourceHeight = _cameraViewContainer.Height;
                     }
 
-                    if (sourceWidth < 0 || sourceHeight < 0)
+                    // The actual size is 0 until the first layout, so the measured size stands in.
+                    if (sourceWidth <= 0 || sourceHeight <= 0)
                     {
                         sourceWidth = _cameraViewContainer.MeasuredWidth;
                         sourceHeight = _cameraViewContainer.MeasuredHeight;
