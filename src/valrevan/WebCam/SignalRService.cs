@@ -160,7 +160,10 @@ namespace valrevan.WebCam
                 });
 
                 GroupName = "";
-                listMessageR.Clear();
+                lock (this)
+                {
+                    listMessageR.Clear();
+                }
             }
             catch (System.Exception ex)
             {
