@@ -701,16 +701,15 @@ namespace valrevan.WebCam
         }
 
 
-        volatile bool started = false;
+        int started = 0;
         bool msgBoxOpen = false;
         public void StartSignalRAndDriveConnection()
         {
             _ = Task.Run(async () =>
             {
-                if (!started)
+                // Only the first of starts made at once goes on (e.g. page opening and app resume).
+                if (Interlocked.Exchange(ref started, 1) == 0)
                 {
-                    started = true;
-
                     await DriveService.Instance.CreateDriveClientAsync();
 
                     SignalRService.StartSendThread();
@@ -749,7 +748,7 @@ namespace valrevan.WebCam
                 DriveService.Instance.Disconnect();
                 DriveService.Instance.StopTimerRefreshAccessToken();
 
-                started = false;
+                started = 0;
             });
         }
 
@@ -803,9 +802,11 @@ namespace valrevan.WebCam
             }
         }
 
+        // GlobalOptions is replaced under this lock, so the lock is not taken on GlobalOptions itself.
+        readonly object lockGlobalOptions = new object();
         private void SignalRService_OnGlobalOptions(object sender, GlobalOptions go)
         {
-            lock (GlobalOptions)
+            lock (lockGlobalOptions)
             {
                 GlobalOptions = go;
             }
@@ -816,7 +817,7 @@ namespace valrevan.WebCam
 
             Device.BeginInvokeOnMainThread(() => {
                 
-                lock (GlobalOptions)
+                lock (lockGlobalOptions)
                 {
                     OptionsModelHolder.UpdateGlobalOptions(GlobalOptions);
                     VideoRecorderModelHolder.UpdateGlobalOptionIsTimerOn();
