@@ -942,8 +942,11 @@ namespace valrevan.WebCam
                         lock (oLock)
                         {
                             ServiceFunctions.LogWriteLine("StartTranscodeThread Monitor.Wait");
-                            // Waits until a new file is queued or a stop is requested.
-                            Monitor.Wait(oLock);
+                            // Waits until a new file is queued or a stop is requested. A file queued or
+                            // a stop requested since the listing above has pulsed already, so it isn't
+                            // waited for.
+                            if (!abortTranscodeThread && !ct.IsCancellationRequested && !new DirectoryInfo(ServiceFunctionsDroid.GetLocalFolderTranscode()).GetFiles().Any(f => f.Extension == ".mkv"))
+                                Monitor.Wait(oLock);
                             ServiceFunctions.LogWriteLine("StartTranscodeThread Monitor.Wait end");
                         }
                     }
