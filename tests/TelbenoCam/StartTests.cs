@@ -135,8 +135,17 @@ namespace TelbenoCam.Tests
 
             // The next start reads the choice back and opens the camera's page at once; leaving the app stops the camera.
             Leave(first);
-            Start();
+            // Another app holds the cameras: that start fails, and keeps no later start out.
+            var held = new[] { Android.Hardware.Camera.Open(0), Android.Hardware.Camera.Open(1) };
+            App.Instance.MyDeviceInfo.errorCamera = null;
+            var second = Start();
             WaitUntil(() => CurrentPage is VideoRecorderPage && App.Instance.MyDeviceInfo.rule == Rule.Camera && App.Instance.MyDeviceInfo.drive == DriveEnum.Google, "the choice is read back");
+            WaitUntil(() => App.Instance.MyDeviceInfo.errorCamera != null, "the held camera fails the start");
+            foreach (var camera in held)
+                camera.Release();
+            Leave(second);
+            Start();
+            WaitUntil(() => IceLinkContext.Instance.cameraStarted, "a later start opens the camera");
         }
 
         [Fact]
