@@ -659,29 +659,28 @@ namespace valrevan.WebCam
                     {
                         PropertyChanged(this, new PropertyChangedEventArgs("MicOn"));
                         PropertyChanged(this, new PropertyChangedEventArgs("MicSource"));
-
-                        // The mic and the amplifier exclude each other. Turning the mic on saves
-                        // AmpOn, forces it off and locks its button. Turning the mic off unlocks
-                        // the button and restores the saved value.
-                        if (value)
-                        {
-                            this.BtnAmpIsEnabled = false;
-                            // The save must come before AmpOn is cleared, or false would be
-                            // stored.
-                            this.lastAmp = this.AmpOn;
-                            this.AmpOn = false;
-                        }
-                        else
-                        {
-                            this.BtnAmpIsEnabled = true;
-                            this.AmpOn = lastAmp;
-                        }
-
-                        // The resulting amplifier state is sent to the device after every real mic
-                        // change.
-                        App.Instance.SendUpdateDeviceInfoAmpOn(this.DeviceName, AmpOn);
-
                     }
+
+                    // The mic and the amplifier exclude each other, whether or not a view is bound.
+                    // Turning the mic on saves AmpOn, forces it off and locks its button. Turning
+                    // the mic off unlocks the button and restores the saved value.
+                    if (value)
+                    {
+                        this.BtnAmpIsEnabled = false;
+                        // The save must come before AmpOn is cleared, or false would be
+                        // stored.
+                        this.lastAmp = this.AmpOn;
+                        this.AmpOn = false;
+                    }
+                    else
+                    {
+                        this.BtnAmpIsEnabled = true;
+                        this.AmpOn = lastAmp;
+                    }
+
+                    // The resulting amplifier state is sent to the device after every real mic
+                    // change.
+                    App.Instance.SendUpdateDeviceInfoAmpOn(this.DeviceName, AmpOn);
                 }
             }
         }

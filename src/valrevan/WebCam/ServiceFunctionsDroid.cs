@@ -366,12 +366,11 @@ namespace valrevan.WebCam
         }
 
         /// <summary>
-        /// This divides the page height by the pixel width, so the ratio is height over width
-        /// rather than height over height.
+        /// The inverse of FdpToPixHeight: page height over pixel height.
         /// </summary>
         public static float PixToFdpHeight(float pix)
         {
-            float widthScreen = ScreenSizePixel.Width;
+            float widthScreen = ScreenSizePixel.Height;
             float widthFdp = (float) Application.Current.MainPage.Height / widthScreen;
             var hp = pix * widthFdp;
             return hp;
