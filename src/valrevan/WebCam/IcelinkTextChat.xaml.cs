@@ -8,18 +8,29 @@ namespace valrevan.WebCam
 	{
 		/// <summary>
 		/// Chat page for the current IceLink session. It subscribes to the shared context's events
-		/// in the constructor and never unsubscribes, so each new page adds another set of
-		/// handlers.
+		/// while it is shown, so a page that was left is released and its handlers stop.
 		/// </summary>
 		public TextChat ()
 		{
 			InitializeComponent ();
 
             textLog.Text += string.Format("Joining {0} as \"{1}\".\n", IceLinkContext.Instance.SessionId, IceLinkContext.Instance.Name);
+        }
 
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
             IceLinkContext.Instance.MessageReceived += Instance_MessageReceived;
             IceLinkContext.Instance.PeerJoined += Instance_PeerJoined;
             IceLinkContext.Instance.PeerLeft += Instance_PeerLeft;
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            IceLinkContext.Instance.MessageReceived -= Instance_MessageReceived;
+            IceLinkContext.Instance.PeerJoined -= Instance_PeerJoined;
+            IceLinkContext.Instance.PeerLeft -= Instance_PeerLeft;
         }
 
         private void Instance_PeerLeft(string p)

@@ -63,6 +63,8 @@ namespace valrevan.WebCam.Controls
         {
 			set
             {
+				// The photo shown before is released with its native memory.
+				bitmap?.Dispose();
 				bitmap = SKBitmap.Decode(value);
                 // A new photo starts unzoomed and unpanned.
                 Reset();
@@ -194,9 +196,9 @@ namespace valrevan.WebCam.Controls
 							// for the translation, based on current event location compared to that 
 							// at the beginning of the panning
 							var tx = -(prevMoveX - e.Location.X);
-							// The offset is measured from the press point, not from the previous
-							// move, so it is applied to startPanMatrix and not accumulated onto
-							// activeMatrix.
+							// The offset is measured from the press point (or from where the finger
+							// was when a pinch ended), not from the previous move, so it is applied
+							// to startPanMatrix and not accumulated onto activeMatrix.
 							var ty = -(prevMoveY - e.Location.Y);                        
 
 							// calculate translation matrix
@@ -264,11 +266,16 @@ namespace valrevan.WebCam.Controls
 							startPinchMatrix = SKMatrix.MakeIdentity();
 							startPinchAnchorX = 0f;
 							startPinchAnchorY = 0f;
+							// Commit the scale this pinch applied (a rejected last move is not in
+							// totalPinchScale); the next pinch's limits are checked against it.
+							activePinchScale *= totalPinchScale;
                             totalPinchScale = 1f;
-							// Commit this pinch's combined scale; the next pinch's limits are
-							// checked against it.
-							activePinchScale = pinchScale;
 							isScaling = false;                            
+							// A pan by the remaining finger goes on from the zoomed picture and
+							// from where that finger is now.
+							startPanMatrix = activeMatrix;
+							prevMoveX = coordX0;
+							prevMoveY = coordY0;
                             // Starts the quiet period that keeps the remaining finger from
                             // panning.
                             pinchTimer.Start();
