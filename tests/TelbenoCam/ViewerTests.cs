@@ -173,6 +173,8 @@ namespace TelbenoCam.Tests
                 proxy.Invoke("SendDeviceInfo", Group, "", Info.deviceName, JsonConvert.SerializeObject(Info)).Wait();
             }
 
+            public void SendThumb(string deviceName, byte[] jpg) => proxy.Invoke("SendThumb", Group, "", Info.deviceName, JsonConvert.SerializeObject(new Thumb { deviceName = deviceName, jpgBuffer = jpg })).Wait();
+
             public void SendCamMessage(CamMessage message) => proxy.Invoke("SendCamMessage", Group, "", Info.deviceName, message.videoFileName, JsonConvert.SerializeObject(message)).Wait();
 
             /// <summary>Waits for the viewer's DeviceInfo for this camera that shows the change.</summary>
@@ -419,6 +421,52 @@ namespace TelbenoCam.Tests
             Press(preview, b => b.IconSource == "next.png");
             WaitUntil(() => preview.VideoFileName == older && preview.PreviewState == VideoPreview.PreviewStateEnum.Play, "next plays the older clip again");
             Back();
+        }
+
+        [Fact]
+        public void LeavingThePreviewAtOnceNeitherDownloadsNorPlaysTheClip()
+        {
+            EnsureViewer();
+            ClearDrive();
+            var clip = Upload("Garden", DateTime.Now.AddMinutes(-3), true);
+            Reload();
+            var local = ServiceFunctionsDroid.GetLocalFolderReceive() + clip;
+            File.Delete(local);
+            var item = Items(Model.ItemsVideoListGroupingOC).Single(i => i.VideoFileName == clip);
+            system.RunOnMainSync(() => Page.FindByName<DLToolkit.Forms.Controls.FlowListView>("MyListView").FlowPerformTap(item));
+            WaitUntil(() => CurrentPage is VideoPreview, "the preview opens");
+            var preview = (VideoPreview)CurrentPage;
+            Back();
+            Thread.Sleep(2500);
+            Assert.False(File.Exists(local), "the clip of the page that was left is not downloaded");
+            Assert.NotEqual(VideoPreview.PreviewStateEnum.Play, preview.PreviewState);
+        }
+
+        /// <summary>The app's log (Debug output) while it is listened to.</summary>
+        sealed class Log : TraceListener
+        {
+            public readonly List<string> Lines = new List<string>();
+            public override void Write(string message) { lock (Lines) Lines.Add(message); }
+            public override void WriteLine(string message) => Write(message);
+        }
+
+        [Fact]
+        public void AThumbnailOfACameraNotListedYetIsPassedOver()
+        {
+            EnsureViewer();
+            var cam = camera.Value;
+            var tile = cam.Sync();
+            var log = new Log();
+            Trace.Listeners.Add(log);
+            try
+            {
+                var shown = tile.ConnectionThumbnailStream;
+                cam.SendThumb("Cam-j13_9", Jpeg(16, 12));
+                cam.SendThumb(cam.Info.deviceName, Jpeg(16, 12));
+                WaitUntil(() => tile.ConnectionThumbnailStream != shown, "the listed camera's thumbnail is shown");
+                lock (log.Lines) Assert.DoesNotContain(log.Lines, l => l.Contains(new NullReferenceException().Message));
+            }
+            finally { Trace.Listeners.Remove(log); }
         }
 
         [Fact]

@@ -569,9 +569,11 @@ namespace valrevan.WebCam
         private void Instance_OnThumb(object sender, Thumb thumb)
         {
             DeviceInfoItem dii = ItemsDeviceInfoOC.FirstOrDefault(o => o.DeviceName == thumb.deviceName);
-            // Throws if the thumbnail belongs to a camera not yet in the list, because dii is then
-            // null.
-            dii.ConnectionThumbnailStream = ServiceFunctionsDroid.GetImageSource(thumb.jpgBuffer);
+            // A thumbnail of a camera not yet in the list is passed over.
+            if (dii != null)
+            {
+                dii.ConnectionThumbnailStream = ServiceFunctionsDroid.GetImageSource(thumb.jpgBuffer);
+            }
         }
 
         private void App_Instance_UpdateDeviceInfos(object sender, object x)

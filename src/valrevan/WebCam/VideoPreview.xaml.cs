@@ -81,6 +81,9 @@ namespace valrevan.WebCam
             base.OnDisappearing();
             Xamarin.Essentials.Platform.CurrentActivity.Window.ClearFlags(Android.Views.WindowManagerFlags.Fullscreen);
             StopVideo();
+            // A play step still pending must not start playback or a download for the page left;
+            // OnAppearing starts it again.
+            playTimer?.Stop();
             App.Instance.VideoListModelHolder.OnUpdateItems -= App_Instance_OnUpdateItems;
             VideoPlayer_CustomRenderer.Instance.OnPlay_Completion -= OnPlay_Completion;
             timerSlider?.Stop();
