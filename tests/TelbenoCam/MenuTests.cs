@@ -95,6 +95,27 @@ namespace TelbenoCam.Tests
         }
 
         [Fact]
+        public void TheCameraPageLeftAgainWhileComingBackStartsNoCamera()
+        {
+            if (app == null)
+                Start();
+            WaitUntil(() => app.MyDeviceInfo != null && app.mainPage != null, "the app has started");
+            if (!(CurrentPage is VideoRecorderPage))
+                OnMain(() => app.MainPage.Navigation.PushAsync(new VideoRecorderPage(), false)).Wait();
+            WaitUntil(() => IceLinkContext.Instance.cameraStarted, "the camera runs");
+            // The user leaves the camera's page, comes back and leaves again while the page still waits for the camera to stop.
+            var navigation = OnMain(() => app.MainPage.Navigation);
+            var other = new ContentPage();
+            OnMain(() => { navigation.PushAsync(new ContentPage(), false); navigation.PopAsync(false); return navigation.PushAsync(other, false); }).Wait();
+            WaitUntil(() => !IceLinkContext.Instance.cameraStarted, "the camera stops");
+            System.Threading.Thread.Sleep(5000);
+            Assert.False(IceLinkContext.Instance.cameraStarted, "the page that is not shown starts no camera");
+            Assert.Null(app.VideoRecorderModelHolder.pinchPanVideo);
+            OnMain(() => navigation.PopAsync(false)).Wait();
+            WaitUntil(() => IceLinkContext.Instance.cameraStarted, "the page shown again starts the camera");
+        }
+
+        [Fact]
         public void OptionsAreWrittenToTheDeviceAndSaved()
         {
             var options = Open<Options>("menuItemOptions");

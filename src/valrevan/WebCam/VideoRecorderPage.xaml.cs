@@ -51,6 +51,12 @@ namespace valrevan.WebCam
 
 		bool isDoubleTapBack = false;
 
+		/// <summary>
+		/// True from OnAppearing to OnDisappearing; OnAppearing's setup after an await goes on only
+		/// while the page is still shown.
+		/// </summary>
+		bool isShown = false;
+
 		public VideoRecorderPage()
 		{
 			InitializeComponent();
@@ -124,6 +130,7 @@ namespace valrevan.WebCam
 
 		protected async override void OnAppearing()
 		{
+			isShown = true;
 			Android.App.Activity activity = Xamarin.Essentials.Platform.CurrentActivity;
 			activity.Window.AddFlags(Android.Views.WindowManagerFlags.KeepScreenOn);
 			activity.RequestedOrientation = Android.Content.PM.ScreenOrientation.Unspecified;
@@ -137,6 +144,8 @@ namespace valrevan.WebCam
 			// teardown.
 			while (stopRecordingStopCameraBusy || App.Instance.OptionsModelHolder.OptionOpen)
 				await ServiceFunctions.SleepAsync(100);
+			if (!isShown)
+				return;
 
 			App.Instance.VideoRecorderModelHolder.ALPreviewCamera = previewCamera;
 
@@ -162,6 +171,8 @@ namespace valrevan.WebCam
 			base.OnAppearing();
 
 			await App.Instance.UpdatePurchasedProductStatesAsync(true, true);
+			if (!isShown)
+				return;
 
 			// The camera is stopped first and started only after a 3-second delay, so a stop still
 			// in progress and the new start do not overlap.
@@ -184,7 +195,7 @@ namespace valrevan.WebCam
 			startCameraTimer.Start();
 
 			// The foreground service and its channel are only created on SDK 26 and above;
-			// OnDisappearing stops the same intent under the same condition.
+			// OnDisappearing stops the same intent under the same condition, once it was made.
 			if ((int)Build.VERSION.SdkInt >= 26)
 			{
 				NotificationChannelSevice.CreateNotificationChannelBackground();
@@ -199,6 +210,7 @@ namespace valrevan.WebCam
 			// a following OnAppearing that teardown is still running; it is cleared only at the
 			// very end.
 			stopRecordingStopCameraBusy = true;
+			isShown = false;
 
 			base.OnDisappearing();
 
@@ -214,7 +226,7 @@ namespace valrevan.WebCam
 			App.Instance.VideoRecorderModelHolder.pinchPanVideo = null;
 			startCameraTimer?.Stop();
 
-			if ((int)Android.OS.Build.VERSION.SdkInt >= 26)
+			if ((int)Android.OS.Build.VERSION.SdkInt >= 26 && backgroundIntent != null)
 			{
 				Xamarin.Essentials.Platform.AppContext.StopService(backgroundIntent);
 			}
