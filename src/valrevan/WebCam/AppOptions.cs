@@ -95,10 +95,10 @@ namespace valrevan.WebCam
             // Empty or whitespace-only text is left as it is.
             if (!string.IsNullOrWhiteSpace(args.NewTextValue))
             {
-                // A value counts as valid only if every character is a digit. Otherwise the last
-                // character is dropped, which handles a single mistyped key.
+                // A value counts as valid only if every character is a digit. Otherwise the
+                // non-digits are dropped wherever they were typed.
                 bool isValid = args.NewTextValue.ToCharArray().All(x => char.IsDigit(x)); //Make sure all characters are numbers
-                ((Xamarin.Forms.Entry)sender).Text = isValid ? args.NewTextValue : args.NewTextValue.Remove(args.NewTextValue.Length - 1);
+                ((Xamarin.Forms.Entry)sender).Text = isValid ? args.NewTextValue : new string(args.NewTextValue.Where(x => char.IsDigit(x)).ToArray());
             }
         }
     }
@@ -459,21 +459,27 @@ namespace valrevan.WebCam
                 {
                     var activity = Xamarin.Essentials.Platform.CurrentActivity;
                     // The screen stays on while files are deleted and the list is refreshed. The
-                    // flag is cleared only after both awaits finish.
+                    // flag is cleared only after both awaits finish, or one of them fails.
                     activity.Window.AddFlags(WindowManagerFlags.KeepScreenOn);
                     BtnDeleteIsEnable = false;
-                    // The progress callback shows the current item and keeps the button disabled
-                    // throughout the deletion.
-                    await DriveService.Instance.DeleteFilesAsync((str) =>
+                    try
                     {
-                        BtnDeleteIsEnable = false;
-                        LblProgress = App.Instance.GetTranslation("moveToRecycleBin") + " " + str;
-                    });
-                    // The video list is reloaded so deleted items disappear. The button is enabled
-                    // again only afterwards.
-                    await App.Instance.VideoListModelHolder.UpdateItemsAsync(true, false);
-                    BtnDeleteIsEnable = true;
-                    activity.Window.ClearFlags(WindowManagerFlags.KeepScreenOn);
+                        // The progress callback shows the current item and keeps the button disabled
+                        // throughout the deletion.
+                        await DriveService.Instance.DeleteFilesAsync((str) =>
+                        {
+                            BtnDeleteIsEnable = false;
+                            LblProgress = App.Instance.GetTranslation("moveToRecycleBin") + " " + str;
+                        });
+                        // The video list is reloaded so deleted items disappear. The button is enabled
+                        // again only afterwards.
+                        await App.Instance.VideoListModelHolder.UpdateItemsAsync(true, false);
+                    }
+                    finally
+                    {
+                        BtnDeleteIsEnable = true;
+                        activity.Window.ClearFlags(WindowManagerFlags.KeepScreenOn);
+                    }
                 }, () => { });
         }
 

@@ -13,16 +13,14 @@ namespace valrevan.WebCam {
                 closeTimer = new System.Timers.Timer(500);
                 closeTimer.AutoReset = false;
                 closeTimer.Elapsed += (o, e) => {
-                    if (close) {
-                        // Elapsed runs on a thread-pool thread, so navigation is marshalled to the
-                        // UI thread.
-                        Device.BeginInvokeOnMainThread(async () => {
+                    // Elapsed runs on a thread-pool thread, so the check and the navigation run on
+                    // the UI thread, where a second press clears close: only one of them pops.
+                    Device.BeginInvokeOnMainThread(async () => {
+                        if (close) {
+                            close = false;
                             await Navigation.PopAsync();
-                        });
-                    }
-                    // Cleared after a second press already popped, so the timer does not pop
-                    // again.
-                    close = false;
+                        }
+                    });
                 };
             }
 
@@ -31,6 +29,7 @@ namespace valrevan.WebCam {
                 close = true;
                 return true;
             } else {
+                closeTimer.Stop();
                 Device.BeginInvokeOnMainThread(async () => {
                     await Navigation.PopAsync();
                 });

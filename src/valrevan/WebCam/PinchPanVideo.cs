@@ -92,7 +92,7 @@ namespace valrevan.WebCam
             else
             {
                 height = (float)gridMain.Height;
-                width = (float)gridMain.Width * (dii.DeviceInfo.cameraWidth / (float)dii.DeviceInfo.cameraHeight);
+                width = (float)gridMain.Height * (dii.DeviceInfo.cameraWidth / (float)dii.DeviceInfo.cameraHeight);
             }
             return true;
         }
@@ -170,6 +170,8 @@ namespace valrevan.WebCam
                     SendZoomToDevice();
                     break;
 
+                // A gesture the system interrupts ends as one that is completed.
+                case GestureStatus.Canceled:
                 case GestureStatus.Completed:
                     _lastTransX = dii.TransX;
                     _lastTransY = dii.TransY;
@@ -242,7 +244,7 @@ namespace valrevan.WebCam
                 SendZoomToDevice();
             }
 
-            if (e.Status == GestureStatus.Completed)
+            if (e.Status == GestureStatus.Completed || e.Status == GestureStatus.Canceled)
             {
                 UpdateScaleComplete.Invoke(true);
                 PinchPanIsRunning = false;
