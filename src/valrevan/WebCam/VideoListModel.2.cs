@@ -1108,12 +1108,18 @@ namespace valrevan.WebCam
                     {
                         lock (this)
                         {
-                            ServiceFunctions.LogWriteLine("StartLoadPicsFromDriveThread Monitor.Wait");
-                            // Blocks until ActualItem enqueues a thumbnail or
-                            // StopLoadThumbsFromDriveThreadAsync pulses. Wait releases the lock
-                            // while it sleeps, so the producer can take it and enqueue.
-                            Monitor.Wait(this);
-                            ServiceFunctions.LogWriteLine("StartLoadPicsFromDriveThread Monitor.Wait end");
+                            // The queue and the abort flag are checked again under the lock: a
+                            // pulse given between the check above and this lock found nobody
+                            // waiting and is lost.
+                            if (queueThumbListItem.Count == 0 && abortThread == false)
+                            {
+                                ServiceFunctions.LogWriteLine("StartLoadPicsFromDriveThread Monitor.Wait");
+                                // Blocks until ActualItem enqueues a thumbnail or
+                                // StopLoadThumbsFromDriveThreadAsync pulses. Wait releases the lock
+                                // while it sleeps, so the producer can take it and enqueue.
+                                Monitor.Wait(this);
+                                ServiceFunctions.LogWriteLine("StartLoadPicsFromDriveThread Monitor.Wait end");
+                            }
                         }
                     }
 
