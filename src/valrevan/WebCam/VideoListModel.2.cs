@@ -569,9 +569,11 @@ namespace valrevan.WebCam
         private void Instance_OnThumb(object sender, Thumb thumb)
         {
             DeviceInfoItem dii = ItemsDeviceInfoOC.FirstOrDefault(o => o.DeviceName == thumb.deviceName);
-            // Throws if the thumbnail belongs to a camera not yet in the list, because dii is then
-            // null.
-            dii.ConnectionThumbnailStream = ServiceFunctionsDroid.GetImageSource(thumb.jpgBuffer);
+            // A thumbnail of a camera not yet in the list is passed over.
+            if (dii != null)
+            {
+                dii.ConnectionThumbnailStream = ServiceFunctionsDroid.GetImageSource(thumb.jpgBuffer);
+            }
         }
 
         private void App_Instance_UpdateDeviceInfos(object sender, object x)
@@ -1106,12 +1108,18 @@ namespace valrevan.WebCam
                     {
                         lock (this)
                         {
-                            ServiceFunctions.LogWriteLine("StartLoadPicsFromDriveThread Monitor.Wait");
-                            // Blocks until ActualItem enqueues a thumbnail or
-                            // StopLoadThumbsFromDriveThreadAsync pulses. Wait releases the lock
-                            // while it sleeps, so the producer can take it and enqueue.
-                            Monitor.Wait(this);
-                            ServiceFunctions.LogWriteLine("StartLoadPicsFromDriveThread Monitor.Wait end");
+                            // The queue and the abort flag are checked again under the lock: a
+                            // pulse given between the check above and this lock found nobody
+                            // waiting and is lost.
+                            if (queueThumbListItem.Count == 0 && abortThread == false)
+                            {
+                                ServiceFunctions.LogWriteLine("StartLoadPicsFromDriveThread Monitor.Wait");
+                                // Blocks until ActualItem enqueues a thumbnail or
+                                // StopLoadThumbsFromDriveThreadAsync pulses. Wait releases the lock
+                                // while it sleeps, so the producer can take it and enqueue.
+                                Monitor.Wait(this);
+                                ServiceFunctions.LogWriteLine("StartLoadPicsFromDriveThread Monitor.Wait end");
+                            }
                         }
                     }
 
