@@ -38,8 +38,7 @@ namespace valrevan.WebCam
 		}
 		
 		/// <summary>
-		/// Samples every 10th pixel of every 10th row. For w or h below 10 the count becomes 0 and
-		/// the division throws.
+		/// Samples every 10th pixel of every 10th row and averages those samples.
 		/// </summary>
 		unsafe public static uint CalculateAverageBrightness(byte* y_buffer, uint w, uint h)
 		{
@@ -53,7 +52,7 @@ namespace valrevan.WebCam
 				}
 			}
 
-			uint count = (w * h) / (steep * steep);
+			uint count = ((w + steep - 1) / steep) * ((h + steep - 1) / steep);
 			return average / count;
 		}
 		unsafe public static void YuvToArgbNightVisionSafe(VideoBuffer vb, byte[] argb)
@@ -113,9 +112,9 @@ namespace valrevan.WebCam
 			const int COEF_UB = 2066;			
 			const int COEF_VR = 1634;
 
-			// Each U/V row serves two Y rows: vup restarts at (j>>1)*width for every row. Note it
-			// indexes chroma with the full width as the stride.
-			for (int j = 0, vup = 0; j < height; j++, vup = (j >> 1) * width)
+			// Each U/V row serves two Y rows: vup restarts at (j>>1) times the chroma width, which
+			// is rounded up, e.g. a width of 641 gives 321.
+			for (int j = 0, vup = 0; j < height; j++, vup = (j >> 1) * ((width + 1) / 2))
 			{
 				int u = 0, v = 0;
 				for (int i = 0, yp=j * width; i < width; i++, yp++)
@@ -278,6 +277,10 @@ namespace valrevan.WebCam
 						// A crop_width of 0 or less does nothing at all; vbDst is left unchanged.
 						if (crop_width > 0)
 						{
+							// Clipped to the frame as CropCopy clips it, so the scaler reads the
+							// copied planes with the size and stride they are packed at.
+							crop_width = Math.Min(crop_width, full_width - crop_x);
+							crop_heigth = Math.Min(crop_heigth, full_height - crop_y);
 							if (temp_y == null || temp_y.Length != yDataBufferFull.Data.Length)
 								temp_y = new byte[yDataBufferFull.Data.Length];
 							// temp_v is sized from the U buffer and temp_u from the V buffer; this
@@ -316,9 +319,8 @@ namespace valrevan.WebCam
 												{
 
 													var fil = (int)filter;
-													// The source strides assume CropCopy used the full
-													// crop_width. If it was clipped at the edge, the
-													// rows are read with the wrong stride.
+													// The source strides are the clipped crop_width
+													// CropCopy packed the rows at.
 													var ret = LibYuv.I420Scale((IntPtr)temp_y_byte, crop_width, (IntPtr)temp_v_byte, crop_width / 2, (IntPtr)temp_u_byte, crop_width / 2, crop_width, crop_heigth, (IntPtr)scaleYPlane, width_v, (IntPtr)scaleUPlane, width_v / 2, (IntPtr)scaleVPlane, width_v / 2, width_v, height_v, fil);
 													if (ret == -1)
 													{
@@ -383,9 +385,8 @@ namespace valrevan.WebCam
 					DataBuffer dataBufferV = vb.DataBuffers[2];
 					fixed (byte* dstVPlane = dataBufferV.Data)
 					{
-						// The chroma stride is Width/2, which rounds down, unlike
-						// I420ToArgbNative.
-						var ret = LibYuv.ARGBToI420((IntPtr)argb, vb.Width * 4, (IntPtr)dstYPlane, vb.Width, (IntPtr)dstVPlane, vb.Width / 2, (IntPtr)dstUPlane, vb.Width / 2, vb.Width, vb.Height);
+						// The chroma stride is Width/2 rounded up, as in I420ToArgbNative.
+						var ret = LibYuv.ARGBToI420((IntPtr)argb, vb.Width * 4, (IntPtr)dstYPlane, vb.Width, (IntPtr)dstVPlane, (vb.Width + 1) / 2, (IntPtr)dstUPlane, (vb.Width + 1) / 2, vb.Width, vb.Height);
 						if (ret == -1)
 						{
 							throw new Exception("ARGBToI420 Error");
