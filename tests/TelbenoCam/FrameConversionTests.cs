@@ -39,5 +39,40 @@ namespace TelbenoCam.Tests
             VideoLib.ScaleI420Native(full.DataBuffers[0], full.DataBuffers[1], full.DataBuffers[2], 8, 4, dst, 4, 8, 2, 4, LibYuv.FilterMode.kFilterNone);
             Assert.Equal(new byte[] { 42, 52, 62, 72, 43, 53, 63, 73 }, dst.DataBuffers[0].Data);
         }
+
+        sealed class Preview : SkiaVideoPreview
+        {
+            /// <summary>Paints on a surface of the given size, as the view does, and returns the colour painted at each corner.</summary>
+            public SKColor[] Paint(int width, int height)
+            {
+                var info = new SKImageInfo(width, height);
+                using var surface = SKSurface.Create(info);
+                OnPaintSurface(new SKPaintSurfaceEventArgs(surface, info));
+                using var shot = SKBitmap.FromImage(surface.Snapshot());
+                return new[] { shot.GetPixel(0, 0), shot.GetPixel(width - 1, 0), shot.GetPixel(0, height - 1), shot.GetPixel(width - 1, height - 1) };
+            }
+        }
+
+        [Fact]
+        public void ThePreviewShowsTheFrameAtItsSize()
+        {
+            var grey = new SKColor(128, 128, 128, 255);
+            IntPtr frame = Marshal.AllocHGlobal(64);
+            try
+            {
+                Marshal.Copy(Enumerable.Repeat((byte)128, 64).Select((b, i) => i % 4 == 3 ? (byte)255 : b).ToArray(), 0, frame, 64);
+                var preview = new Preview { BmpBufPtr = frame, BmpBufLength = 32, W = 4, H = 2 };
+                Assert.All(preview.Paint(4, 2), c => Assert.Equal(grey, c));
+                Assert.Equal(128, Marshal.ReadByte(frame));
+                // The frame grows taller (4x4): all of it is shown.
+                preview.BmpBufLength = 64;
+                preview.H = 4;
+                Assert.All(preview.Paint(4, 4), c => Assert.Equal(grey, c));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(frame);
+            }
+        }
     }
 }

@@ -35,15 +35,15 @@ namespace valrevan.WebCam.Controls
             {
                 return;
             }
-            // The bitmap is only reallocated when the width changes; a change in H alone keeps the
-            // old size.
-            if (bitmap == null || bitmap.Width != W)
+            // The bitmap is reallocated when the frame's width or height changes.
+            if (bitmap == null || bitmap.Width != W || bitmap.Height != H)
             {
+                bitmap?.Dispose();
                 bitmap = new SKBitmap(W, H);
             }
             unsafe
             {
-                Buffer.MemoryCopy((void*)bitmap.PeekPixels().GetPixels(), (void*)BmpBufPtr, BmpBufLength, BmpBufLength);
+                Buffer.MemoryCopy((void*)BmpBufPtr, (void*)bitmap.PeekPixels().GetPixels(), BmpBufLength, BmpBufLength);
             }
             bitmap.SetPixels(BmpBufPtr);
             if (Degree == 90)
@@ -73,8 +73,9 @@ namespace valrevan.WebCam.Controls
             // gives 960x1280.
             int rotatedWidth = (int)((cosine * originalWidth + sine * originalHeight) * scale);
             int rotatedHeight = (int)((cosine * originalHeight + sine * originalWidth) * scale);
-            if (rotatedBitmap == null || rotatedBitmap.Width != rotatedWidth)
+            if (rotatedBitmap == null || rotatedBitmap.Width != rotatedWidth || rotatedBitmap.Height != rotatedHeight)
             {
+                rotatedBitmap?.Dispose();
                 rotatedBitmap = new SKBitmap(rotatedWidth, rotatedHeight);
             }
             using (SKCanvas surface = new SKCanvas(rotatedBitmap))
