@@ -74,5 +74,41 @@ namespace TelbenoCam.Tests
                 Marshal.FreeHGlobal(frame);
             }
         }
+
+        static string Run(string program, string arguments)
+        {
+            using var p = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, RedirectStandardError = true });
+            string output = p.StandardOutput.ReadToEnd();
+            p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            Assert.Equal(0, p.ExitCode);
+            return output;
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task ClipsAreRotatedByTheAskedAngle()
+        {
+            string dir = Directory.CreateTempSubdirectory("telbeno-rotate").FullName;
+            try
+            {
+                // A 32x16 clip, black but for its top left 8x8 corner.
+                File.WriteAllBytes(Path.Combine(dir, "in.raw"), Enumerable.Range(0, 32 * 16).Select(i => i % 32 < 8 && i / 32 < 8 ? (byte)255 : (byte)0).ToArray());
+                Run("ffmpeg", $"-v error -f rawvideo -pix_fmt gray -s 32x16 -r 8 -i {dir}/in.raw -frames:v 8 -pix_fmt yuv420p {dir}/src.mkv");
+                // 180: upside down, the corner at the bottom right; 270 (= 90 clockwise, as 90 turns counterclockwise): the corner at the top right.
+                foreach (var (degrees, size, whiteX, whiteY) in new[] { (180, "32,16", 28, 12), (270, "16,32", 12, 4) })
+                {
+                    await new Transcoder().TranscodeRotateAsync($"{dir}/src.mkv", $"{dir}/out{degrees}.mkv", 8, degrees);
+                    Assert.Equal(size, Run("ffprobe", $"-v error -show_entries stream=width,height -of csv=p=0 {dir}/out{degrees}.mkv").Trim());
+                    Run("ffmpeg", $"-v error -i {dir}/out{degrees}.mkv -frames:v 1 -f rawvideo -pix_fmt gray {dir}/out{degrees}.raw");
+                    var pixels = File.ReadAllBytes($"{dir}/out{degrees}.raw");
+                    int width = int.Parse(size.Split(',')[0]);
+                    Assert.True(pixels[whiteY * width + whiteX] > 200 && pixels[4 * width + 4] < 50, $"{degrees}: the corner is where it turns to");
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }

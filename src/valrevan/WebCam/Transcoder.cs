@@ -116,109 +116,122 @@ namespace valrevan.WebCam
                 {
                     Android.OS.Process.SetThreadPriority(ThreadPriority.Lowest);
                 }
-
-                // Returns quietly, without an error, when either input is missing.
-                if (!File.Exists(srcPathFileNameAudio) || !File.Exists(srcPathFileNameVideo))
+                try
                 {
-                    return;
-                }
-
-                FileInfo fi1 = new FileInfo(srcPathFileNameVideo);
-                ServiceFunctions.LogWriteLine("TranscodeAsync FileNameVideo FileInfo.Length = " + fi1.Length.ToString());
-                // Minimum input sizes of 10 KiB for video and 1 KiB for audio, plus 200 MiB of
-                // free memory, reject stub recordings before ffmpeg starts.
-                if (fi1.Length < 10 * 1024)
-                {
-                    throw new System.Exception("TranscodeAsync. srcPathFileNameVideo < 10*1024");
-                }
-
-                FileInfo fi3 = new FileInfo(srcPathFileNameAudio);
-                ServiceFunctions.LogWriteLine("TranscodeAsync FileNameAudio FileInfo.Length = " + fi3.Length.ToString());
-                if (fi3.Length < 1 * 1024)
-                {
-                    throw new System.Exception("TranscodeAsync. srcPathFileNameAudio < 1024 fi3.Length = " + fi3.Length.ToString());
-                }
-                if (ServiceFunctions.FreeMemory() < 200L * 1024 * 1024)
-                {
-                    throw new System.Exception("TranscodeAsync. GetFreeSpace < ServiceFunctions.minFreeMemory");
-                }
-                var srcVideoFilePath = Marshal.StringToHGlobalAnsi(srcPathFileNameVideo);
-                var srcAudioFilePath = Marshal.StringToHGlobalAnsi(srcPathFileNameAudio);
-                var destFilePath = Marshal.StringToHGlobalAnsi(destPathFileName);
-                if (File.Exists(destPathFileName))
-                {
-                    File.Delete(destPathFileName);
-                }
-
-                // The raw audio input has no header, so it must be described to ffmpeg before its
-                // -i: signed 16-bit little-endian, 48 kHz, 2 channels. If these don't match the
-                // recorder's format, the result has distorted or wrongly timed sound.
-                var argv = new IntPtr[] {
-                        Marshal.StringToHGlobalAnsi("ffmpeg"),
-                        Marshal.StringToHGlobalAnsi("-i"),
-                        srcVideoFilePath,
-                        Marshal.StringToHGlobalAnsi("-f"),
-                        Marshal.StringToHGlobalAnsi("s16le"),
-                        Marshal.StringToHGlobalAnsi("-ar"),
-                        Marshal.StringToHGlobalAnsi("48k"),
-                        Marshal.StringToHGlobalAnsi("-ac"),
-                        Marshal.StringToHGlobalAnsi("2"),
-                        Marshal.StringToHGlobalAnsi("-i"),
-                        srcAudioFilePath,
-                        Marshal.StringToHGlobalAnsi("-acodec"),
-                        Marshal.StringToHGlobalAnsi("aac"),
-                        Marshal.StringToHGlobalAnsi("-vcodec"),
-                        Marshal.StringToHGlobalAnsi("libx264"),
-                        Marshal.StringToHGlobalAnsi("-preset"),
-                        Marshal.StringToHGlobalAnsi("medium"),
-                        Marshal.StringToHGlobalAnsi("-crf"),
-                        Marshal.StringToHGlobalAnsi("20"),
-                        Marshal.StringToHGlobalAnsi("-r"),
-                        Marshal.StringToHGlobalAnsi("24000/1001"),
-                        Marshal.StringToHGlobalAnsi("-x264-params"),
-                        Marshal.StringToHGlobalAnsi("keyint=8:scenecut=0"),
-                        destFilePath
-                     };
-
-                ii = 0;
-                // When ffmpeg returns 0 but no output file exists, the run is tried exactly once
-                // more.
-                while (true)
-                {
-                    ServiceFunctions.LogWriteLine("TranscodeAsync main start\n");
-                    var ret = main(argv.Length, argv);
-                    if (ret != 0)
+                    // Returns quietly, without an error, when either input is missing.
+                    if (!File.Exists(srcPathFileNameAudio) || !File.Exists(srcPathFileNameVideo))
                     {
-                        // A non-zero return throws before the argv buffers are freed.
-                        throw new System.Exception("TranscodeAsync. Could not encode/decode file.");
+                        return;
                     }
-                    long destFileLength = -1;
+
+                    FileInfo fi1 = new FileInfo(srcPathFileNameVideo);
+                    ServiceFunctions.LogWriteLine("TranscodeAsync FileNameVideo FileInfo.Length = " + fi1.Length.ToString());
+                    // Minimum input sizes of 10 KiB for video and 1 KiB for audio, plus 200 MiB of
+                    // free memory, reject stub recordings before ffmpeg starts.
+                    if (fi1.Length < 10 * 1024)
+                    {
+                        throw new System.Exception("TranscodeAsync. srcPathFileNameVideo < 10*1024");
+                    }
+
+                    FileInfo fi3 = new FileInfo(srcPathFileNameAudio);
+                    ServiceFunctions.LogWriteLine("TranscodeAsync FileNameAudio FileInfo.Length = " + fi3.Length.ToString());
+                    if (fi3.Length < 1 * 1024)
+                    {
+                        throw new System.Exception("TranscodeAsync. srcPathFileNameAudio < 1024 fi3.Length = " + fi3.Length.ToString());
+                    }
+                    if (ServiceFunctions.FreeMemory() < 200L * 1024 * 1024)
+                    {
+                        throw new System.Exception("TranscodeAsync. GetFreeSpace < ServiceFunctions.minFreeMemory");
+                    }
+                    var srcVideoFilePath = Marshal.StringToHGlobalAnsi(srcPathFileNameVideo);
+                    var srcAudioFilePath = Marshal.StringToHGlobalAnsi(srcPathFileNameAudio);
+                    var destFilePath = Marshal.StringToHGlobalAnsi(destPathFileName);
                     if (File.Exists(destPathFileName))
                     {
-                        var fi = new FileInfo(destPathFileName);
-                        destFileLength = fi.Length;
+                        File.Delete(destPathFileName);
                     }
 
-                    ServiceFunctions.LogWriteLine("TranscodeAsync main end, destPathFileName: " + destPathFileName + ", ret:" + ret.ToString() + ", filesize: " + destFileLength.ToString() + "\n");
-                    if (destFileLength != -1)
-                    {
-                        break;
-                    }
+                    // The raw audio input has no header, so it must be described to ffmpeg before its
+                    // -i: signed 16-bit little-endian, 48 kHz, 2 channels. If these don't match the
+                    // recorder's format, the result has distorted or wrongly timed sound.
+                    var argv = new IntPtr[] {
+                            Marshal.StringToHGlobalAnsi("ffmpeg"),
+                            Marshal.StringToHGlobalAnsi("-i"),
+                            srcVideoFilePath,
+                            Marshal.StringToHGlobalAnsi("-f"),
+                            Marshal.StringToHGlobalAnsi("s16le"),
+                            Marshal.StringToHGlobalAnsi("-ar"),
+                            Marshal.StringToHGlobalAnsi("48k"),
+                            Marshal.StringToHGlobalAnsi("-ac"),
+                            Marshal.StringToHGlobalAnsi("2"),
+                            Marshal.StringToHGlobalAnsi("-i"),
+                            srcAudioFilePath,
+                            Marshal.StringToHGlobalAnsi("-acodec"),
+                            Marshal.StringToHGlobalAnsi("aac"),
+                            Marshal.StringToHGlobalAnsi("-vcodec"),
+                            Marshal.StringToHGlobalAnsi("libx264"),
+                            Marshal.StringToHGlobalAnsi("-preset"),
+                            Marshal.StringToHGlobalAnsi("medium"),
+                            Marshal.StringToHGlobalAnsi("-crf"),
+                            Marshal.StringToHGlobalAnsi("20"),
+                            Marshal.StringToHGlobalAnsi("-r"),
+                            Marshal.StringToHGlobalAnsi("24000/1001"),
+                            Marshal.StringToHGlobalAnsi("-x264-params"),
+                            Marshal.StringToHGlobalAnsi("keyint=8:scenecut=0"),
+                            destFilePath
+                         };
 
-                    if (ii == 0)
+                    ii = 0;
+                    // When ffmpeg returns 0 but no output file exists, the run is tried exactly once
+                    // more.
+                    try
                     {
-                        ii++;
+                        while (true)
+                        {
+                            ServiceFunctions.LogWriteLine("TranscodeAsync main start\n");
+                            var ret = main(argv.Length, argv);
+                            if (ret != 0)
+                            {
+                                // The argv buffers are freed in the finally below.
+                                throw new System.Exception("TranscodeAsync. Could not encode/decode file.");
+                            }
+                            long destFileLength = -1;
+                            if (File.Exists(destPathFileName))
+                            {
+                                var fi = new FileInfo(destPathFileName);
+                                destFileLength = fi.Length;
+                            }
+
+                            ServiceFunctions.LogWriteLine("TranscodeAsync main end, destPathFileName: " + destPathFileName + ", ret:" + ret.ToString() + ", filesize: " + destFileLength.ToString() + "\n");
+                            if (destFileLength != -1)
+                            {
+                                break;
+                            }
+
+                            if (ii == 0)
+                            {
+                                ii++;
+                            }
+                            else
+                            {
+                                throw new System.Exception("TranscodeAsync. No output file.");
+                            }
+                        }
                     }
-                    else
+                    finally
                     {
-                        break;
+                        foreach (var arg_ in argv)
+                        {
+                            Marshal.FreeHGlobal(arg_);
+                        }
                     }
+                    ServiceFunctions.LogWriteLine("TranscodeAsync main end");
                 }
-                foreach (var arg_ in argv)
+                finally
                 {
-                    Marshal.FreeHGlobal(arg_);
+                    // The pool thread gets its own priority back for the work that runs on it next.
+                    Android.OS.Process.SetThreadPriority((ThreadPriority)currentPrority);
                 }
-                ServiceFunctions.LogWriteLine("TranscodeAsync main end");
             });
             return taskffMpeg;
         }
@@ -227,16 +240,17 @@ namespace valrevan.WebCam
         {
             taskffMpeg = Task.Run(() =>
             {
-                // transpose=2 turns 90° counterclockwise and transpose=1 turns 90° clockwise. Any
-                // angle other than 180 or 270 falls back to transpose=2.
+                // transpose=2 turns 90° counterclockwise and transpose=1 turns 90° clockwise, so
+                // 180 is two counterclockwise turns and 270 one clockwise turn. Any angle other
+                // than 180 or 270 falls back to transpose=2.
                 string transpose = "transpose=2";
                 if (rotateDegrees == 180)
                 {
-                    transpose = "transpose=1";
+                    transpose = "transpose=2,transpose=2";
                 }
                 if (rotateDegrees == 270)
                 {
-                    transpose = "transpose=2,transpose=2";
+                    transpose = "transpose=1";
                 }
 
 
@@ -244,6 +258,8 @@ namespace valrevan.WebCam
                 var destFilePath = Marshal.StringToHGlobalAnsi(destPathFileNameVideo);
                 if (!File.Exists(srcPathFileNameVideo))
                 {
+                    Marshal.FreeHGlobal(srcVideoFilePath);
+                    Marshal.FreeHGlobal(destFilePath);
                     throw new System.Exception("srcPathFileNameVideo not found");
                 }
                 if (File.Exists(destPathFileNameVideo))
@@ -264,13 +280,19 @@ namespace valrevan.WebCam
                         destFilePath
                      };
 
-                if (main(argv.Length, argv) != 0)
+                try
                 {
-                    throw new System.Exception("Could not encode/decode file.");
+                    if (main(argv.Length, argv) != 0)
+                    {
+                        throw new System.Exception("Could not encode/decode file.");
+                    }
                 }
-                foreach (var arg_ in argv)
+                finally
                 {
-                    Marshal.FreeHGlobal(arg_);
+                    foreach (var arg_ in argv)
+                    {
+                        Marshal.FreeHGlobal(arg_);
+                    }
                 }
 
                 System.Console.WriteLine("main end");
