@@ -222,6 +222,16 @@ namespace TelbenoCam.Tests
             Assert.Equal("motionActive.png", motion.IconSource);
             Assert.True(app.MyDeviceInfo.motionDetection);
 
+            // A detector that starts anew, as at the app's start, sees no motion in its first picture (the old one's watchdog is stopped).
+            var started = IceLinkContext.Instance.MotionDetection;
+            IceLinkContext.Instance.MotionDetection = new MotionDetection();
+            ((System.Timers.Timer)typeof(MotionDetection).GetField("restartCameraTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(started)).Stop();
+            for (int i = 0; i < 60; i++)
+            {
+                Show(still, 1);
+                Assert.False(IceLinkContext.Instance.IsRecording, "a new detector's first picture starts a recording");
+            }
+
             // Noise (a difference under 20) and a change of a small part of the picture stay under the threshold.
             Show(Picture(110), 30);
             Show(Picture(100, 0.9, 0.94, 200), 30);

@@ -215,12 +215,17 @@ namespace valrevan.WebCam
             calculate = true;
 
             int numpixel = width * height;
-            // The buffers are reallocated when the resolution changes. The next comparison then
-            // runs against an all-zero buffer.
+            // The buffers are reallocated when the resolution changes. Both start with this
+            // frame, so the first comparison is not made against an all-zero buffer.
             if (bw1 == null || bw1.Length != numpixel)
             {
                 bw1 = new byte[numpixel];
                 bw2 = new byte[numpixel];
+                fixed (byte* ptrYuv = vb.DataBuffer.Data)
+                {
+                    VideoLib.I420ToBw(bw1, ptrYuv, width, height);
+                    VideoLib.I420ToBw(bw2, ptrYuv, width, height);
+                }
             }
             int x, y, i;
             bool motion = false;
