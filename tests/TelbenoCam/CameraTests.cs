@@ -264,6 +264,11 @@ namespace TelbenoCam.Tests
             Click(Button("btnSh"));
             ShowUntil(still, () => Drive("*_snapshot_*.jpg").Length > before, "the snapshot is uploaded");
             WaitUntil(() => Drive("*_thumbnailSnapshot_*.jpg").Length > thumbs, "its thumbnail is uploaded");
+            // A frame of a larger resolution (the camera's changed) makes its snapshot as well (a second later: a name of its own).
+            Thread.Sleep(1000);
+            before = Drive("*_snapshot_*.jpg").Length;
+            Model.TakePictureAndSendSnapshot(new FM.IceLink.VideoBuffer(1280, 720, new[] { FM.IceLink.DataBuffer.Allocate(1280 * 720), FM.IceLink.DataBuffer.Allocate(640 * 360), FM.IceLink.DataBuffer.Allocate(640 * 360) }, FM.IceLink.VideoFormat.I420));
+            ShowUntil(still, () => Drive("*_snapshot_*.jpg").Length > before, "the larger frame's snapshot is uploaded");
 
             // Record by hand: a clip of at least 4 s, uploaded when stopped.
             var clips = Drive("*video*.mkv").Length;

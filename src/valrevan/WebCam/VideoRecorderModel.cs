@@ -54,6 +54,7 @@ namespace valrevan.WebCam
         bool btnAmpIsEnabled = true;
         bool btnFlashIsEnabled = true;
         byte[] argb;
+        readonly object argbLock = new object();
 
         public VideoRecorderModel()
         {
@@ -1087,6 +1088,7 @@ namespace valrevan.WebCam
                     // Detection is already on, for example set from a viewer, so the countdown is
                     // cleared and its timer stopped.
                     startMotionDetectionSec = 0;
+                    isMotionDetectionStartTime = false;
                     if (timerUntilStartMotionDetection != null)
                     {
                         timerUntilStartMotionDetection.Stop();
@@ -1343,23 +1345,27 @@ namespace valrevan.WebCam
             Task.Run(() =>
             {
                 // One ARGB buffer, 4 bytes per pixel, is allocated on first use and then shared by
-                // all three capture methods. Example: 640x480 gives 1,228,800 bytes. It is sized
-                // from the first frame only.
-                if (argb == null)
+                // all three capture methods, one at a time. Example: 640x480 gives 1,228,800
+                // bytes. It is allocated again when the frame size changes.
+                bool res;
+                lock (argbLock)
                 {
-                    argb = new byte[w * h * 4];
+                    if (argb == null || argb.Length != w * h * 4)
+                    {
+                        argb = new byte[w * h * 4];
+                    }
+                    VideoLib.YUV420SPToArgbSafe(vb, argb);
+                    string fnThumb;
+                    string fnVideo;
+                    string fnCommand;
+                    string fnSh;
+                    ServiceFunctions.GetVideoAndThumbAndShFileName(out fnVideo, out fnThumb, out fnCommand, out fnSh, DateTime.Now);
+                    VideoPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnVideo;
+                    ThumbnailPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnThumb;
+                    // The thumbnail is written before recording starts. If writing it fails, no
+                    // recording starts.
+                    res = ConvertBitmapToJPEGFile(argb, w, h, ThumbnailPathFileName, true);
                 }
-                VideoLib.YUV420SPToArgbSafe(vb, argb);
-                string fnThumb;
-                string fnVideo;
-                string fnCommand;
-                string fnSh;
-                ServiceFunctions.GetVideoAndThumbAndShFileName(out fnVideo, out fnThumb, out fnCommand, out fnSh, DateTime.Now);
-                VideoPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnVideo;
-                ThumbnailPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnThumb;
-                // The thumbnail is written before recording starts. If writing it fails, no
-                // recording starts.
-                var res = ConvertBitmapToJPEGFile(argb, w, h, ThumbnailPathFileName, true);
                 if (res)
                 {
                     StartRecord();
@@ -1375,22 +1381,27 @@ namespace valrevan.WebCam
             int h = vb.Height;
             Task.Run(() =>
             {
-                if (argb == null)
+                bool res;
+                lock (argbLock)
                 {
-                    argb = new byte[w * h * 4];
+                    if (argb == null || argb.Length != w * h * 4)
+                    {
+                        argb = new byte[w * h * 4];
+                    }
+                    VideoLib.YUV420SPToArgbSafe(vb, argb);
+                    string fnThumb;
+                    string fnVideo;
+                    string fnCommand;
+                    string fnSh;
+                    ServiceFunctions.GetVideoAndThumbAndShFileName(out fnVideo, out fnThumb, out fnCommand, out fnSh, DateTime.Now);
+                    VideoPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnSh;
+                    ThumbnailPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnCommand;
+                    // The && means the full-size picture is written only if the thumbnail succeeded.
+                    // Both must exist before the upload starts. Note that the snapshot uses the
+                    // command and sh file names, not the video names.
+                    res = ConvertBitmapToJPEGFile(argb, w, h, ThumbnailPathFileName, true) && ConvertBitmapToJPEGFile(argb, w, h, VideoPathFileName, false);
                 }
-                VideoLib.YUV420SPToArgbSafe(vb, argb);
-                string fnThumb;
-                string fnVideo;
-                string fnCommand;
-                string fnSh;
-                ServiceFunctions.GetVideoAndThumbAndShFileName(out fnVideo, out fnThumb, out fnCommand, out fnSh, DateTime.Now);
-                VideoPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnSh;
-                ThumbnailPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnCommand;
-                // The && means the full-size picture is written only if the thumbnail succeeded.
-                // Both must exist before the upload starts. Note that the snapshot uses the
-                // command and sh file names, not the video names.
-                if (ConvertBitmapToJPEGFile(argb, w, h, ThumbnailPathFileName, true) && ConvertBitmapToJPEGFile(argb, w, h, VideoPathFileName, false))
+                if (res)
                 {
                     App.Instance.UploadVideoFileAndSendNotifications(VideoPathFileName, ThumbnailPathFileName);
                 }
@@ -1404,15 +1415,18 @@ namespace valrevan.WebCam
             int h = vb.Height;
             Task.Run(() =>
             {
-                if (argb == null)
-                {
-                    argb = new byte[w * h * 4];
-                }
-                VideoLib.YUV420SPToArgbSafe(vb, argb);
-                
                 byte[] jpgBuffer = null;
-                // The result is not checked. On failure jpgBuffer stays null and is sent as null.
-                ConvertBitmapToJPEG(argb, w, h, out jpgBuffer, true);
+                lock (argbLock)
+                {
+                    if (argb == null || argb.Length != w * h * 4)
+                    {
+                        argb = new byte[w * h * 4];
+                    }
+                    VideoLib.YUV420SPToArgbSafe(vb, argb);
+
+                    // The result is not checked. On failure jpgBuffer stays null and is sent as null.
+                    ConvertBitmapToJPEG(argb, w, h, out jpgBuffer, true);
+                }
                 ServiceFunctions.LogWriteLine("TakePictureAndSendThumb jpgBuffer.Length: " + jpgBuffer?.Length.ToString());
                 // .Wait() blocks this background task until the thumbnail has been sent.
                 App.Instance.SignalRService.SendThumbAsync(App.Instance.SignalRService.GroupName, App.GetUniqueDeviceName(), jpgBuffer).Wait();
@@ -1443,12 +1457,12 @@ namespace valrevan.WebCam
                         startStopTimer = new System.Timers.Timer();
                         startStopTimer.Interval = 4000;
                         startStopTimer.AutoReset = false;
+                        startStopTimer.Elapsed += (object o, System.Timers.ElapsedEventArgs e) =>
+                        {
+                            startStop.Set();
+                        };
                     }
                     startStopTimer.Start();
-                    startStopTimer.Elapsed += (object o, System.Timers.ElapsedEventArgs e) =>
-                    {
-                        startStop.Set();
-                    };
 
                     // A one-second tick, so ActualCameraTimerTime counts whole seconds and can be
                     // compared directly with videoDuration, which is in seconds.
