@@ -135,82 +135,87 @@ namespace valrevan.WebCam
             System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
             sw.Start();
             IceLinkCustomOpenGLState iceLinkCustomOpenGLState1 = null;
-            // No frame has been received yet, so there is nothing to draw.
-            if (iceLinkCustomOpenGLState[0] == null) return;
-            // The state whose DoUse is false holds the finished frame. The state with DoUse true
-            // is the one Render fills next.
-            if (!iceLinkCustomOpenGLState[0].DoUse) iceLinkCustomOpenGLState1 = iceLinkCustomOpenGLState[1];
-            if (!iceLinkCustomOpenGLState[1].DoUse) iceLinkCustomOpenGLState1 = iceLinkCustomOpenGLState[0];
-            GLES20.GlClear(GLES20.GlColorBufferBit);
-
-            if (iceLinkCustomOpenGLState1 != null)
+            // Render copies into the states under the same lock, so a redraw the system asks for
+            // meanwhile neither draws nor swaps a half-written frame.
+            lock (iceLinkCustomOpenGLState)
             {
-                int width = iceLinkCustomOpenGLState1.Width;
-                int height = iceLinkCustomOpenGLState1.Height;
-                var lastYDataBuffer = iceLinkCustomOpenGLState1.yBuffer;
+                // No frame has been received yet, so there is nothing to draw.
+                if (iceLinkCustomOpenGLState[0] == null) return;
+                // The state whose DoUse is false holds the finished frame. The state with DoUse true
+                // is the one Render fills next.
+                if (!iceLinkCustomOpenGLState[0].DoUse) iceLinkCustomOpenGLState1 = iceLinkCustomOpenGLState[1];
+                if (!iceLinkCustomOpenGLState[1].DoUse) iceLinkCustomOpenGLState1 = iceLinkCustomOpenGLState[0];
+                GLES20.GlClear(GLES20.GlColorBufferBit);
 
-                var lastUDataBuffer = iceLinkCustomOpenGLState1.uBuffer;
-
-                var lastVDataBuffer = iceLinkCustomOpenGLState1.vBuffer;
-                if (buffersInitialized)
+                if (iceLinkCustomOpenGLState1 != null)
                 {
-                    if (this.bufferWidth != width || this.bufferHeight != height)
+                    int width = iceLinkCustomOpenGLState1.Width;
+                    int height = iceLinkCustomOpenGLState1.Height;
+                    var lastYDataBuffer = iceLinkCustomOpenGLState1.yBuffer;
+
+                    var lastUDataBuffer = iceLinkCustomOpenGLState1.uBuffer;
+
+                    var lastVDataBuffer = iceLinkCustomOpenGLState1.vBuffer;
+                    if (buffersInitialized)
                     {
-                        this.reconfigureBuffers = true;
+                        if (this.bufferWidth != width || this.bufferHeight != height)
+                        {
+                            this.reconfigureBuffers = true;
+                        }
+                    }
+
+                    if (!buffersInitialized || reconfigureBuffers)
+                    {
+                        this.InitializeBuffers(width, height);
+                        this.reconfigureBuffers = false;
+                    }
+
+                    GLES20.GlActiveTexture(GLES20.GlTexture0);
+                    // Each plane's texture is bound before its image is uploaded, so the image goes
+                    // into that texture.
+                    GLES20.GlBindTexture(GLES20.GlTexture2d, yTexture);
+                    GLES20.GlTexImage2D(GLES20.GlTexture2d, 0, GLES20.GlLuminance, width, height, 0, GLES20.GlLuminance, GLES20.GlUnsignedByte, lastYDataBuffer);
+                    GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMagFilter, GLES20.GlLinear);
+                    GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMinFilter, GLES20.GlLinear);
+                    GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapS, (float)GLES20.GlClampToEdge);
+                    GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapT, (float)GLES20.GlClampToEdge);
+
+                    GLES20.GlActiveTexture(GLES20.GlTexture1);
+                    // The chroma planes are half size in both directions, matching the I420 packing in
+                    // IceLinkCustomOpenGLState.
+                    GLES20.GlBindTexture(GLES20.GlTexture2d, uTexture);
+                    GLES20.GlTexImage2D(GLES20.GlTexture2d, 0, GLES20.GlLuminance, width / 2, height / 2, 0, GLES20.GlLuminance, GLES20.GlUnsignedByte, lastUDataBuffer);
+                    GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMagFilter, GLES20.GlLinear);
+                    GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMinFilter, GLES20.GlLinear);
+                    GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapS, (float)GLES20.GlClampToEdge);
+                    GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapT, (float)GLES20.GlClampToEdge);
+
+                    GLES20.GlActiveTexture(GLES20.GlTexture2);
+                    GLES20.GlBindTexture(GLES20.GlTexture2d, vTexture);
+                    GLES20.GlTexImage2D(GLES20.GlTexture2d, 0, GLES20.GlLuminance, width / 2, height / 2, 0, GLES20.GlLuminance, GLES20.GlUnsignedByte, lastVDataBuffer);
+                    GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMagFilter, GLES20.GlLinear);
+                    GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMinFilter, GLES20.GlLinear);
+                    GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapS, (float)GLES20.GlClampToEdge);
+                    GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapT, (float)GLES20.GlClampToEdge);
+
+                    // Six indices drawn as a strip make four triangles, two of them degenerate, which
+                    // together cover the quad.
+                    GLES20.GlDrawElements(GLES20.GlTriangleStrip, 6, GLES20.GlUnsignedShort, 0);
+                    // Swaps roles so the next Render writes into the buffer that was just drawn.
+                    if (iceLinkCustomOpenGLState[0].DoUse)
+                    {
+                        iceLinkCustomOpenGLState[0].DoUse = false;
+                        iceLinkCustomOpenGLState[1].DoUse = true;
+                    }
+                    else
+                    {
+                        iceLinkCustomOpenGLState[0].DoUse = true;
+                        iceLinkCustomOpenGLState[1].DoUse = false;
                     }
                 }
-
-                if (!buffersInitialized || reconfigureBuffers)
-                {
-                    this.InitializeBuffers(width, height);
-                    this.reconfigureBuffers = false;
-                }
-
-                GLES20.GlActiveTexture(GLES20.GlTexture0);
-                // The image is uploaded before binding, so it goes into whichever texture was
-                // bound last on this unit.
-                GLES20.GlTexImage2D(GLES20.GlTexture2d, 0, GLES20.GlLuminance, width, height, 0, GLES20.GlLuminance, GLES20.GlUnsignedByte, lastYDataBuffer);
-                GLES20.GlBindTexture(GLES20.GlTexture2d, yTexture);
-                GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMagFilter, GLES20.GlLinear);
-                GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMinFilter, GLES20.GlLinear);
-                GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapS, (float)GLES20.GlClampToEdge);
-                GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapT, (float)GLES20.GlClampToEdge);
-
-                GLES20.GlActiveTexture(GLES20.GlTexture1);
-                // The chroma planes are half size in both directions, matching the I420 packing in
-                // IceLinkCustomOpenGLState.
-                GLES20.GlTexImage2D(GLES20.GlTexture2d, 0, GLES20.GlLuminance, width / 2, height / 2, 0, GLES20.GlLuminance, GLES20.GlUnsignedByte, lastUDataBuffer);
-                GLES20.GlBindTexture(GLES20.GlTexture2d, uTexture);
-                GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMagFilter, GLES20.GlLinear);
-                GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMinFilter, GLES20.GlLinear);
-                GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapS, (float)GLES20.GlClampToEdge);
-                GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapT, (float)GLES20.GlClampToEdge);
-
-                GLES20.GlActiveTexture(GLES20.GlTexture2);
-                GLES20.GlTexImage2D(GLES20.GlTexture2d, 0, GLES20.GlLuminance, width / 2, height / 2, 0, GLES20.GlLuminance, GLES20.GlUnsignedByte, lastVDataBuffer);
-                GLES20.GlBindTexture(GLES20.GlTexture2d, vTexture);
-                GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMagFilter, GLES20.GlLinear);
-                GLES20.GlTexParameteri(GLES20.GlTexture2d, GLES20.GlTextureMinFilter, GLES20.GlLinear);
-                GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapS, (float)GLES20.GlClampToEdge);
-                GLES20.GlTexParameterf(GLES20.GlTexture2d, GLES20.GlTextureWrapT, (float)GLES20.GlClampToEdge);
-
-                // Six indices drawn as a strip make four triangles, two of them degenerate, which
-                // together cover the quad.
-                GLES20.GlDrawElements(GLES20.GlTriangleStrip, 6, GLES20.GlUnsignedShort, 0);
-                // Swaps roles so the next Render writes into the buffer that was just drawn.
-                if (iceLinkCustomOpenGLState[0].DoUse)
-                {
-                    iceLinkCustomOpenGLState[0].DoUse = false;
-                    iceLinkCustomOpenGLState[1].DoUse = true;
-                }
-                else
-                {
-                    iceLinkCustomOpenGLState[0].DoUse = true;
-                    iceLinkCustomOpenGLState[1].DoUse = false;
-                }
+                // Clearing this lets Render accept the next frame.
+                this.RenderRequested = false;
             }
-            // Clearing this lets Render accept the next frame.
-            this.RenderRequested = false;
             sw.Stop();
             long ms1 = sw.ElapsedMilliseconds;
             ServiceFunctions.LogTxtFileWriteLine("OnDrawFrame ms " + ms1.ToString());
@@ -508,19 +513,22 @@ namespace valrevan.WebCam
                     return;
                 }
             RenderRequested = true;
-            if (iceLinkCustomOpenGLState[0] == null)
+            lock (iceLinkCustomOpenGLState)
             {
-                iceLinkCustomOpenGLState[0] = new IceLinkCustomOpenGLState(0);
-                iceLinkCustomOpenGLState[0].DoUse = true;
-                iceLinkCustomOpenGLState[1] = new IceLinkCustomOpenGLState(1);
-            }
-            if(iceLinkCustomOpenGLState[0].DoUse)
-            {
-                iceLinkCustomOpenGLState[0].SetCustomOpenGLState(buffer);
-            }
-            if(iceLinkCustomOpenGLState[1].DoUse)
-            {
-                iceLinkCustomOpenGLState[1].SetCustomOpenGLState(buffer);
+                if (iceLinkCustomOpenGLState[0] == null)
+                {
+                    iceLinkCustomOpenGLState[0] = new IceLinkCustomOpenGLState(0);
+                    iceLinkCustomOpenGLState[0].DoUse = true;
+                    iceLinkCustomOpenGLState[1] = new IceLinkCustomOpenGLState(1);
+                }
+                if(iceLinkCustomOpenGLState[0].DoUse)
+                {
+                    iceLinkCustomOpenGLState[0].SetCustomOpenGLState(buffer);
+                }
+                if(iceLinkCustomOpenGLState[1].DoUse)
+                {
+                    iceLinkCustomOpenGLState[1].SetCustomOpenGLState(buffer);
+                }
             }
             RequestRender();
 
