@@ -222,6 +222,16 @@ namespace TelbenoCam.Tests
             Assert.Equal("motionActive.png", motion.IconSource);
             Assert.True(app.MyDeviceInfo.motionDetection);
 
+            // A detector that starts anew, as at the app's start, sees no motion in its first picture (the old one's watchdog is stopped).
+            var started = IceLinkContext.Instance.MotionDetection;
+            IceLinkContext.Instance.MotionDetection = new MotionDetection();
+            ((System.Timers.Timer)typeof(MotionDetection).GetField("restartCameraTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(started)).Stop();
+            for (int i = 0; i < 60; i++)
+            {
+                Show(still, 1);
+                Assert.False(IceLinkContext.Instance.IsRecording, "a new detector's first picture starts a recording");
+            }
+
             // Noise (a difference under 20) and a change of a small part of the picture stay under the threshold.
             Show(Picture(110), 30);
             Show(Picture(100, 0.9, 0.94, 200), 30);
@@ -254,6 +264,11 @@ namespace TelbenoCam.Tests
             Click(Button("btnSh"));
             ShowUntil(still, () => Drive("*_snapshot_*.jpg").Length > before, "the snapshot is uploaded");
             WaitUntil(() => Drive("*_thumbnailSnapshot_*.jpg").Length > thumbs, "its thumbnail is uploaded");
+            // A frame of a larger resolution (the camera's changed) makes its snapshot as well (a second later: a name of its own).
+            Thread.Sleep(1000);
+            before = Drive("*_snapshot_*.jpg").Length;
+            Model.TakePictureAndSendSnapshot(new FM.IceLink.VideoBuffer(1280, 720, new[] { FM.IceLink.DataBuffer.Allocate(1280 * 720), FM.IceLink.DataBuffer.Allocate(640 * 360), FM.IceLink.DataBuffer.Allocate(640 * 360) }, FM.IceLink.VideoFormat.I420));
+            ShowUntil(still, () => Drive("*_snapshot_*.jpg").Length > before, "the larger frame's snapshot is uploaded");
 
             // Record by hand: a clip of at least 4 s, uploaded when stopped.
             var clips = Drive("*video*.mkv").Length;
