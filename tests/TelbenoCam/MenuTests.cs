@@ -113,6 +113,17 @@ namespace TelbenoCam.Tests
             Assert.Null(app.VideoRecorderModelHolder.pinchPanVideo);
             OnMain(() => navigation.PopAsync(false)).Wait();
             WaitUntil(() => IceLinkContext.Instance.cameraStarted, "the page shown again starts the camera");
+            // The page's own tap on the picture still closes the menu (leaving took only the zoom's gestures away).
+            var page = (VideoRecorderPage)CurrentPage;
+            var menu = OnMain(() => page.FindByName<StackLayout>("popUpMenu"));
+            OnMain(() =>
+            {
+                page.menuService.OpenMenu();
+                var grid = page.FindByName<Grid>("gridMain");
+                grid.GestureRecognizers.OfType<TapGestureRecognizer>().First(t => t.NumberOfTapsRequired == 1).SendTapped(grid);
+                return 0;
+            });
+            Assert.False(OnMain(() => menu.IsVisible), "a tap on the picture closes the menu");
         }
 
         [Fact]

@@ -21,6 +21,8 @@ namespace valrevan.WebCam
         Action UpdateOnTap1;
         DeviceInfoItemBase dii;
         Grid gridMain;
+        // The recognizers Ini adds; the grid's own (the page's tap that closes the menu) stay.
+        IGestureRecognizer[] recognizers = new IGestureRecognizer[0];
 
         public bool PinchPanIsRunning { get; private set; }
         public PinchPanVideo(DeviceInfoItemBase dii, Action<bool> UpdateScaleComplete, Action UpdateScaleRunning, Action updateOnTap1)
@@ -71,6 +73,7 @@ namespace valrevan.WebCam
             tg2.Tapped += OnTapped1;
             tg2.NumberOfTapsRequired = 1;
             gridMain.GestureRecognizers.Add(tg2);
+            recognizers = new IGestureRecognizer[] { pg, pg2, tg1, tg2 };
         }
 
         bool GetCameraSize()
@@ -99,7 +102,8 @@ namespace valrevan.WebCam
 
         public void ClearRecognizers()
         {
-            gridMain.GestureRecognizers.Clear();
+            foreach (var recognizer in recognizers)
+                gridMain.GestureRecognizers.Remove(recognizer);
         }
 
         public void ResetView(bool send, float transX, float transY, float zoomPercent)
