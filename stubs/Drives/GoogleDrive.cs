@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using Drives;
 using Google.Apis.Drive.v3.Data;
 using Google.Apis.Services;
+using Google.Apis.Upload;
 using File = Google.Apis.Drive.v3.Data.File;
 
 namespace Google.Apis.Drive.v3.Data
@@ -213,7 +214,9 @@ namespace Google.Apis.Drive.v3
             internal CreateRequest(FilesResource files, File body, Stream stream) { this.files = files; this.body = body; this.stream = stream; }
 
             /// <summary>Makes the folder or writes the file under its first parent (the root when none); an entry of that name is reused or overwritten.</summary>
-            public async Task<File> ExecuteAsync()
+            public async Task<File> ExecuteAsync() => await ExecuteAsync(CancellationToken.None);
+
+            public async Task<File> ExecuteAsync(CancellationToken cancellationToken)
             {
                 var parent = files.Existing(body.Parents?.FirstOrDefault() ?? "root");
                 var local = Path.Combine(parent, body.Name);
@@ -223,7 +226,7 @@ namespace Google.Apis.Drive.v3
                     long length = stream == null ? 0 : stream.Length - stream.Position;
                     if (!LocalAccount.HasRoom(files.root, length - (System.IO.File.Exists(local) ? new FileInfo(local).Length : 0)))
                         throw new GoogleApiException("drive", "The user's Drive storage quota has been exceeded.") { HttpStatusCode = System.Net.HttpStatusCode.Forbidden };
-                    using (var fs = System.IO.File.Create(local)) if (stream != null) await stream.CopyToAsync(fs);
+                    using (var fs = System.IO.File.Create(local)) if (stream != null) await stream.CopyToAsync(fs, cancellationToken);
                 }
                 return files.Meta(local, false);
             }
@@ -233,7 +236,28 @@ namespace Google.Apis.Drive.v3
         {
             readonly CreateRequest request;
             internal CreateMediaUpload(CreateRequest request) { this.request = request; }
-            public Task UploadAsync() => request.ExecuteAsync();
+            public Task<IUploadProgress> UploadAsync() => UploadAsync(CancellationToken.None);
+
+            /// <summary>As the real upload: a failure comes back in the progress, only a cancel is thrown.</summary>
+            public async Task<IUploadProgress> UploadAsync(CancellationToken cancellationToken)
+            {
+                try
+                {
+                    await request.ExecuteAsync(cancellationToken);
+                    return new Progress { Status = UploadStatus.Completed };
+                }
+                catch (Exception e) when (!(e is OperationCanceledException))
+                {
+                    return new Progress { Status = UploadStatus.Failed, Exception = e };
+                }
+            }
+
+            class Progress : IUploadProgress
+            {
+                public UploadStatus Status { get; set; }
+                public long BytesSent { get; set; }
+                public Exception Exception { get; set; }
+            }
         }
 
         public class DeleteRequest

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using valrevan;
 using valrevan.WebCam;
@@ -44,6 +45,26 @@ namespace TelbenoCam.Tests
         {
             SignIn();
             return RoundTrip();
+        }
+
+        /// <summary>An upload that Google Drive refuses (here for want of room) fails for its caller.</summary>
+        [Fact]
+        public async Task AnUploadTheDriveRefusesFails()
+        {
+            SignIn();
+            var google = new GoogleDriveService();
+            Assert.True(await google.CreateDriveClientAsync());
+            Environment.SetEnvironmentVariable("TELBENO_DRIVE_QUOTA", "0");
+            try
+            {
+                using var stream = new MemoryStream(new byte[5000]);
+                await Assert.ThrowsAsync<Google.GoogleApiException>(() => google.UploadFileAsync(DriveService.folderNameSnapshot + "/Cam_snapshot_" + ServiceFunctions.GetPostFileName(DateTime.Now) + ".jpg", stream, CancellationToken.None));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TELBENO_DRIVE_QUOTA", null);
+                google.StopTimerRefreshAccessToken();
+            }
         }
 
         internal static async Task RoundTrip()

@@ -600,6 +600,8 @@ namespace valrevan.WebCam
                         // A stop request after the transfer returns false before the size check,
                         // so the source file is kept.
                         if (this.Cancel) return false;
+                        // A failed transfer throws here, into the error handling below.
+                        await t;
 
                         long a = write;
                         var fileSize =  await ds.GetFileSizeAsync(drivePathFileName);

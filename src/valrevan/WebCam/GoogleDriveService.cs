@@ -408,7 +408,10 @@ namespace valrevan.WebCam
 				{
 					contentType = "image/jpeg";
 				}
-				await driveService.Files.Create(fileMetaData, stream, contentType).UploadAsync();
+				// A failed upload is reported in the returned progress, not thrown; it is thrown here
+				// so the caller sees the failure.
+				var progress = await driveService.Files.Create(fileMetaData, stream, contentType).UploadAsync();
+				progress.ThrowOnFailure();
 			});
 		}
 
