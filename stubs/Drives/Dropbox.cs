@@ -127,12 +127,24 @@ namespace Dropbox.Api.Users
         public ulong Allocated { get; set; }
     }
 
+    public class TeamSpaceAllocation
+    {
+        public ulong Used { get; set; }
+        public ulong Allocated { get; set; }
+    }
+
     public class SpaceAllocation
     {
         public Individual AsIndividual => this as Individual;
+        public bool IsTeam => this is Team;
+        public Team AsTeam => this as Team;
         public sealed class Individual : SpaceAllocation
         {
             public IndividualSpaceAllocation Value { get; set; }
+        }
+        public sealed class Team : SpaceAllocation
+        {
+            public TeamSpaceAllocation Value { get; set; }
         }
     }
 
@@ -154,10 +166,13 @@ namespace Dropbox.Api.Users.Routes
 
         public Task<FullAccount> GetCurrentAccountAsync() => Task.FromResult(new FullAccount { Email = LocalAccount.Email });
 
+        /// <summary>While TELBENO_DRIVE_TEAM is set, the account is a team member's and its space the team's (the team has no other members).</summary>
         public Task<SpaceUsage> GetSpaceUsageAsync() => Task.FromResult(new SpaceUsage
         {
             Used = (ulong)LocalAccount.Used(root),
-            Allocation = new SpaceAllocation.Individual { Value = new IndividualSpaceAllocation { Allocated = (ulong)LocalAccount.Allocated(root) } }
+            Allocation = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TELBENO_DRIVE_TEAM"))
+                ? new SpaceAllocation.Individual { Value = new IndividualSpaceAllocation { Allocated = (ulong)LocalAccount.Allocated(root) } }
+                : new SpaceAllocation.Team { Value = new TeamSpaceAllocation { Used = (ulong)LocalAccount.Used(root), Allocated = (ulong)LocalAccount.Allocated(root) } }
         });
     }
 }

@@ -485,15 +485,18 @@ namespace valrevan.WebCam
                 string email = full.Email;
                 IsConnected = true;
                 var usage = await Client.Users.GetSpaceUsageAsync();
-                // Only individual allocations are read. Used can exceed Allocated, and because the
-                // values are unsigned the subtraction is guarded so it cannot wrap around.
-                if (usage.Allocation.AsIndividual.Value.Allocated < usage.Used)
+                // An individual account has its own allocation; a team member's account shares the
+                // team's, used by the whole team. Used can exceed Allocated, and because the values
+                // are unsigned the subtraction is guarded so it cannot wrap around.
+                ulong allocated = usage.Allocation.IsTeam ? usage.Allocation.AsTeam.Value.Allocated : usage.Allocation.AsIndividual.Value.Allocated;
+                ulong used = usage.Allocation.IsTeam ? usage.Allocation.AsTeam.Value.Used : usage.Used;
+                if (allocated < used)
                 {
                     FreeSpace = 0;
                 }
                 else
                 {
-                    FreeSpace = (usage.Allocation.AsIndividual.Value.Allocated - usage.Used);
+                    FreeSpace = (allocated - used);
                 }
 
                 return email;
