@@ -26,7 +26,8 @@ namespace TelbenoCam.Tests
         }
 
         /// <summary>
-        /// A team member's account is connected with the team's free space.
+        /// A team member's account is connected with the team's free space; a file larger than one upload chunk (128 KiB) is sent
+        /// again to the path it already has, as the send loop does when a try failed after the file went up.
         /// </summary>
         [Fact]
         public async Task ATeamAccountIsConnectedAndALargeFileIsSentAgain()
@@ -45,6 +46,10 @@ namespace TelbenoCam.Tests
                 Assert.NotNull(await drive.GetEMailAndIsConnectStateAndFreeSpaceAsync());
                 Assert.True(drive.IsConnected);
                 Assert.Equal(free, drive.FreeSpace);
+                Environment.SetEnvironmentVariable("TELBENO_DRIVE_TEAM", null);
+
+                Assert.True(await drive.UploadFileToDriveAsync(file, false, new DriveService.CancelTokenClass()));
+                Assert.True(await drive.UploadFileToDriveAsync(file, false, new DriveService.CancelTokenClass()));
             }
             finally
             {

@@ -628,7 +628,8 @@ namespace valrevan.WebCam
 
                         if (idx == numChunks - 1)
                         {
-                            var finishResult = await Client.Files.UploadSessionFinishAsync(cursor, new CommitInfo(path), memStream);
+                            // Overwrite, as the plain upload does: a file already at the path is replaced.
+                            var finishResult = await Client.Files.UploadSessionFinishAsync(cursor, new CommitInfo(path, WriteMode.Overwrite.Instance, false, DateTime.Now), memStream);
                             ServiceFunctions.LogWriteLine("ChunkUploadAsync UploadSessionFinishAsync " + finishResult.PathDisplay);
                         }
                         else
