@@ -410,9 +410,9 @@ namespace valrevan.WebCam
 				}
 				// A failed upload is reported in the returned progress, not thrown; it is thrown here
 				// so the caller sees the failure.
-				var progress = await driveService.Files.Create(fileMetaData, stream, contentType).UploadAsync();
+				var progress = await driveService.Files.Create(fileMetaData, stream, contentType).UploadAsync(ct);
 				progress.ThrowOnFailure();
-			});
+			}, ct);
 		}
 
 		public async Task<ulong> GetFileSizeAsync(string drivePathFileName)
