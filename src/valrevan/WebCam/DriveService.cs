@@ -384,7 +384,8 @@ namespace valrevan.WebCam
             // set.
             if (!File.Exists(localPathFileName) | overwriteAlways)
             {
-
+                // Started without the token: a cancel that comes before the task runs ends in the
+                // clean-up below like any other, not in an exception for the caller.
                 await Task.Run(async () =>
                 {
                     bool error = false;
@@ -408,6 +409,11 @@ namespace valrevan.WebCam
                         catch (System.Exception e)
                         {
                             ServiceFunctions.LogWriteLine("DownloadFileFromDriveAsync Error: " + e?.Message + ", fileName: " + fileName + ", tryCounter: " + tryCounter);
+                            // A cancelled download is not tried again.
+                            if (ct.IsCancellationRequested)
+                            {
+                                break;
+                            }
                             // A full file gets 16 attempts and a thumbnail gets 2, with 2 seconds
                             // between attempts. That is at most about 32 s and 4 s of waiting.
                             tryCounter++;
@@ -440,7 +446,7 @@ namespace valrevan.WebCam
                         }
                         localPathFileName = "";
                     }
-                }, ct);
+                });
             }
             return localPathFileName;
         }
