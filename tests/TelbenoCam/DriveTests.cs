@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -45,6 +46,38 @@ namespace TelbenoCam.Tests
         {
             SignIn();
             return RoundTrip();
+        }
+
+        /// <summary>
+        /// The user leaves the preview of a snapshot the drive does not hold yet, which the download keeps trying, while the send
+        /// loop starts an upload: the preview's cancel (through DriveService.CancelToken) ends the download at once and the upload
+        /// goes on to the end.
+        /// </summary>
+        [Fact]
+        public async Task CancellingADownloadEndsItAtOnceAndLeavesAnUploadAlone()
+        {
+            SignIn();
+            var drive = DriveService.Instance;
+            string name = "Cam_snapshot_" + ServiceFunctions.GetPostFileName(DateTime.Now) + ".jpg";
+            string dir = Directory.CreateTempSubdirectory("telbeno-drive").FullName, file = Path.Combine(dir, name);
+            File.WriteAllBytes(file, new byte[5000]);
+            try
+            {
+                Assert.NotNull(await drive.GetEMailAndIsConnectStateAndFreeSpaceAsync());
+                var watch = Stopwatch.StartNew();
+                var download = drive.DownloadFileFromDriveAsync("Cam_snapshot_" + ServiceFunctions.GetPostFileName(DateTime.Now.AddDays(-1)) + ".jpg", true, new DriveService.CancelTokenClass(), false);
+                await Task.Delay(500);
+                var upload = drive.UploadFileToDriveAsync(file, false, new DriveService.CancelTokenClass());
+                drive.CancelToken?.FireCancel();
+                Assert.True(await upload);
+                Assert.Equal("", await download);
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "the cancelled download ended after " + watch.Elapsed);
+            }
+            finally
+            {
+                await drive.DeleteFilesAsync(p => { });
+                Directory.Delete(dir, true);
+            }
         }
 
         /// <summary>An upload that Google Drive refuses (here for want of room) fails for its caller.</summary>

@@ -48,7 +48,8 @@ namespace valrevan.WebCam
         private CancellationTokenSource sendThreadTs;
         private bool abortThread = false;
 
-        private CancellationTokenSource cts;
+        // The running upload's token, which StopSendThread fires; CancelToken is the download's.
+        private DriveService.CancelTokenClass uploadCancelToken;
 
         private bool createFolderDone = false;
 
@@ -334,6 +335,7 @@ namespace valrevan.WebCam
                 try
                 {
                     CancelToken?.FireCancel();
+                    uploadCancelToken?.FireCancel();
 
                     this.abortThread = true;
                     lock (this)
@@ -362,10 +364,10 @@ namespace valrevan.WebCam
             ServiceFunctions.LogWriteLine("DownloadFileFromDriveAsync fileName: " + fileName);
 
             bool cancel = false;
-            // Each call replaces the shared CancelToken and cts, and adds a handler to the given
-            // token. Firing that token cancels this download and marks it as cancelled.
+            // Each call replaces the shared CancelToken, and adds a handler to the given token.
+            // Firing that token cancels this download (its own cts) and marks it as cancelled.
             CancelToken = cancelToken;
-            cts = new CancellationTokenSource();
+            var cts = new CancellationTokenSource();
             CancellationToken ct = cts.Token;
 
             if (CancelToken != null)
@@ -549,12 +551,13 @@ namespace valrevan.WebCam
         /// </summary>
         internal async Task<bool> UploadFileToDriveAsync(string pathFileName, bool deleteSrcFileIfSuccessfull, DriveService.CancelTokenClass cancelToken)
         {
-            this.CancelToken = cancelToken;
-            cts = new CancellationTokenSource();
+            // The upload keeps its own token and cts, so a download's cancel does not reach it.
+            uploadCancelToken = cancelToken;
+            var cts = new CancellationTokenSource();
             CancellationToken ct = cts.Token;
-            if (CancelToken != null)
+            if (cancelToken != null)
             {
-                CancelToken.Cancel += () =>
+                cancelToken.Cancel += () =>
                 {
                     cts.Cancel();
                 };
