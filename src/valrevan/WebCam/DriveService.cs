@@ -234,6 +234,8 @@ namespace valrevan.WebCam
             this.sendThread = Task.Run(async () =>
             {
                 byte[] thumbnailArray = null;
+                // The thumbnail whose bytes thumbnailArray holds.
+                string thumbnailName = null;
                 string fileLast = null;
                 do
                 {
@@ -242,8 +244,9 @@ namespace valrevan.WebCam
                     // checks below use current values.
                     await GetEMailAndIsConnectStateAndFreeSpaceAsync();
                     FileInfo[] files = null;
-                    // The folder is listed under the same lock as Wait and Pulse. This keeps a
-                    // pulse that comes in during the scan from being lost.
+                    // The folder is listed under the same lock as Wait and Pulse, and listed again
+                    // there before the Wait (below), so a file that arrives and pulses in between
+                    // is not waited past.
                     lock (this)
                     {
                         files = new DirectoryInfo(ServiceFunctionsDroid.GetLocalFolderSend()).GetFiles().OrderBy(f => f.CreationTime).ToArray();
@@ -287,6 +290,13 @@ namespace valrevan.WebCam
                                 if (File.Exists(thumbPathFile))
                                 {
                                     thumbnailArray = File.ReadAllBytes(thumbPathFile);
+                                    thumbnailName = Path.GetFileName(thumbPathFile);
+                                }
+                                // A thumbnail sent (and removed) just before its file keeps its
+                                // bytes for that file's message; another file's are not sent.
+                                else if (Path.GetFileName(thumbPathFile) != thumbnailName)
+                                {
+                                    thumbnailArray = null;
                                 }
                             }
                             catch(System.Exception e)
@@ -311,9 +321,12 @@ namespace valrevan.WebCam
                     {
                         lock (this)
                         {
-                            ServiceFunctions.LogWriteLine("StartSendThread Monitor.Wait");
-                            Monitor.Wait(this);
-                            ServiceFunctions.LogWriteLine("StartSendThread Monitor.Wait end");
+                            if (!this.abortThread && new DirectoryInfo(ServiceFunctionsDroid.GetLocalFolderSend()).GetFiles().Length == 0)
+                            {
+                                ServiceFunctions.LogWriteLine("StartSendThread Monitor.Wait");
+                                Monitor.Wait(this);
+                                ServiceFunctions.LogWriteLine("StartSendThread Monitor.Wait end");
+                            }
                         }
                     }
 
