@@ -558,9 +558,9 @@ namespace valrevan.WebCam
 
         static string uploadFolder = "";
         /// <summary>
-        /// Returns true only when the file was uploaded with a verified size, the source was
-        /// handled, and both space checks passed. Every failure is logged and stored in errorMsg,
-        /// and the method returns false.
+        /// Returns true when the file was uploaded with a verified size and the source was handled;
+        /// a space check failing after that is still logged and stored in errorMsg. Every other
+        /// failure is logged and stored in errorMsg, and the method returns false.
         /// </summary>
         internal async Task<bool> UploadFileToDriveAsync(string pathFileName, bool deleteSrcFileIfSuccessfull, DriveService.CancelTokenClass cancelToken)
         {
@@ -578,6 +578,7 @@ namespace valrevan.WebCam
 
             await CreateFolderAsync();
 
+            bool uploaded = false;
             try
             {
                 ServiceFunctions.LogWriteLine("UploadFileToDriveAsync");
@@ -616,6 +617,8 @@ namespace valrevan.WebCam
                         {
                             var exp = "TimeOut_" + (write / 1024).ToString();
                             ServiceFunctions.LogWriteLine("UploadFileToDriveAsync " + exp);
+                            // The upload is stopped before its stream is closed and the file sent again.
+                            cts.Cancel();
                             throw new Exception(exp);
                         }
 
@@ -639,6 +642,7 @@ namespace valrevan.WebCam
                     }
 
                     ServiceFunctions.LogWriteLine("UploadFileToDriveAsync Successfull, " + pathFileName + " wrote: " + write.ToString() + "Bytes");
+                    uploaded = true;
                     try
                     {
                         if (deleteSrcFileIfSuccessfull)
@@ -666,7 +670,7 @@ namespace valrevan.WebCam
 
 
                 // These checks also run after a successful upload. In that case the method reports
-                // a quota error and returns false even though the file was sent and may already be
+                // a quota error and still returns true, as the file was sent and may already be
                 // deleted.
                 if (Instance.FreeSpace < (ulong)100 * 1024 * 1024)
                 {
@@ -687,7 +691,7 @@ namespace valrevan.WebCam
                 ServiceFunctions.LogWriteLine("UploadFileToDriveAsync UploadError:" + e?.Message);
                 // The stored message is sent again only when it differs. This avoids resending the
                 // device info for every repeated error.
-                if (App.Instance.MyDeviceInfo.errorMsg != "UploadError##")
+                if (App.Instance.MyDeviceInfo.errorMsg != "UploadError##" + e?.Message)
                 {
                     App.Instance.MyDeviceInfo.errorMsg = "UploadError##" + e?.Message;
                     App.Instance.SendMyDeviceInfoAndSaveLocal();
@@ -696,7 +700,7 @@ namespace valrevan.WebCam
             catch (DropboxException e)
             {
                 ServiceFunctions.LogWriteLine("UploadFileToDriveAsync DropboxException:" + e?.Message);
-                if (App.Instance.MyDeviceInfo.errorMsg != "UploadError##")
+                if (App.Instance.MyDeviceInfo.errorMsg != "UploadError##" + e?.Message)
                 {
                     App.Instance.MyDeviceInfo.errorMsg = "UploadError##" + e?.Message;
                     App.Instance.SendMyDeviceInfoAndSaveLocal();
@@ -723,13 +727,13 @@ namespace valrevan.WebCam
             catch (System.Exception e)
             {
                 ServiceFunctions.LogWriteLine("UploadFileToDriveAsync Exception:" + e?.Message);
-                if (App.Instance.MyDeviceInfo.errorMsg != "UploadError##")
+                if (App.Instance.MyDeviceInfo.errorMsg != "UploadError##" + e?.Message)
                 {
                     App.Instance.MyDeviceInfo.errorMsg = "UploadError##" + e?.Message;
                     App.Instance.SendMyDeviceInfoAndSaveLocal();
                 }
             }
-            return false;
+            return uploaded;
         }
 
     }
