@@ -159,10 +159,14 @@ namespace valrevan.WebCam
 				{
 					timerRefreshAccessToken = new System.Timers.Timer();
 					timerRefreshAccessToken.AutoReset = false;
-					// One-shot timer set 60 s short of the lifetime, for example 3600 s gives
-					// 3,540,000 ms. A lifetime of 60 s or less gives an interval of zero or less,
-					// which the timer rejects, and the catch below then returns false.
-					timerRefreshAccessToken.Interval = (google_expiresInSeconds - 60) * 1000;
+					// One-shot timer due 60 s before the token expires, counted from its creation:
+					// with 3600 s, a token made now gives 3,540,000 ms, a saved one made 20 minutes
+					// ago 2,340,000 ms. A token already past that point (its refresh above failed)
+					// falls back to the whole lifetime less 60 s. A lifetime of 60 s or less gives
+					// an interval of zero or less, which the timer rejects, and the catch below then
+					// returns false.
+					var due = google_tokenCreated + TimeSpan.FromSeconds(google_expiresInSeconds - 60) - DateTime.Now;
+					timerRefreshAccessToken.Interval = due > TimeSpan.Zero ? due.TotalMilliseconds : (google_expiresInSeconds - 60) * 1000;
 					timerRefreshAccessToken.Elapsed += async (o, e) =>
 					{
 						await RefreshTokenAsync();
