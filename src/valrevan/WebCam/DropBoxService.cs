@@ -219,9 +219,12 @@ namespace valrevan.WebCam
         {
             var context = await http.GetContextAsync();
 
-            // We only care about request to RedirectUri endpoint.
+            // We only care about request to RedirectUri endpoint; other requests (such as the page
+            // icon) are answered Not Found so the browser does not wait on them.
             while (context.Request.Url.AbsolutePath != RedirectUri.AbsolutePath)
             {
+                context.Response.StatusCode = 404;
+                context.Response.Close();
                 context = await http.GetContextAsync();
             }
 
@@ -240,9 +243,12 @@ namespace valrevan.WebCam
         {
             var context = await http.GetContextAsync();
 
-            // We only care about request to JSRedirectUri endpoint.
+            // We only care about request to JSRedirectUri endpoint; other requests are answered
+            // Not Found.
             while (context.Request.Url.AbsolutePath != JSRedirectUri.AbsolutePath)
             {
+                context.Response.StatusCode = 404;
+                context.Response.Close();
                 context = await http.GetContextAsync();
             }
 
@@ -512,11 +518,11 @@ namespace valrevan.WebCam
 
         public async Task<bool> FolderExistsAsync(string folder)
         {
-            // Lists only the root and compares names case-sensitively.
+            // Lists only the root and compares names ignoring case, as Dropbox does.
             var itemList = await Client.Files.ListFolderAsync(string.Empty, false, false, false, false, true);
             foreach (var entry in itemList?.Entries)
             {
-                if (entry.IsFolder && !entry.IsDeleted && entry.Name == folder)
+                if (entry.IsFolder && !entry.IsDeleted && string.Equals(entry.Name, folder, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
