@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using valrevan;
 using valrevan.WebCam;
@@ -44,6 +46,58 @@ namespace TelbenoCam.Tests
         {
             SignIn();
             return RoundTrip();
+        }
+
+        /// <summary>
+        /// The user leaves the preview of a snapshot the drive does not hold yet, which the download keeps trying, while the send
+        /// loop starts an upload: the preview's cancel (through DriveService.CancelToken) ends the download at once and the upload
+        /// goes on to the end.
+        /// </summary>
+        [Fact]
+        public async Task CancellingADownloadEndsItAtOnceAndLeavesAnUploadAlone()
+        {
+            SignIn();
+            var drive = DriveService.Instance;
+            string name = "Cam_snapshot_" + ServiceFunctions.GetPostFileName(DateTime.Now) + ".jpg";
+            string dir = Directory.CreateTempSubdirectory("telbeno-drive").FullName, file = Path.Combine(dir, name);
+            File.WriteAllBytes(file, new byte[5000]);
+            try
+            {
+                Assert.NotNull(await drive.GetEMailAndIsConnectStateAndFreeSpaceAsync());
+                var watch = Stopwatch.StartNew();
+                var download = drive.DownloadFileFromDriveAsync("Cam_snapshot_" + ServiceFunctions.GetPostFileName(DateTime.Now.AddDays(-1)) + ".jpg", true, new DriveService.CancelTokenClass(), false);
+                await Task.Delay(500);
+                var upload = drive.UploadFileToDriveAsync(file, false, new DriveService.CancelTokenClass());
+                drive.CancelToken?.FireCancel();
+                Assert.True(await upload);
+                Assert.Equal("", await download);
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "the cancelled download ended after " + watch.Elapsed);
+            }
+            finally
+            {
+                await drive.DeleteFilesAsync(p => { });
+                Directory.Delete(dir, true);
+            }
+        }
+
+        /// <summary>An upload that Google Drive refuses (here for want of room) fails for its caller.</summary>
+        [Fact]
+        public async Task AnUploadTheDriveRefusesFails()
+        {
+            SignIn();
+            var google = new GoogleDriveService();
+            Assert.True(await google.CreateDriveClientAsync());
+            Environment.SetEnvironmentVariable("TELBENO_DRIVE_QUOTA", "0");
+            try
+            {
+                using var stream = new MemoryStream(new byte[5000]);
+                await Assert.ThrowsAsync<Google.GoogleApiException>(() => google.UploadFileAsync(DriveService.folderNameSnapshot + "/Cam_snapshot_" + ServiceFunctions.GetPostFileName(DateTime.Now) + ".jpg", stream, CancellationToken.None));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TELBENO_DRIVE_QUOTA", null);
+                google.StopTimerRefreshAccessToken();
+            }
         }
 
         internal static async Task RoundTrip()

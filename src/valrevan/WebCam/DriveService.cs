@@ -48,7 +48,8 @@ namespace valrevan.WebCam
         private CancellationTokenSource sendThreadTs;
         private bool abortThread = false;
 
-        private CancellationTokenSource cts;
+        // The running upload's token, which StopSendThread fires; CancelToken is the download's.
+        private DriveService.CancelTokenClass uploadCancelToken;
 
         private bool createFolderDone = false;
 
@@ -233,6 +234,8 @@ namespace valrevan.WebCam
             this.sendThread = Task.Run(async () =>
             {
                 byte[] thumbnailArray = null;
+                // The thumbnail whose bytes thumbnailArray holds.
+                string thumbnailName = null;
                 string fileLast = null;
                 do
                 {
@@ -241,8 +244,9 @@ namespace valrevan.WebCam
                     // checks below use current values.
                     await GetEMailAndIsConnectStateAndFreeSpaceAsync();
                     FileInfo[] files = null;
-                    // The folder is listed under the same lock as Wait and Pulse. This keeps a
-                    // pulse that comes in during the scan from being lost.
+                    // The folder is listed under the same lock as Wait and Pulse, and listed again
+                    // there before the Wait (below), so a file that arrives and pulses in between
+                    // is not waited past.
                     lock (this)
                     {
                         files = new DirectoryInfo(ServiceFunctionsDroid.GetLocalFolderSend()).GetFiles().OrderBy(f => f.CreationTime).ToArray();
@@ -286,6 +290,13 @@ namespace valrevan.WebCam
                                 if (File.Exists(thumbPathFile))
                                 {
                                     thumbnailArray = File.ReadAllBytes(thumbPathFile);
+                                    thumbnailName = Path.GetFileName(thumbPathFile);
+                                }
+                                // A thumbnail sent (and removed) just before its file keeps its
+                                // bytes for that file's message; another file's are not sent.
+                                else if (Path.GetFileName(thumbPathFile) != thumbnailName)
+                                {
+                                    thumbnailArray = null;
                                 }
                             }
                             catch(System.Exception e)
@@ -310,9 +321,12 @@ namespace valrevan.WebCam
                     {
                         lock (this)
                         {
-                            ServiceFunctions.LogWriteLine("StartSendThread Monitor.Wait");
-                            Monitor.Wait(this);
-                            ServiceFunctions.LogWriteLine("StartSendThread Monitor.Wait end");
+                            if (!this.abortThread && new DirectoryInfo(ServiceFunctionsDroid.GetLocalFolderSend()).GetFiles().Length == 0)
+                            {
+                                ServiceFunctions.LogWriteLine("StartSendThread Monitor.Wait");
+                                Monitor.Wait(this);
+                                ServiceFunctions.LogWriteLine("StartSendThread Monitor.Wait end");
+                            }
                         }
                     }
 
@@ -334,6 +348,7 @@ namespace valrevan.WebCam
                 try
                 {
                     CancelToken?.FireCancel();
+                    uploadCancelToken?.FireCancel();
 
                     this.abortThread = true;
                     lock (this)
@@ -362,10 +377,10 @@ namespace valrevan.WebCam
             ServiceFunctions.LogWriteLine("DownloadFileFromDriveAsync fileName: " + fileName);
 
             bool cancel = false;
-            // Each call replaces the shared CancelToken and cts, and adds a handler to the given
-            // token. Firing that token cancels this download and marks it as cancelled.
+            // Each call replaces the shared CancelToken, and adds a handler to the given token.
+            // Firing that token cancels this download (its own cts) and marks it as cancelled.
             CancelToken = cancelToken;
-            cts = new CancellationTokenSource();
+            var cts = new CancellationTokenSource();
             CancellationToken ct = cts.Token;
 
             if (CancelToken != null)
@@ -384,7 +399,8 @@ namespace valrevan.WebCam
             // set.
             if (!File.Exists(localPathFileName) | overwriteAlways)
             {
-
+                // Started without the token: a cancel that comes before the task runs ends in the
+                // clean-up below like any other, not in an exception for the caller.
                 await Task.Run(async () =>
                 {
                     bool error = false;
@@ -408,6 +424,11 @@ namespace valrevan.WebCam
                         catch (System.Exception e)
                         {
                             ServiceFunctions.LogWriteLine("DownloadFileFromDriveAsync Error: " + e?.Message + ", fileName: " + fileName + ", tryCounter: " + tryCounter);
+                            // A cancelled download is not tried again.
+                            if (ct.IsCancellationRequested)
+                            {
+                                break;
+                            }
                             // A full file gets 16 attempts and a thumbnail gets 2, with 2 seconds
                             // between attempts. That is at most about 32 s and 4 s of waiting.
                             tryCounter++;
@@ -440,7 +461,7 @@ namespace valrevan.WebCam
                         }
                         localPathFileName = "";
                     }
-                }, ct);
+                });
             }
             return localPathFileName;
         }
@@ -537,18 +558,19 @@ namespace valrevan.WebCam
 
         static string uploadFolder = "";
         /// <summary>
-        /// Returns true only when the file was uploaded with a verified size, the source was
-        /// handled, and both space checks passed. Every failure is logged and stored in errorMsg,
-        /// and the method returns false.
+        /// Returns true when the file was uploaded with a verified size and the source was handled;
+        /// a space check failing after that is still logged and stored in errorMsg. Every other
+        /// failure is logged and stored in errorMsg, and the method returns false.
         /// </summary>
         internal async Task<bool> UploadFileToDriveAsync(string pathFileName, bool deleteSrcFileIfSuccessfull, DriveService.CancelTokenClass cancelToken)
         {
-            this.CancelToken = cancelToken;
-            cts = new CancellationTokenSource();
+            // The upload keeps its own token and cts, so a download's cancel does not reach it.
+            uploadCancelToken = cancelToken;
+            var cts = new CancellationTokenSource();
             CancellationToken ct = cts.Token;
-            if (CancelToken != null)
+            if (cancelToken != null)
             {
-                CancelToken.Cancel += () =>
+                cancelToken.Cancel += () =>
                 {
                     cts.Cancel();
                 };
@@ -556,6 +578,7 @@ namespace valrevan.WebCam
 
             await CreateFolderAsync();
 
+            bool uploaded = false;
             try
             {
                 ServiceFunctions.LogWriteLine("UploadFileToDriveAsync");
@@ -594,12 +617,16 @@ namespace valrevan.WebCam
                         {
                             var exp = "TimeOut_" + (write / 1024).ToString();
                             ServiceFunctions.LogWriteLine("UploadFileToDriveAsync " + exp);
+                            // The upload is stopped before its stream is closed and the file sent again.
+                            cts.Cancel();
                             throw new Exception(exp);
                         }
 
                         // A stop request after the transfer returns false before the size check,
                         // so the source file is kept.
                         if (this.Cancel) return false;
+                        // A failed transfer throws here, into the error handling below.
+                        await t;
 
                         long a = write;
                         var fileSize =  await ds.GetFileSizeAsync(drivePathFileName);
@@ -615,6 +642,7 @@ namespace valrevan.WebCam
                     }
 
                     ServiceFunctions.LogWriteLine("UploadFileToDriveAsync Successfull, " + pathFileName + " wrote: " + write.ToString() + "Bytes");
+                    uploaded = true;
                     try
                     {
                         if (deleteSrcFileIfSuccessfull)
@@ -642,7 +670,7 @@ namespace valrevan.WebCam
 
 
                 // These checks also run after a successful upload. In that case the method reports
-                // a quota error and returns false even though the file was sent and may already be
+                // a quota error and still returns true, as the file was sent and may already be
                 // deleted.
                 if (Instance.FreeSpace < (ulong)100 * 1024 * 1024)
                 {
@@ -663,7 +691,7 @@ namespace valrevan.WebCam
                 ServiceFunctions.LogWriteLine("UploadFileToDriveAsync UploadError:" + e?.Message);
                 // The stored message is sent again only when it differs. This avoids resending the
                 // device info for every repeated error.
-                if (App.Instance.MyDeviceInfo.errorMsg != "UploadError##")
+                if (App.Instance.MyDeviceInfo.errorMsg != "UploadError##" + e?.Message)
                 {
                     App.Instance.MyDeviceInfo.errorMsg = "UploadError##" + e?.Message;
                     App.Instance.SendMyDeviceInfoAndSaveLocal();
@@ -672,7 +700,7 @@ namespace valrevan.WebCam
             catch (DropboxException e)
             {
                 ServiceFunctions.LogWriteLine("UploadFileToDriveAsync DropboxException:" + e?.Message);
-                if (App.Instance.MyDeviceInfo.errorMsg != "UploadError##")
+                if (App.Instance.MyDeviceInfo.errorMsg != "UploadError##" + e?.Message)
                 {
                     App.Instance.MyDeviceInfo.errorMsg = "UploadError##" + e?.Message;
                     App.Instance.SendMyDeviceInfoAndSaveLocal();
@@ -699,13 +727,13 @@ namespace valrevan.WebCam
             catch (System.Exception e)
             {
                 ServiceFunctions.LogWriteLine("UploadFileToDriveAsync Exception:" + e?.Message);
-                if (App.Instance.MyDeviceInfo.errorMsg != "UploadError##")
+                if (App.Instance.MyDeviceInfo.errorMsg != "UploadError##" + e?.Message)
                 {
                     App.Instance.MyDeviceInfo.errorMsg = "UploadError##" + e?.Message;
                     App.Instance.SendMyDeviceInfoAndSaveLocal();
                 }
             }
-            return false;
+            return uploaded;
         }
 
     }

@@ -219,9 +219,12 @@ namespace valrevan.WebCam
         {
             var context = await http.GetContextAsync();
 
-            // We only care about request to RedirectUri endpoint.
+            // We only care about request to RedirectUri endpoint; other requests (such as the page
+            // icon) are answered Not Found so the browser does not wait on them.
             while (context.Request.Url.AbsolutePath != RedirectUri.AbsolutePath)
             {
+                context.Response.StatusCode = 404;
+                context.Response.Close();
                 context = await http.GetContextAsync();
             }
 
@@ -240,9 +243,12 @@ namespace valrevan.WebCam
         {
             var context = await http.GetContextAsync();
 
-            // We only care about request to JSRedirectUri endpoint.
+            // We only care about request to JSRedirectUri endpoint; other requests are answered
+            // Not Found.
             while (context.Request.Url.AbsolutePath != JSRedirectUri.AbsolutePath)
             {
+                context.Response.StatusCode = 404;
+                context.Response.Close();
                 context = await http.GetContextAsync();
             }
 
@@ -485,15 +491,18 @@ namespace valrevan.WebCam
                 string email = full.Email;
                 IsConnected = true;
                 var usage = await Client.Users.GetSpaceUsageAsync();
-                // Only individual allocations are read. Used can exceed Allocated, and because the
-                // values are unsigned the subtraction is guarded so it cannot wrap around.
-                if (usage.Allocation.AsIndividual.Value.Allocated < usage.Used)
+                // An individual account has its own allocation; a team member's account shares the
+                // team's, used by the whole team. Used can exceed Allocated, and because the values
+                // are unsigned the subtraction is guarded so it cannot wrap around.
+                ulong allocated = usage.Allocation.IsTeam ? usage.Allocation.AsTeam.Value.Allocated : usage.Allocation.AsIndividual.Value.Allocated;
+                ulong used = usage.Allocation.IsTeam ? usage.Allocation.AsTeam.Value.Used : usage.Used;
+                if (allocated < used)
                 {
                     FreeSpace = 0;
                 }
                 else
                 {
-                    FreeSpace = (usage.Allocation.AsIndividual.Value.Allocated - usage.Used);
+                    FreeSpace = (allocated - used);
                 }
 
                 return email;
@@ -509,11 +518,11 @@ namespace valrevan.WebCam
 
         public async Task<bool> FolderExistsAsync(string folder)
         {
-            // Lists only the root and compares names case-sensitively.
+            // Lists only the root and compares names ignoring case, as Dropbox does.
             var itemList = await Client.Files.ListFolderAsync(string.Empty, false, false, false, false, true);
             foreach (var entry in itemList?.Entries)
             {
-                if (entry.IsFolder && !entry.IsDeleted && entry.Name == folder)
+                if (entry.IsFolder && !entry.IsDeleted && string.Equals(entry.Name, folder, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
@@ -625,7 +634,8 @@ namespace valrevan.WebCam
 
                         if (idx == numChunks - 1)
                         {
-                            var finishResult = await Client.Files.UploadSessionFinishAsync(cursor, new CommitInfo(path), memStream);
+                            // Overwrite, as the plain upload does: a file already at the path is replaced.
+                            var finishResult = await Client.Files.UploadSessionFinishAsync(cursor, new CommitInfo(path, WriteMode.Overwrite.Instance, false, DateTime.Now), memStream);
                             ServiceFunctions.LogWriteLine("ChunkUploadAsync UploadSessionFinishAsync " + finishResult.PathDisplay);
                         }
                         else
