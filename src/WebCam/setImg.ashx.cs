@@ -7,18 +7,15 @@ namespace webcam
     {
         public void ProcessRequest(HttpContext context)
         {
-            var stream = context.Request.InputStream;
-            using (System.Drawing.Image gContent = System.Drawing.Image.FromStream(stream))
-            using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(gContent))
+            using (System.Drawing.Image image = System.Drawing.Image.FromStream(context.Request.InputStream))
+            using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(image))
             {
                 // Name is local time down to ten-thousandths of a second and a unique suffix, so two requests in the
                 // same tick get different names.
-                string strPath = DateTime.Now.ToString("yyyyMMddHHmmssffff") + "_" + Guid.NewGuid().ToString("N") + ".jpg";
-                string drawPath = context.Server.MapPath("~/Uploads/" + strPath);
-                bmp.Save(drawPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                string strFileName = DateTime.Now.ToString("yyyyMMddHHmmssffff") + "_" + Guid.NewGuid().ToString("N") + ".jpg";
+                bmp.Save(context.Server.MapPath("~/Uploads/" + strFileName), System.Drawing.Imaging.ImageFormat.Jpeg);
                 // Returned without a leading slash, so the page resolves it relative to its own URL.
-                string imgPath = "Uploads/" + strPath;
-                context.Response.Write(imgPath);
+                context.Response.Write("Uploads/" + strFileName);
             }
         }
         /// <summary>
