@@ -47,7 +47,7 @@ namespace WebCam
                 {
                     //grayscale
                     int bw = (306 * ((wbm.Pixels[i] >> 16) & 0xFF) + 601 * ((wbm.Pixels[i] >> 8) & 0xFF) + 117 * ((wbm.Pixels[i]) & 0xFF)) >> 10;
-                    blackwhite[i] = unchecked((int)0xFF000000 | (bw << 16 & 0xffffff) | (bw << 8 & 0xffff) | (bw & 0xff));
+                    blackwhite[i] = unchecked(black | (bw << 16 & 0xffffff) | (bw << 8 & 0xffff) | (bw & 0xff));
                 }
                 else
                 {

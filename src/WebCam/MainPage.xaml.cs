@@ -388,7 +388,7 @@ namespace WebCam {
           foreach (int i in temp.Pixels) {
             // Each int is written little-endian, so a pixel is stored as B, G, R, A, which matches
             // 32-bit BMP order.
-            fileWriter.Write((Int32)i);
+            fileWriter.Write(i);
           }
         }
       } 

@@ -73,7 +73,7 @@ namespace WebCam
                     // colour: a trail that fades by 10% each frame.
                     wbm.Pixels[i] = unchecked((int)0xFF000000);
                     wbm.Pixels[i] =
-                        ((int)(wbm.Pixels[i] >> 24 & 0xFF) << 24) |
+                        ((wbm.Pixels[i] >> 24 & 0xFF) << 24) |
                         (byte)((wbm.Pixels[i] >> 16 & 0xFF) * 0.1 + (blur[i] >> 16 & 0xFF) * 0.9) << 16 |
                         (byte)((wbm.Pixels[i] >> 8 & 0xFF) * 0.1 + (blur[i] >> 8 & 0xFF) * 0.9) << 8 |
                         (byte)((wbm.Pixels[i] & 0xFF) * 0.1 + (blur[i] & 0xFF) * 0.9);

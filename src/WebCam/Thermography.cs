@@ -51,7 +51,7 @@ namespace WebCam
 
                 // The masks keep each channel in its own byte before they are ORed under the
                 // opaque alpha.
-                thermoColor[i] = unchecked((int)black | (R << 16 & 0xffffff) | (G << 8 & 0xffff) | (B & 0xff));
+                thermoColor[i] = unchecked(black | (R << 16 & 0xffffff) | (G << 8 & 0xffff) | (B & 0xff));
             }
 
             ther_width = (int)(wbm.PixelWidth * scale);
@@ -116,7 +116,7 @@ namespace WebCam
                         // Even rows are averaged with black, halving each channel to draw dark
                         // scanlines; alpha is kept.
                         wbm.Pixels[index] =
-                            ((int)(wbm.Pixels[index] >> 24 & 0xFF) << 24) |
+                            ((wbm.Pixels[index] >> 24 & 0xFF) << 24) |
                             (byte)((wbm.Pixels[index] >> 16 & 0xFF) * 0.5 + (black >> 16 & 0xFF) * 0.5) << 16 |
                             (byte)((wbm.Pixels[index] >> 8 & 0xFF) * 0.5 + (black >> 8 & 0xFF) * 0.5) << 8 |
                             (byte)((wbm.Pixels[index] & 0xFF) * 0.5 + (black & 0xFF) * 0.5);
