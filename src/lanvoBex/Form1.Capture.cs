@@ -42,7 +42,7 @@ namespace lanvoBex
         }
 
         /// <summary>
-        /// Starts or stops a video recording. bUpdate false (du, at close) only stops it; true also
+        /// Starts or stops a video recording. bUpdate false (DisposeWindow, at close) only stops it; true also
         /// goes back to the preview and to the idle buttons.
         /// </summary>
         private void VideoCapture(bool bStart, bool bUpdate)
@@ -78,7 +78,7 @@ namespace lanvoBex
         }
 
         /// <summary>
-        /// Only the running recording's button stays enabled, so du and timer1_Tick can tell video
+        /// Only the running recording's button stays enabled, so DisposeWindow and timer1_Tick can tell video
         /// from sound; the time limit setting (0 = none) is taken for timer1_Tick.
         /// </summary>
         private void CaptureStarted(int Obj)

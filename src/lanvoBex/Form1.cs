@@ -219,7 +219,7 @@ namespace lanvoBex
         /// <summary>
         /// DisposeWindow
         /// </summary>
-        private void du()
+        private void DisposeWindow()
         {
             // Which recording is running is read from which button is still enabled: an enabled
             // video button means video, otherwise sound. Recording is stopped, or else the
@@ -313,7 +313,7 @@ namespace lanvoBex
                     {
                         int result = Module1.iecDeviceChange((uint)m.WParam.ToInt32(), m.LParam.ToInt32());
                         // Losing the capture device stops a running recording, choosing video or
-                        // sound the same way as du, and audio is re-detected.
+                        // sound the same way as DisposeWindow, and audio is re-detected.
                         if (result == IEC_DELETE_CAP_DEVICE)
                         {
                             // current device lost
@@ -861,13 +861,13 @@ namespace lanvoBex
 
         protected override void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
         {
-            // du runs only on explicit disposal; base.Dispose is called in the finally block so it
-            // runs even if du throws.
+            // DisposeWindow runs only on explicit disposal; base.Dispose is called in the finally block so it
+            // runs even if DisposeWindow throws.
             if (disposing == true)
             {
                 try
                 {
-                    du();
+                    DisposeWindow();
                 }
                 finally
                 {

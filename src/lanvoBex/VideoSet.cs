@@ -80,7 +80,7 @@ namespace lanvoBex
 			{
 				// 初期化失敗の場合は、すべてのリソースを破棄
 				if( !bRet ) {
-					// Calls the base implementation directly, so dv in this class's override does
+					// Calls the base implementation directly, so DisposeWindow in this class's override does
 					// not run on this path.
 					base.Dispose(true);  
 				} 
@@ -92,7 +92,7 @@ namespace lanvoBex
 		/// <summary>
 		/// Clean up any resources being used.
 		/// </summary>
-		private void dv()
+		private void DisposeWindow()
 		{
 			if( components != null )
 				components.Dispose();
@@ -626,10 +626,10 @@ namespace lanvoBex
         {
             if (disposing)
             {
-                // The finally block makes sure the base form is disposed even if dv throws.
+                // The finally block makes sure the base form is disposed even if DisposeWindow throws.
                 try
                 {
-                    dv();
+                    DisposeWindow();
                 }
                 finally
                 {
