@@ -597,8 +597,8 @@ namespace lanvoBex
         {
             // Reading Handle forces the window handle to exist before iecInit, which gets both it
             // and the preview panel's handle.
-            IntPtr m_hWnd = this.Handle;
-            if (!Module1.iecInit(pnlView.Handle, m_hWnd))
+            IntPtr hWnd = this.Handle;
+            if (!Module1.iecInit(pnlView.Handle, hWnd))
             {
                 // If iecInit fails, the form closes at once and FitWindowSize and DetectAudio are
                 // skipped.
