@@ -255,7 +255,7 @@ namespace lanvoBex
 
             if (m_dlgQuick != null)
             {
-                ((IDisposable)m_dlgQuick).Dispose();
+                m_dlgQuick.Dispose();
             }
         }
 
@@ -859,7 +859,7 @@ namespace lanvoBex
             ObjectEnable(1 | 2 | 4 | 8 | 0x010 | 0x040);
         }
 
-        protected override void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+        protected override void Dispose(bool disposing)
         {
             // DisposeWindow runs only on explicit disposal; base.Dispose is called in the finally block so it
             // runs even if DisposeWindow throws.
