@@ -221,9 +221,9 @@ internal class Module1
     /// </summary>
     internal static ushort GetLangID()
     {
-        UInt16 s = GetSystemDefaultLangID();
+        UInt16 wLangID = GetSystemDefaultLangID();
 
-        switch (s)
+        switch (wLangID)
         {
             case 1028:	//chinese
             case 3076:
