@@ -9,8 +9,8 @@ using System.Windows.Forms;
 using System.Drawing;
 
 /// <summary>
-/// Holds the native imports for the capture library and the startup entry point. Every import uses
-/// the cdecl convention, so the caller cleans the stack.
+/// Holds the native imports for the capture library and the startup entry point. Every import but
+/// OutputDebugString uses the cdecl convention, so the caller cleans the stack.
 /// </summary>
 internal class Module1
 {
