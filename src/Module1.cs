@@ -1,10 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
-using System.DirectoryServices;
 using System.Runtime.CompilerServices;
 using System.Security;
-using Microsoft.VisualC;
 using System.Windows.Forms;
 using System.Drawing;
 
