@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Security;
 using System.Windows.Forms;
 using System.Drawing;
@@ -12,12 +11,6 @@ using System.Drawing;
 /// </summary>
 internal class Module1
 {
-    /// <summary>
-    /// The attribute keeps this static field at one fixed address for the lifetime of the process.
-    /// </summary>
-    [FixedAddressValueType]
-    internal static Boolean g_bFixedWin;
-
     [DllImport("iecCam.dll",
         EntryPoint = "iecSetBlendFont",
         CallingConvention = CallingConvention.Cdecl,
