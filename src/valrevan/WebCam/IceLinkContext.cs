@@ -203,7 +203,7 @@ namespace valrevan.WebCam
                 if (!EnableAudioSend && !EnableVideoSend)
                 {
                     ILLayoutManager = new IceLinkLayoutManager(alContainer);
-                    return Promise<LocalMedia>.ResolveNow<LocalMedia>((LocalMedia)null);
+                    return Promise<LocalMedia>.ResolveNow<LocalMedia>(null);
                 }
 
                 View fmLocalPreview = null;
@@ -477,7 +477,7 @@ namespace valrevan.WebCam
 
                         // This maps a 0–1 fraction onto the 1..max zoom range, e.g. 0.5 with max 4
                         // gives 2.5. If the max comes back -1, the result drops below 1.
-                        return (float)(zoomPercent * ((float)Instance.GetCameraMaxZoom() - 1.0f)) + 1.0f;
+                        return (float)(zoomPercent * (Instance.GetCameraMaxZoom() - 1.0f)) + 1.0f;
                     }
                     else
                     {
@@ -511,8 +511,7 @@ namespace valrevan.WebCam
                     {
                         IList<int> list = p.ZoomRatios;
                         // ZoomRatios are in hundredths, so a ratio of 400 at MaxZoom means 4x.
-                        int zoom = (int)list[p.MaxZoom];
-                        float zoomMax = (float)zoom;
+                        float zoomMax = list[p.MaxZoom];
                         zoomMax = zoomMax / 100.0f;
                         return zoomMax;
                     }
@@ -628,7 +627,7 @@ namespace valrevan.WebCam
                 }
                 else
                 {
-                    return Promise<LocalMedia>.ResolveNow<LocalMedia>((LocalMedia)null);
+                    return Promise<LocalMedia>.ResolveNow<LocalMedia>(null);
                 }
             }).Then((LocalMedia o) => {
                 if (doLayoutManager)
@@ -996,9 +995,7 @@ namespace valrevan.WebCam
             {
                 return;
             }
-            Resolution resolution = null;
-
-            resolution = App.Instance.MyDeviceInfo.selectedResolution;
+            Resolution resolution = App.Instance.MyDeviceInfo.selectedResolution;
             
             startCamera = true;
             
@@ -1022,12 +1019,12 @@ namespace valrevan.WebCam
                         return null;
                 }, ex =>
                 {
-                    ServiceFunctions.LogWriteLine("Error: Could not start local media.".ToString() + ex);
+                    ServiceFunctions.LogWriteLine("Error: Could not start local media." + ex);
                     // A failed start must not keep later starts out.
                     startCamera = false;
                 }).Fail(ex =>
                 {
-                    ServiceFunctions.LogWriteLine("Error: Could not join conference.".ToString() + ex);
+                    ServiceFunctions.LogWriteLine("Error: Could not join conference." + ex);
                 });
         }
         internal void StopCameraAndLeave(bool doLayoutManager)
