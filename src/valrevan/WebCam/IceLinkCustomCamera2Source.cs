@@ -178,7 +178,7 @@ namespace valrevan.WebCam
 
                 for (int i = 0; i < ids.Length; i++)
                 {
-                    string lColor = (string)((int)cameraManager.GetCameraCharacteristics(ids[i]).Get(CameraCharacteristics.LensFacing)).ToString();
+                    string lColor = ((int)cameraManager.GetCameraCharacteristics(ids[i]).Get(CameraCharacteristics.LensFacing)).ToString();
                     if (lColor == "1")
                     {
                         return sourceInputFromCameraInfo(ids[i], i);
@@ -590,9 +590,9 @@ namespace valrevan.WebCam
                             vBufferPlanarFull = DataBuffer.Allocate(vBufferSize);
                             lastYBufferSize = yBufferSize;
 
-                            yBufferByteTemp = new byte[(int)yBuffer.Remaining()];
-                            vBufferByteTemp = new byte[(int)vBuffer.Remaining()];
-                            uBufferByteTemp = new byte[(int)uBuffer.Remaining()];
+                            yBufferByteTemp = new byte[yBuffer.Remaining()];
+                            vBufferByteTemp = new byte[vBuffer.Remaining()];
+                            uBufferByteTemp = new byte[uBuffer.Remaining()];
                         }
 
                         try
@@ -616,7 +616,7 @@ namespace valrevan.WebCam
 
                                     for (int i = 0; i < height; i++)
                                     {
-                                        System.Buffer.MemoryCopy((void*)(srcPtr2 + src_index), (void*)(dstPtr + dst_index), width, width);
+                                        System.Buffer.MemoryCopy(srcPtr2 + src_index, dstPtr + dst_index, width, width);
 
                                         src_index += yRowStride;
                                         dst_index += width;
@@ -685,13 +685,13 @@ namespace valrevan.WebCam
                                     dstDB[0] = DataBuffer.Allocate(size);
                                     // The chroma planes are given half of the luma size, which is
                                     // more than the quarter that I420 needs for each plane.
-                                    dstDB[1] = DataBuffer.Allocate((int)size / 2);
-                                    dstDB[2] = DataBuffer.Allocate((int)size / 2);
+                                    dstDB[1] = DataBuffer.Allocate(size / 2);
+                                    dstDB[2] = DataBuffer.Allocate(size / 2);
                                 }
 
                                 VideoBuffer buffer = new VideoBuffer(dst_w, dst_h, dstDB, VideoFormat.I420);
                                 buffer.Strides = new int[] { dst_w, dst_w / 2, dst_w / 2 };
-                                buffer.Orientation = (int)orientation;
+                                buffer.Orientation = orientation;
 
                                 long t5 = sw2.ElapsedMilliseconds;
 
@@ -1046,7 +1046,7 @@ namespace valrevan.WebCam
         {
             try
             {
-                this.Config = new VideoConfig(selectedSize.Width, selectedSize.Height, (double)this.TargetFrameRate);
+                this.Config = new VideoConfig(selectedSize.Width, selectedSize.Height, this.TargetFrameRate);
 
                 // The reader uses the full sensor-aspect size, not the selected size, so that
                 // frames can be cropped for zoom. It holds up to 3 images.
@@ -1083,11 +1083,11 @@ namespace valrevan.WebCam
                             _captureRequestBuilder.AddTarget(videoBufferImageReader.Surface);
                             _captureRequestBuilder.AddTarget(previewSurface);
 
-                            _captureRequestBuilder.Set(CaptureRequest.NoiseReductionMode, (Java.Lang.Object)(int)NoiseReductionMode.HighQuality);
-                            _captureRequestBuilder.Set(CaptureRequest.ControlMode, (Java.Lang.Object)(int)ControlMode.Auto);
-                            _captureRequestBuilder.Set(CaptureRequest.ControlAfMode, (Java.Lang.Object)(int)ControlAFMode.ContinuousPicture);
-                            _captureRequestBuilder.Set(CaptureRequest.ControlAeMode, (Java.Lang.Object)(int)ControlAEMode.On);
-                            _captureRequestBuilder.Set(CaptureRequest.ControlAeAntibandingMode, (Java.Lang.Object)(int)ControlAEAntibandingMode.Auto);
+                            _captureRequestBuilder.Set(CaptureRequest.NoiseReductionMode, (int)NoiseReductionMode.HighQuality);
+                            _captureRequestBuilder.Set(CaptureRequest.ControlMode, (int)ControlMode.Auto);
+                            _captureRequestBuilder.Set(CaptureRequest.ControlAfMode, (int)ControlAFMode.ContinuousPicture);
+                            _captureRequestBuilder.Set(CaptureRequest.ControlAeMode, (int)ControlAEMode.On);
+                            _captureRequestBuilder.Set(CaptureRequest.ControlAeAntibandingMode, (int)ControlAEAntibandingMode.Auto);
                             
                             // Use the first available FPS range starting at 20 FPS or more.
                             foreach (Java.Lang.Object fps in (Java.Lang.Object[])cameraManager.GetCameraCharacteristics(cameraId).Get(CameraCharacteristics.ControlAeAvailableTargetFpsRanges))
@@ -1136,7 +1136,7 @@ namespace valrevan.WebCam
         /// </summary>
         public bool SetControlAeExposureCompensation(int controlAeExposureCompensation)
         {
-            _captureRequestBuilder.Set(CaptureRequest.ControlAeExposureCompensation, (Java.Lang.Object)controlAeExposureCompensation);
+            _captureRequestBuilder.Set(CaptureRequest.ControlAeExposureCompensation, controlAeExposureCompensation);
             CaptureRequest request = _captureRequestBuilder.Build();
             cameraCaptureSession.SetRepeatingRequest(request, capCB, backgroundCameraHandler);
 
