@@ -148,8 +148,7 @@ namespace valrevan.WebCam
         /// </summary>
         private static SourceInput SourceInputFromCameraInfo(Camera.CameraInfo cameraInfo, int index)
         {
-            var type = cameraInfo.Facing == CameraFacing.Front ? "Front-Facing Camera" : "Back-Facing Camera";
-            var name = type;
+            var name = cameraInfo.Facing == CameraFacing.Front ? "Front-Facing Camera" : "Back-Facing Camera";
             return new SourceInput(index.ToString(), name);
         }
 
@@ -358,8 +357,8 @@ namespace valrevan.WebCam
                     {
                         // Ranges are in thousandths of a frame per second. For target 15000,
                         // [15000, 30000] scores 15000 and [7000, 15000] scores 8000.
-                        var diffStart = (int)Math.Abs(fpsRange[0] - (targetFrameRate * 1000));
-                        var diffEnd = (int)Math.Abs(fpsRange[1] - (targetFrameRate * 1000));
+                        var diffStart = Math.Abs(fpsRange[0] - (targetFrameRate * 1000));
+                        var diffEnd = Math.Abs(fpsRange[1] - (targetFrameRate * 1000));
                         var total = diffStart + diffEnd;
                         if (closestPreviewFpsRange == -1 || total < closestPreviewFpsRange)
                         {
