@@ -153,8 +153,8 @@ namespace valrevan.WebCam
                 {
                     // LensFacing 0 is the front lens, 1 is the back lens and 2 is an external
                     // camera. The first match in id order is returned.
-                    int lColor = (int)cameraManager.GetCameraCharacteristics(ids[i]).Get(CameraCharacteristics.LensFacing);
-                    if (lColor == 0)
+                    int lensFacing = (int)cameraManager.GetCameraCharacteristics(ids[i]).Get(CameraCharacteristics.LensFacing);
+                    if (lensFacing == 0)
                     {
                         return sourceInputFromCameraInfo(ids[i], i);
                     }
@@ -178,8 +178,8 @@ namespace valrevan.WebCam
 
                 for (int i = 0; i < ids.Length; i++)
                 {
-                    string lColor = ((int)cameraManager.GetCameraCharacteristics(ids[i]).Get(CameraCharacteristics.LensFacing)).ToString();
-                    if (lColor == "1")
+                    string lensFacing = ((int)cameraManager.GetCameraCharacteristics(ids[i]).Get(CameraCharacteristics.LensFacing)).ToString();
+                    if (lensFacing == "1")
                     {
                         return sourceInputFromCameraInfo(ids[i], i);
                     }
@@ -204,8 +204,8 @@ namespace valrevan.WebCam
 
                 for (int i = 0; i < ids.Length; i++)
                 {
-                    int lColor = (int)cameraManager.GetCameraCharacteristics(ids[i]).Get(CameraCharacteristics.LensFacing);
-                    if (lColor == 2)
+                    int lensFacing = (int)cameraManager.GetCameraCharacteristics(ids[i]).Get(CameraCharacteristics.LensFacing);
+                    if (lensFacing == 2)
                     {
                         return sourceInputFromCameraInfo(ids[i], i);
                     }
