@@ -146,9 +146,9 @@ namespace valrevan.WebCam
 
         protected override void DoProcessFrame(VideoFrame frame, VideoBuffer inputBuffer)
         {
-            long n = ServiceFunctions.GetSystemClock();
-            ServiceFunctions.LogTxtFileWriteLine("OpenGL DoProcessFrame " + (n - lastTime).ToString());
-            lastTime = n;
+            long now = ServiceFunctions.GetSystemClock();
+            ServiceFunctions.LogTxtFileWriteLine("OpenGL DoProcessFrame " + (now - lastTime).ToString());
+            lastTime = now;
             base.DoProcessFrame(frame, inputBuffer);
         }
 

@@ -113,13 +113,13 @@ namespace valrevan.WebCam
         public void OnSurfaceCreated(IGL10 gl, Javax.Microedition.Khronos.Egl.EGLConfig config)
         {
             LoadShaders();
-            int[] v = new int[3];
+            int[] textures = new int[3];
 
             GLES20.GlEnable(GLES20.GlTexture2d);
-            GLES20.GlGenTextures(3, v, 0);
-            this.yTexture = v[0];
-            this.uTexture = v[1];
-            this.vTexture = v[2];
+            GLES20.GlGenTextures(3, textures, 0);
+            this.yTexture = textures[0];
+            this.uTexture = textures[1];
+            this.vTexture = textures[2];
 
             GLES20.GlUseProgram(this.program);
 
@@ -134,7 +134,7 @@ namespace valrevan.WebCam
         {
             System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
             sw.Start();
-            IceLinkCustomOpenGLState iceLinkCustomOpenGLState1 = null;
+            IceLinkCustomOpenGLState finishedState = null;
             // Render copies into the states under the same lock, so a redraw the system asks for
             // meanwhile neither draws nor swaps a half-written frame.
             lock (iceLinkCustomOpenGLState)
@@ -143,19 +143,19 @@ namespace valrevan.WebCam
                 if (iceLinkCustomOpenGLState[0] == null) return;
                 // The state whose DoUse is false holds the finished frame. The state with DoUse true
                 // is the one Render fills next.
-                if (!iceLinkCustomOpenGLState[0].DoUse) iceLinkCustomOpenGLState1 = iceLinkCustomOpenGLState[1];
-                if (!iceLinkCustomOpenGLState[1].DoUse) iceLinkCustomOpenGLState1 = iceLinkCustomOpenGLState[0];
+                if (!iceLinkCustomOpenGLState[0].DoUse) finishedState = iceLinkCustomOpenGLState[1];
+                if (!iceLinkCustomOpenGLState[1].DoUse) finishedState = iceLinkCustomOpenGLState[0];
                 GLES20.GlClear(GLES20.GlColorBufferBit);
 
-                if (iceLinkCustomOpenGLState1 != null)
+                if (finishedState != null)
                 {
-                    int width = iceLinkCustomOpenGLState1.Width;
-                    int height = iceLinkCustomOpenGLState1.Height;
-                    var lastYDataBuffer = iceLinkCustomOpenGLState1.yBuffer;
+                    int width = finishedState.Width;
+                    int height = finishedState.Height;
+                    var lastYDataBuffer = finishedState.yBuffer;
 
-                    var lastUDataBuffer = iceLinkCustomOpenGLState1.uBuffer;
+                    var lastUDataBuffer = finishedState.uBuffer;
 
-                    var lastVDataBuffer = iceLinkCustomOpenGLState1.vBuffer;
+                    var lastVDataBuffer = finishedState.vBuffer;
                     if (buffersInitialized)
                     {
                         if (this.bufferWidth != width || this.bufferHeight != height)
@@ -505,11 +505,11 @@ namespace valrevan.WebCam
         /// </summary>
         public void Render(VideoBuffer buffer)
         {
-                long n = ServiceFunctions.GetSystemClock();
+                long now = ServiceFunctions.GetSystemClock();
             // While a draw is still pending, the frame is dropped instead of queued.
             if (RenderRequested)
                 {
-                    Log.Warn("OpenGL cannot keep up. Dropping Frame." + n.ToString());
+                    Log.Warn("OpenGL cannot keep up. Dropping Frame." + now.ToString());
                     return;
                 }
             RenderRequested = true;
