@@ -90,7 +90,7 @@ namespace valrevan.WebCam {
             for (i = 1; i < A_TBL; i++) {
                 // Per-sample smoothing coefficient for a time constant of i/256 seconds. Example
                 // at 48 kHz, i = 128: exp(-1/24000) ≈ 0.99996.
-                p_sys.pf_as[i] = (double)Math.Exp((double)-1 / (f_sample_rate * i / A_TBL));
+                p_sys.pf_as[i] = Math.Exp((double)-1 / (f_sample_rate * i / A_TBL));
             }
 
             f_lookahead = delay * f_sample_rate;
@@ -306,7 +306,7 @@ namespace valrevan.WebCam {
             }
 
             for (int i = 0; i < DB_TABLE_SIZE; i++) {
-                pf_db_data[i] = (double)(20 * Math.Log10((LIN_MAX - LIN_MIN) * i / DB_TABLE_SIZE + LIN_MIN));
+                pf_db_data[i] = 20 * Math.Log10((LIN_MAX - LIN_MIN) * i / DB_TABLE_SIZE + LIN_MIN);
             }
         }
 
@@ -399,7 +399,7 @@ namespace valrevan.WebCam {
                 p_r.f_sum = 0;
             }
             p_r.pf_buf[p_r.i_pos] = f_x;
-            p_r.i_pos = (uint)(p_r.i_pos + 1) % p_r.i_count;
+            p_r.i_pos = (p_r.i_pos + 1) % p_r.i_count;
             return Math.Sqrt(p_r.f_sum / p_r.i_count);
         }
         private static void BufferProcess(float[] pf_buf, int bufIndex, int i_channels, double f_gain, double f_mug, lookahead p_la) {
@@ -416,7 +416,7 @@ namespace valrevan.WebCam {
                     p_la.p_buf[p_la.i_pos].pf_vals[i] = f;
                 }
 
-                p_la.i_pos = (uint)((p_la.i_pos + 1) % p_la.i_count);
+                p_la.i_pos = (p_la.i_pos + 1) % p_la.i_count;
             } catch (Exception e) {
                 ServiceFunctions.LogWriteLine(e.Message);
                 throw e;
