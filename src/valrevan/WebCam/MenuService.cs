@@ -114,10 +114,10 @@ namespace valrevan.WebCam
 
         public void OpenMenu()
         {
-            SetMenuListViewItemSource();
+            ShowMenuFadingIn();
         }
 
-        private void SetMenuListViewItemSource()
+        private void ShowMenuFadingIn()
         {
             if (menuTimer == null)
             {
