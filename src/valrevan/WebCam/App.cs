@@ -920,23 +920,23 @@ namespace valrevan.WebCam
                     }
                     else
                     {
-                        var myDrive = (newDi.drive == DriveEnum.NS) ? DriveEnum.DropBox : newDi.drive;
-                        var deviceDrive = (MyDeviceInfo.drive == DriveEnum.NS) ? DriveEnum.DropBox : MyDeviceInfo.drive;
+                        var newDrive = (newDi.drive == DriveEnum.NS) ? DriveEnum.DropBox : newDi.drive;
+                        var myDrive = (MyDeviceInfo.drive == DriveEnum.NS) ? DriveEnum.DropBox : MyDeviceInfo.drive;
 
-                        if (myDrive != deviceDrive)
+                        if (newDrive != myDrive)
                         {
                             string myDeviceDrive = "";
-                            string deviceDrive2 = "";
+                            string newDeviceDrive = "";
 
-                            if (deviceDrive == DriveEnum.DropBox)
+                            if (myDrive == DriveEnum.DropBox)
                                 myDeviceDrive = "DropBox";
                             else
                                 myDeviceDrive = "Google drive";
 
-                            if (myDrive == DriveEnum.DropBox)
-                                deviceDrive2 = "DropBox";
+                            if (newDrive == DriveEnum.DropBox)
+                                newDeviceDrive = "DropBox";
                             else
-                                deviceDrive2 = "Google drive";
+                                newDeviceDrive = "Google drive";
 
                             Device.BeginInvokeOnMainThread(async () =>
                             {
@@ -945,7 +945,7 @@ namespace valrevan.WebCam
                                     msgBoxOpen = true;
                                     await ServiceFunctions.MsgBoxAsync(
                                         Instance.GetTranslation("msgBoxNotTheSameStorageServiceTitle"), 
-                                        Instance.GetTranslation("msgBoxNotTheSameStorageService", myDeviceDrive, newDi.name, deviceDrive2), 
+                                        Instance.GetTranslation("msgBoxNotTheSameStorageService", myDeviceDrive, newDi.name, newDeviceDrive), 
                                         "OK", ""
                                     );
                                     msgBoxOpen = false;
