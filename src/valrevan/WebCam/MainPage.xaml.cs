@@ -74,13 +74,13 @@ namespace valrevan.WebCam {
 			// method.
 			optDriveSetFromCode = true;
 
-			int selectedDrive;
-			ServiceFunctionsDroid.GetSetting("CompatVersion", out selectedDrive);
+			int compatVersion;
+			ServiceFunctionsDroid.GetSetting("CompatVersion", out compatVersion);
 
 			// A stored CompatVersion below 13 forces the drive to DropBox; -1 is treated as no
 			// stored value and leaves the drive unchanged.
-			if (selectedDrive != -1) {
-				if (selectedDrive < 13) {
+			if (compatVersion != -1) {
+				if (compatVersion < 13) {
 					App.Instance.MyDeviceInfo.drive = DriveEnum.DropBox;
 				}
 			}
