@@ -111,7 +111,7 @@ namespace valrevan.WebCam
             {
                 // Encoding runs at lowest thread priority so that it doesn't starve recording and
                 // the UI.
-                int currentPrority = (int) Android.OS.Process.GetThreadPriority(Android.OS.Process.MyTid());
+                ThreadPriority currentPrority = Android.OS.Process.GetThreadPriority(Android.OS.Process.MyTid());
                 if (Android.OS.Process.GetThreadPriority(Android.OS.Process.MyTid()) != ThreadPriority.Lowest)
                 {
                     Android.OS.Process.SetThreadPriority(ThreadPriority.Lowest);
@@ -198,8 +198,7 @@ namespace valrevan.WebCam
                             long destFileLength = -1;
                             if (File.Exists(destPathFileName))
                             {
-                                var fi = new FileInfo(destPathFileName);
-                                destFileLength = fi.Length;
+                                destFileLength = new FileInfo(destPathFileName).Length;
                             }
 
                             ServiceFunctions.LogWriteLine("TranscodeAsync main end, destPathFileName: " + destPathFileName + ", ret:" + ret.ToString() + ", filesize: " + destFileLength.ToString() + "\n");
@@ -230,7 +229,7 @@ namespace valrevan.WebCam
                 finally
                 {
                     // The pool thread gets its own priority back for the work that runs on it next.
-                    Android.OS.Process.SetThreadPriority((ThreadPriority)currentPrority);
+                    Android.OS.Process.SetThreadPriority(currentPrority);
                 }
             });
             return taskffMpeg;
