@@ -103,7 +103,7 @@ namespace valrevan.WebCam
         [DllImport("libffmpegandroid4.so", EntryPoint = "sigterm_handler")]
         static extern void sigterm_handler(int sig);
 
-        private int ii = 0;
+        private int retryCount = 0;
 
         public Task TranscodeAsync(string srcPathFileNameVideo, string srcPathFileNameAudio, string destPathFileName, int frameRate)
         {
@@ -124,20 +124,20 @@ namespace valrevan.WebCam
                         return;
                     }
 
-                    FileInfo fi1 = new FileInfo(srcPathFileNameVideo);
-                    ServiceFunctions.LogWriteLine("TranscodeAsync FileNameVideo FileInfo.Length = " + fi1.Length.ToString());
+                    FileInfo videoFileInfo = new FileInfo(srcPathFileNameVideo);
+                    ServiceFunctions.LogWriteLine("TranscodeAsync FileNameVideo FileInfo.Length = " + videoFileInfo.Length.ToString());
                     // Minimum input sizes of 10 KiB for video and 1 KiB for audio, plus 200 MiB of
                     // free memory, reject stub recordings before ffmpeg starts.
-                    if (fi1.Length < 10 * 1024)
+                    if (videoFileInfo.Length < 10 * 1024)
                     {
                         throw new System.Exception("TranscodeAsync. srcPathFileNameVideo < 10*1024");
                     }
 
-                    FileInfo fi3 = new FileInfo(srcPathFileNameAudio);
-                    ServiceFunctions.LogWriteLine("TranscodeAsync FileNameAudio FileInfo.Length = " + fi3.Length.ToString());
-                    if (fi3.Length < 1 * 1024)
+                    FileInfo audioFileInfo = new FileInfo(srcPathFileNameAudio);
+                    ServiceFunctions.LogWriteLine("TranscodeAsync FileNameAudio FileInfo.Length = " + audioFileInfo.Length.ToString());
+                    if (audioFileInfo.Length < 1 * 1024)
                     {
-                        throw new System.Exception("TranscodeAsync. srcPathFileNameAudio < 1024 fi3.Length = " + fi3.Length.ToString());
+                        throw new System.Exception("TranscodeAsync. srcPathFileNameAudio < 1024 fi3.Length = " + audioFileInfo.Length.ToString());
                     }
                     if (ServiceFunctions.FreeMemory() < 200L * 1024 * 1024)
                     {
@@ -181,7 +181,7 @@ namespace valrevan.WebCam
                             destFilePath
                          };
 
-                    ii = 0;
+                    retryCount = 0;
                     // When ffmpeg returns 0 but no output file exists, the run is tried exactly once
                     // more.
                     try
@@ -207,9 +207,9 @@ namespace valrevan.WebCam
                                 break;
                             }
 
-                            if (ii == 0)
+                            if (retryCount == 0)
                             {
-                                ii++;
+                                retryCount++;
                             }
                             else
                             {
