@@ -128,8 +128,7 @@ namespace valrevan.WebCam
             } else {
                 avgBrightnessPercent = ((IceLinkCustomCameraSource)IceLinkContext.Instance.LocalCameraMedia.VideoSource).AvgBrightnessPercent;
             }
-            bool nativeNightVisionYuvLight = App.Instance.VideoRecorderModelHolder.NightVisionYuvLight;
-            bool nightVisionYuvLight = nativeNightVisionYuvLight;
+            bool nightVisionYuvLight = App.Instance.VideoRecorderModelHolder.NightVisionYuvLight;
 
             switch (App.Instance.MyDeviceInfo.nightVision2)
             {
