@@ -15,7 +15,7 @@ namespace valrevan.WebCam
         byte[] bw1;
         byte[] bw2;
         bool bw1orbw2;
-        int counter2 = 0;
+        int warmUpCounter = 0;
         int counter = 0;
         volatile bool calculate = false;
         int triggerCounter;
@@ -183,7 +183,7 @@ namespace valrevan.WebCam
 
             App.Instance.VideoRecorderModelHolder.NightVisionYuvLight = nightVisionYuvLight;
 
-            // Together with counter2 this skips the first roughly 40 frames (4 × 10). After that,
+            // Together with warmUpCounter this skips the first roughly 40 frames (4 × 10). After that,
             // every 4th frame is analysed, which is about 160 ms at 40 ms per frame.
             counter++;
             if (counter < 4) //each frame ~40 msec
@@ -204,13 +204,13 @@ namespace valrevan.WebCam
             {
                 return;
             }
-            counter2++;
-            if (counter2 < 10) //each frame ~40 msec
+            warmUpCounter++;
+            if (warmUpCounter < 10) //each frame ~40 msec
             {
                 return;
             }
             // The counter is set far above 10 so this warm-up gate never blocks again.
-            counter2 = 100;
+            warmUpCounter = 100;
             calculate = true;
 
             int numpixel = width * height;
@@ -251,17 +251,17 @@ namespace valrevan.WebCam
                 // The frame is sampled on a grid of 320×240 points, whatever its size. The step
                 // uses integer division, so 1280×720 gives stepx 4 and stepy 3.
                 int sum = 0;
-                int blocksize2 = 320;
-                int blocksize = 240;
-                double stepx = width / blocksize2;
-                double stepy = height / blocksize;
+                int blocksizeX = 320;
+                int blocksizeY = 240;
+                double stepx = width / blocksizeX;
+                double stepy = height / blocksizeY;
 
                 fixed (byte* ptr1 = bw1)
                 fixed (byte* ptr2 = bw2)
-                    for (y = 0; y < blocksize; y++)
+                    for (y = 0; y < blocksizeY; y++)
                     {
                         int yWidth = y * width;
-                        for (x = 0; x < blocksize2; x++)
+                        for (x = 0; x < blocksizeX; x++)
                         {
                             i = (int)(yWidth * stepy + x * stepx);
                             // The index is clamped to the last pixel so the sampling grid never
