@@ -30,8 +30,7 @@ namespace valrevan.WebCam
 		{
 			int width = vb.Width;
 			int height = vb.Height;
-			DataBuffer databuffer_f = vb.DataBuffers[0];
-			fixed (byte* ybuffer = (databuffer_f.Data))
+			fixed (byte* ybuffer = vb.DataBuffers[0].Data)
 			{
 				LibVideoLib.YuvToNightVision(ybuffer, width, height, percent);
 			}
@@ -238,22 +237,17 @@ namespace valrevan.WebCam
 			// Chroma width is rounded up, e.g. a width of 641 gives a stride of 321.
 			int strideU = (width_v + 1) / 2;
 			int strideV = (width_v + 1) / 2;
-			int width = width_v;
-			int height = height_v;
 
-			DataBuffer databuffer_f = vb.DataBuffers[0];
-			fixed (byte* srcYPlane = databuffer_f.Data)
+			fixed (byte* srcYPlane = vb.DataBuffers[0].Data)
 			{
-				DataBuffer dataBufferU = vb.DataBuffers[1];
-				fixed (byte* srcUPlane = dataBufferU.Data)
+				fixed (byte* srcUPlane = vb.DataBuffers[1].Data)
 				{
-					DataBuffer dataBufferV = vb.DataBuffers[2];
-					fixed (byte* srcVPlane = dataBufferV.Data)
+					fixed (byte* srcVPlane = vb.DataBuffers[2].Data)
 					{
 						// The V and U planes are passed in swapped slots on purpose, matching
 						// ArgbToI420Native and ScaleI420Native, so U/V stay consistent across
 						// conversions.
-						var ret = LibYuv.I420ToARGB((IntPtr)srcYPlane, strideY, (IntPtr)srcVPlane, strideV, (IntPtr)srcUPlane, strideU, (IntPtr)argb, strideARGB, width, height);
+						var ret = LibYuv.I420ToARGB((IntPtr)srcYPlane, strideY, (IntPtr)srcVPlane, strideV, (IntPtr)srcUPlane, strideU, (IntPtr)argb, strideARGB, width_v, height_v);
 						if (ret == -1)
 						{
 							throw new Exception("I420ToARGB Error");
@@ -308,20 +302,16 @@ namespace valrevan.WebCam
 										int width_v = vbDst.Width;
 										int height_v = vbDst.Height;
 
-										DataBuffer databuffer_f = vbDst.DataBuffers[0];
-										fixed (byte* scaleYPlane = databuffer_f.Data)
+										fixed (byte* scaleYPlane = vbDst.DataBuffers[0].Data)
 										{
-											DataBuffer dataBufferU = vbDst.DataBuffers[1];
-											fixed (byte* scaleUPlane = dataBufferU.Data)
+											fixed (byte* scaleUPlane = vbDst.DataBuffers[1].Data)
 											{
-												DataBuffer dataBufferV = vbDst.DataBuffers[2];
-												fixed (byte* scaleVPlane = dataBufferV.Data)
+												fixed (byte* scaleVPlane = vbDst.DataBuffers[2].Data)
 												{
 
-													var fil = (int)filter;
 													// The source strides are the clipped crop_width
 													// CropCopy packed the rows at.
-													var ret = LibYuv.I420Scale((IntPtr)temp_y_byte, crop_width, (IntPtr)temp_v_byte, crop_width / 2, (IntPtr)temp_u_byte, crop_width / 2, crop_width, crop_heigth, (IntPtr)scaleYPlane, width_v, (IntPtr)scaleUPlane, width_v / 2, (IntPtr)scaleVPlane, width_v / 2, width_v, height_v, fil);
+													var ret = LibYuv.I420Scale((IntPtr)temp_y_byte, crop_width, (IntPtr)temp_v_byte, crop_width / 2, (IntPtr)temp_u_byte, crop_width / 2, crop_width, crop_heigth, (IntPtr)scaleYPlane, width_v, (IntPtr)scaleUPlane, width_v / 2, (IntPtr)scaleVPlane, width_v / 2, width_v, height_v, (int)filter);
 													if (ret == -1)
 													{
 														throw new Exception("I420Scale Error");
@@ -376,14 +366,11 @@ namespace valrevan.WebCam
 
 		unsafe public static void ArgbToI420Native(byte* argb, VideoBuffer vb)
 		{
-			DataBuffer databuffer_f = vb.DataBuffers[0];
-			fixed (byte* dstYPlane = databuffer_f.Data)
+			fixed (byte* dstYPlane = vb.DataBuffers[0].Data)
 			{
-				DataBuffer dataBufferU = vb.DataBuffers[1];
-				fixed (byte* dstUPlane = dataBufferU.Data)
+				fixed (byte* dstUPlane = vb.DataBuffers[1].Data)
 				{
-					DataBuffer dataBufferV = vb.DataBuffers[2];
-					fixed (byte* dstVPlane = dataBufferV.Data)
+					fixed (byte* dstVPlane = vb.DataBuffers[2].Data)
 					{
 						// The chroma stride is Width/2 rounded up, as in I420ToArgbNative.
 						var ret = LibYuv.ARGBToI420((IntPtr)argb, vb.Width * 4, (IntPtr)dstYPlane, vb.Width, (IntPtr)dstVPlane, (vb.Width + 1) / 2, (IntPtr)dstUPlane, (vb.Width + 1) / 2, vb.Width, vb.Height);
