@@ -45,9 +45,9 @@ namespace valrevan.WebCam
 			uint steep = 10;
 			for (uint j = 0; j < h; j += steep)
 			{
-				for (uint h1 = 0; h1 < w; h1 += steep)
+				for (uint i = 0; i < w; i += steep)
 				{
-					average = average + y_buffer[j * w + h1];
+					average = average + y_buffer[j * w + i];
 				}
 			}
 
