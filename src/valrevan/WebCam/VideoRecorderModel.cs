@@ -846,7 +846,7 @@ namespace valrevan.WebCam
                 IceLinkContext.Instance.CameraZoom((float)value, TransX, TransY);
                 // Zoom is a percentage, and the factor function takes a fraction. Example: 250
                 // gives 2.5, and a factor of 2.5 is shown as "2.5X".
-                var factor = (float)IceLinkContext.Instance.GetCameraZoomFactor(value / 100);
+                var factor = IceLinkContext.Instance.GetCameraZoomFactor(value / 100);
                 LblZoom = String.Format("{0:0.0}{1}", factor, "X");
                 ZoomMultiplicator = LblZoom;
                 if (value != zoom)
@@ -1017,8 +1017,7 @@ namespace valrevan.WebCam
         void ShowRecText()
         {
             LblRecIsVisible = true;
-            var remainsec = ActualCameraTimerTime;
-            LblRecTimeTxt = App.Instance.GetTranslation("recTime", remainsec.ToString(), App.Instance.MyDeviceInfo.videoDuration.ToString());
+            LblRecTimeTxt = App.Instance.GetTranslation("recTime", ActualCameraTimerTime.ToString(), App.Instance.MyDeviceInfo.videoDuration.ToString());
             ServiceFunctions.LogWriteLine("ShowRecText: " + LblRecTimeTxt);
         }
 
