@@ -470,7 +470,7 @@ namespace valrevan.WebCam
 					if (lastScreenBrightness != 0)
 						winParams.ScreenBrightness = lastScreenBrightness;
 					window.Attributes = winParams;
-					window.DecorView.SystemUiVisibility = (Android.Views.StatusBarVisibility)Android.Views.StatusBarVisibility.Visible;
+					window.DecorView.SystemUiVisibility = Android.Views.StatusBarVisibility.Visible;
 					RestartLockScreenTimer();
 					App.Instance.VideoRecorderModelHolder.OpaHidden = 1;
 					App.Instance.VideoRecorderModelHolder.IsNotClickable = false;
