@@ -82,20 +82,16 @@ namespace valrevan.WebCam
 						case "menuItemOptions":
 							App.Instance.OptionsModelHolder.DeviceInfo = App.Instance.MyDeviceInfo;
 							App.Instance.OptionsModelHolder.Rule = Rule.Camera;
-							Options options = new Options();
-							await Navigation.PushAsync(options);
+							await Navigation.PushAsync(new Options());
 							break;
 						case "menuItemHelp":
-							Help help0 = new Help();
-							await Navigation.PushAsync(help0);
+							await Navigation.PushAsync(new Help());
 							break;
 						case "menuItemPrivacyPolicy":
-							PrivacyPolicy privacyPolicy = new PrivacyPolicy();
-							await Navigation.PushAsync(privacyPolicy);
+							await Navigation.PushAsync(new PrivacyPolicy());
 							break;
 						case "menuItemAbout":
-							About about = new About();
-							await Navigation.PushAsync(about);
+							await Navigation.PushAsync(new About());
 							break;
 					}
 				};
