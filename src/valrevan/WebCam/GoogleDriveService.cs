@@ -104,12 +104,12 @@ namespace valrevan.WebCam
 				if (string.IsNullOrEmpty(google_accessToken))
 					return false;
 				ServiceFunctionsDroid.GetSetting("google_expiresInSeconds", out google_expiresInSeconds);
-				string tmp;
-				ServiceFunctionsDroid.GetSetting("google_tokenCreated", out tmp);
+				string tokenCreated;
+				ServiceFunctionsDroid.GetSetting("google_tokenCreated", out tokenCreated);
 				CultureInfo provider = new CultureInfo("de-DE", false);
 				// Throws if the saved creation time is missing or in another format; the catch
 				// then reports that no client could be built.
-				google_tokenCreated = DateTime.ParseExact(tmp, "ddMMyyyyHHmmss", provider);
+				google_tokenCreated = DateTime.ParseExact(tokenCreated, "ddMMyyyyHHmmss", provider);
 
 				ServiceFunctionsDroid.GetSetting("google_refreshToken", out google_refreshToken);
 				ServiceFunctionsDroid.GetSetting("google_scope", out google_scope);
@@ -245,14 +245,14 @@ namespace valrevan.WebCam
 				var about = driveService.About.Get();
 				about.Fields = "*";
 				var result = await about.ExecuteAsync();
-				string s = result.User.EmailAddress;
-				Console.WriteLine("Current user name: " + s);
+				string email = result.User.EmailAddress;
+				Console.WriteLine("Current user name: " + email);
 
-				ServiceFunctionsDroid.GetSetting("lastLoginEmail", out string test);
-				ServiceFunctionsDroid.SaveSetting("lastLoginEmail", s);
+				ServiceFunctionsDroid.GetSetting("lastLoginEmail", out string lastLoginEmail);
+				ServiceFunctionsDroid.SaveSetting("lastLoginEmail", email);
 				// A different account from the last saved one restarts the app. The first login,
 				// with nothing saved, does not.
-				if (test != null && test != s)
+				if (lastLoginEmail != null && lastLoginEmail != email)
 				{
 					ServiceFunctionsDroid.RestartApp(Droid.MainActivity.Instance);
 				}
@@ -264,7 +264,7 @@ namespace valrevan.WebCam
 				FreeSpace = (ulong)(result.StorageQuota.Limit.Value - result.StorageQuota.UsageInDrive.Value);
 				Console.WriteLine("FreeSpace (bytes): " + FreeSpace.ToString());
 				IsConnected = true;
-				return s;
+				return email;
 			}
 			catch (Exception ex)
 			{
@@ -346,8 +346,8 @@ namespace valrevan.WebCam
 			}
 
 			var fileMetaData = new File() { Parents = new List<string>{ parentFolderID }, MimeType = "application/vnd.google-apps.folder", Name = folder };
-			var request2 = driveService.Files.Create(fileMetaData);
-			var response = await request2.ExecuteAsync();
+			var createRequest = driveService.Files.Create(fileMetaData);
+			var response = await createRequest.ExecuteAsync();
 			if (response == null)
 			{
 				throw new IOException("Null result when requesting file creation.");
