@@ -516,15 +516,13 @@ namespace valrevan.WebCam
                     int i = 1;
                     foreach (var shVid in toDeleteVideos)
                     {
-                        string pro = (i++).ToString() + "/" + (toDeleteVideos.Count + toDeleteSnapshots.Count).ToString();
-                        progress(pro);
+                        progress((i++).ToString() + "/" + (toDeleteVideos.Count + toDeleteSnapshots.Count).ToString());
                         await ds.DeleteFileAsync("videos/" + shVid);
                     }
 
                     foreach (var shVid in toDeleteSnapshots)
                     {
-                        string pro = (i++).ToString() + "/" + (toDeleteVideos.Count + toDeleteSnapshots.Count).ToString();
-                        progress(pro);
+                        progress((i++).ToString() + "/" + (toDeleteVideos.Count + toDeleteSnapshots.Count).ToString());
                         await ds.DeleteFileAsync("snapshots/" + shVid);
                     }
 
@@ -628,12 +626,10 @@ namespace valrevan.WebCam
                         // A failed transfer throws here, into the error handling below.
                         await t;
 
-                        long a = write;
                         var fileSize =  await ds.GetFileSizeAsync(drivePathFileName);
-                        var b = (long)fileSize;
                         // A remote file whose size differs from the local one is removed. The
                         // source stays in place to be sent again.
-                        if (a != b)
+                        if (write != (long)fileSize)
                         {
                             await ds.DeleteFileAsync(drivePathFileName);
                             ServiceFunctions.LogWriteLine("UploadFileToDriveAsync stream.Length != (long)md.AsFile.Size");
