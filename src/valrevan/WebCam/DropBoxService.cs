@@ -191,8 +191,7 @@ namespace valrevan.WebCam
         {
             try
             {
-                var b = await Client.RefreshAccessToken(null);
-                if (b)
+                if (await Client.RefreshAccessToken(null))
                 {
                     AccessToken = Client.requestHandler.options.OAuth2AccessToken;
                     ExpiresAt = Client.requestHandler.options.OAuth2AccessTokenExpiresAt.Value;
@@ -581,8 +580,7 @@ namespace valrevan.WebCam
         public async Task<ulong> GetFileSizeAsync(string drivePathFileName)
         {
             var response = await Client.Files.GetMetadataAsync("/" + drivePathFileName);
-            var fileMetadata = response.AsFile;
-            return fileMetadata.Size;
+            return response.AsFile.Size;
         }
 
         public bool Cancel { get; set; }
