@@ -92,8 +92,7 @@ namespace valrevan.WebCam
 			// CreateDriveClientAsync parses back with ParseExact; changing either one alone breaks
 			// loading the saved token.
 			CultureInfo provider = new CultureInfo("de-DE", false);
-			string tm = google_tokenCreated.ToString("ddMMyyyyHHmmss", provider);
-			ServiceFunctionsDroid.SaveSetting("google_tokenCreated", tm);
+			ServiceFunctionsDroid.SaveSetting("google_tokenCreated", google_tokenCreated.ToString("ddMMyyyyHHmmss", provider));
 		}
 
 		public async Task<bool> CreateDriveClientAsync()
