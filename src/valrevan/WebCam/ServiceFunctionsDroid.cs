@@ -296,8 +296,7 @@ namespace valrevan.WebCam
                     // The fallback image must be compiled as an embedded resource under exactly
                     // this manifest name, or the stream comes back null.
                     var name = "valrevan.WebCam.embedded.noThumb.png";
-                    var ass = Assembly.GetExecutingAssembly();
-                    return ass.GetManifestResourceStream(name);
+                    return Assembly.GetExecutingAssembly().GetManifestResourceStream(name);
                 }
                 else
                 {
@@ -361,8 +360,7 @@ namespace valrevan.WebCam
             float widthScreen = ScreenSizePixel.Height;
             float widthFdp = (float) Application.Current.MainPage.Height;
             var hp = widthScreen / widthFdp;
-            var pix = fdp * hp + 0.5f;
-            return (int)pix;
+            return (int)(fdp * hp + 0.5f);
         }
 
         /// <summary>
@@ -372,8 +370,7 @@ namespace valrevan.WebCam
         {
             float widthScreen = ScreenSizePixel.Height;
             float widthFdp = (float) Application.Current.MainPage.Height / widthScreen;
-            var hp = pix * widthFdp;
-            return hp;
+            return pix * widthFdp;
         }
 
         /// <summary>
@@ -386,8 +383,7 @@ namespace valrevan.WebCam
             var intent = Platform.CurrentActivity.RegisterReceiver(null, filter);
             int levelPercent = intent.GetIntExtra("level", -1);
             int scalePercent = intent.GetIntExtra("scale", -1);
-            var level = levelPercent * 100 / scalePercent;
-            return level;
+            return levelPercent * 100 / scalePercent;
         }
 
         public static float GetBatteryTemperature()
@@ -498,8 +494,7 @@ namespace valrevan.WebCam
         {
             int sdk = (int)Android.OS.Build.VERSION.SdkInt;
             // Camera2 is treated as usable from API 23 onward.
-            bool ret = sdk > 22;
-            return ret;
+            return sdk > 22;
         }
 
         public static void RestartCamera()
@@ -539,14 +534,12 @@ namespace valrevan.WebCam
         /// </summary>
         public static string GetTempVideoPathFilename()
         {
-            string pathFilename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), tempVideoRecFileName);
-            return pathFilename;
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), tempVideoRecFileName);
         }
 
         public static string GetTempAudioPathFilename()
         {
-            string pathFilename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), tempAudioRecFileName);
-            return pathFilename;
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), tempAudioRecFileName);
         }
 
         public static string GetLocalFolderTranscode()
