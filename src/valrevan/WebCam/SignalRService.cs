@@ -85,8 +85,7 @@ namespace valrevan.WebCam
                     return false;
                 else
                 {
-                    bool ret = Dropbox.Api.DropboxCertHelper.IsKnownRootCertPublicKey(chain.ChainElements[chain.ChainElements.Count - 1].Certificate.GetPublicKeyString());
-                    return ret;
+                    return Dropbox.Api.DropboxCertHelper.IsKnownRootCertPublicKey(chain.ChainElements[chain.ChainElements.Count - 1].Certificate.GetPublicKeyString());
                 }
             }
             if (sslPolicyErrors != SslPolicyErrors.None)
