@@ -357,9 +357,9 @@ namespace valrevan.WebCam
         /// </summary>
         public static int FdpToPixHeight(float fdp)
         {
-            float widthScreen = ScreenSizePixel.Height;
-            float widthFdp = (float) Application.Current.MainPage.Height;
-            var hp = widthScreen / widthFdp;
+            float heightScreen = ScreenSizePixel.Height;
+            float heightFdp = (float) Application.Current.MainPage.Height;
+            var hp = heightScreen / heightFdp;
             return (int)(fdp * hp + 0.5f);
         }
 
@@ -368,9 +368,9 @@ namespace valrevan.WebCam
         /// </summary>
         public static float PixToFdpHeight(float pix)
         {
-            float widthScreen = ScreenSizePixel.Height;
-            float widthFdp = (float) Application.Current.MainPage.Height / widthScreen;
-            return pix * widthFdp;
+            float heightScreen = ScreenSizePixel.Height;
+            float fdpPerPix = (float) Application.Current.MainPage.Height / heightScreen;
+            return pix * fdpPerPix;
         }
 
         /// <summary>
