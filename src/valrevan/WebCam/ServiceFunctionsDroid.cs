@@ -418,8 +418,7 @@ namespace valrevan.WebCam
 
         public static void PlayClickSound()
         {
-            var android = (Android.App.Activity)MainActivity.Instance;
-            var view = android.FindViewById<Android.Views.View>(Android.Resource.Id.Content);
+            var view = MainActivity.Instance.FindViewById<Android.Views.View>(Android.Resource.Id.Content);
             view.SoundEffectsEnabled = true;
             view.PlaySoundEffect(SoundEffects.Click);
         }
