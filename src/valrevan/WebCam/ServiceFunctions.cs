@@ -165,15 +165,15 @@ namespace valrevan
 
         /// <summary>
         /// The names of one recording or snapshot: the video, its thumbnail, the snapshot's
-        /// thumbnail (fnCommand) and the snapshot, all of this device and this time.
+        /// thumbnail (fnThumbSh) and the snapshot, all of this device and this time.
         /// </summary>
-        public static void GetVideoAndThumbAndShFileName(out string fnVideo, out string fnThumb, out string fnCommand, out string fnSh, DateTime dateTime)
+        public static void GetVideoAndThumbAndShFileName(out string fnVideo, out string fnThumb, out string fnThumbSh, out string fnSh, DateTime dateTime)
         {
             string pre = GetPreDeviceNameFileName(App.Instance == null ? App.UnitTestDeviceName : App.Instance.GetSavedDeviceName());
             string post = "_" + GetPostFileName(dateTime);
             fnVideo = pre + DriveService.videoPreFileName + post + ".mkv";
             fnThumb = pre + DriveService.thumbnailVideoPreFileName + post + ".jpg";
-            fnCommand = pre + DriveService.thumbnailShPreFileName + post + ".jpg";
+            fnThumbSh = pre + DriveService.thumbnailShPreFileName + post + ".jpg";
             fnSh = pre + DriveService.snapshotPreFileName + post + ".jpg";
         }
 
