@@ -296,8 +296,7 @@ namespace valrevan.WebCam
                     // The fallback image must be compiled as an embedded resource under exactly
                     // this manifest name, or the stream comes back null.
                     var name = "valrevan.WebCam.embedded.noThumb.png";
-                    var ass = Assembly.GetExecutingAssembly();
-                    return ass.GetManifestResourceStream(name);
+                    return Assembly.GetExecutingAssembly().GetManifestResourceStream(name);
                 }
                 else
                 {
@@ -358,11 +357,10 @@ namespace valrevan.WebCam
         /// </summary>
         public static int FdpToPixHeight(float fdp)
         {
-            float widthScreen = ScreenSizePixel.Height;
-            float widthFdp = (float) Application.Current.MainPage.Height;
-            var hp = widthScreen / widthFdp;
-            var pix = fdp * hp + 0.5f;
-            return (int)pix;
+            float heightScreen = ScreenSizePixel.Height;
+            float heightFdp = (float) Application.Current.MainPage.Height;
+            var hp = heightScreen / heightFdp;
+            return (int)(fdp * hp + 0.5f);
         }
 
         /// <summary>
@@ -370,10 +368,9 @@ namespace valrevan.WebCam
         /// </summary>
         public static float PixToFdpHeight(float pix)
         {
-            float widthScreen = ScreenSizePixel.Height;
-            float widthFdp = (float) Application.Current.MainPage.Height / widthScreen;
-            var hp = pix * widthFdp;
-            return hp;
+            float heightScreen = ScreenSizePixel.Height;
+            float fdpPerPix = (float) Application.Current.MainPage.Height / heightScreen;
+            return pix * fdpPerPix;
         }
 
         /// <summary>
@@ -386,8 +383,7 @@ namespace valrevan.WebCam
             var intent = Platform.CurrentActivity.RegisterReceiver(null, filter);
             int levelPercent = intent.GetIntExtra("level", -1);
             int scalePercent = intent.GetIntExtra("scale", -1);
-            var level = levelPercent * 100 / scalePercent;
-            return level;
+            return levelPercent * 100 / scalePercent;
         }
 
         public static float GetBatteryTemperature()
@@ -422,8 +418,7 @@ namespace valrevan.WebCam
 
         public static void PlayClickSound()
         {
-            var android = (Android.App.Activity)MainActivity.Instance;
-            var view = android.FindViewById<Android.Views.View>(Android.Resource.Id.Content);
+            var view = MainActivity.Instance.FindViewById<Android.Views.View>(Android.Resource.Id.Content);
             view.SoundEffectsEnabled = true;
             view.PlaySoundEffect(SoundEffects.Click);
         }
@@ -498,8 +493,7 @@ namespace valrevan.WebCam
         {
             int sdk = (int)Android.OS.Build.VERSION.SdkInt;
             // Camera2 is treated as usable from API 23 onward.
-            bool ret = sdk > 22;
-            return ret;
+            return sdk > 22;
         }
 
         public static void RestartCamera()
@@ -539,14 +533,12 @@ namespace valrevan.WebCam
         /// </summary>
         public static string GetTempVideoPathFilename()
         {
-            string pathFilename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), tempVideoRecFileName);
-            return pathFilename;
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), tempVideoRecFileName);
         }
 
         public static string GetTempAudioPathFilename()
         {
-            string pathFilename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), tempAudioRecFileName);
-            return pathFilename;
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), tempAudioRecFileName);
         }
 
         public static string GetLocalFolderTranscode()
