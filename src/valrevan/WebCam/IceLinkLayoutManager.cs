@@ -8,20 +8,6 @@ using FM.IceLink;
 
 namespace valrevan.WebCam
 {
-    public partial class VideoPreview : ContentPage2
-	{
-		public enum PreviewStateEnum
-		{
-			NS,
-			StartForm,
-			DownloadFile,
-			Error,
-			Play,
-			Pause,
-			Snapshot,
-		}
-	}
-
     /// <summary>
     /// Places IceLink views in an AbsoluteLayout: on a camera the local preview, on a viewer each
     /// remote view stretched over the whole screen.

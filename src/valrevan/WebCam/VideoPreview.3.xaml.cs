@@ -1,6 +1,0 @@
-namespace valrevan.WebCam
-{
-    public partial class VideoPreview : ContentPage2
-    {
-    }
-}
