@@ -24,7 +24,7 @@ namespace valrevan.WebCam
         {
             AlContainer = alContainer;
 
-            AlContainer.SizeChanged += DeviceDisplay_MainDisplayInfoChanged;
+            AlContainer.SizeChanged += AlContainer_SizeChanged;
             AlContainer.LayoutChanged += AlContainer_LayoutChanged;
         }
         protected override void AddView(View view)
@@ -116,7 +116,7 @@ namespace valrevan.WebCam
             }
         }
 
-        void DeviceDisplay_MainDisplayInfoChanged(object sender, EventArgs e)
+        void AlContainer_SizeChanged(object sender, EventArgs e)
         {
             // Skips events raised by our own Layout call, which would otherwise loop.
             if (InLayout)
