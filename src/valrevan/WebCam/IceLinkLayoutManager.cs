@@ -99,8 +99,7 @@ namespace valrevan.WebCam
                         AbsoluteLayout.SetLayoutBounds(remoteView, new Rectangle(0, 0, w, h));
 
                         // The cast throws if the parent is not bound to a DeviceInfoItem.
-                        var bc_aux = (DeviceInfoItem)AlContainer.Parent.BindingContext;
-                        bc_aux.CircProgressVisible = false;
+                        ((DeviceInfoItem)AlContainer.Parent.BindingContext).CircProgressVisible = false;
 
                         if (Mode == LayoutMode.FloatRemote)
                             AlContainer.RaiseChild(remoteView);
