@@ -280,7 +280,7 @@ namespace valrevan.WebCam
                    {
                        // Zoom callback. Sends the current Zoom and pan offsets. The send flag is
                        // passed through unchanged.
-                       App.Instance.SendUpdateDeviceInfoZoom(this.DeviceName, (float)this.Zoom, (float)this.TransX, (float)this.TransY, send);
+                       App.Instance.SendUpdateDeviceInfoZoom(this.DeviceName, (float)this.Zoom, this.TransX, this.TransY, send);
                    },
                    async () =>
                    {

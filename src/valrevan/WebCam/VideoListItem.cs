@@ -83,10 +83,10 @@ namespace valrevan.WebCam
                 // Assigning the same path raises no event and leaves the spinner flag as it is.
                 if (value != thumbnailPathFileName)
                 {
-                    thumbnailPathFileName = (string)value;
+                    thumbnailPathFileName = value;
                     // Null and empty both count as not yet available and show the spinner; any
                     // other path hides it.
-                    if (string.IsNullOrEmpty((string)value))
+                    if (string.IsNullOrEmpty(value))
                     {
                         CircularProgressControlIsVisible = true;
                     }

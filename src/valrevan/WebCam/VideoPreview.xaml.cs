@@ -284,7 +284,7 @@ namespace valrevan.WebCam
 
                     // The play, slider and share controls are enabled only when the item's file is
                     // already in the local receive folder.
-                    if (System.IO.File.Exists(ServiceFunctionsDroid.GetLocalFolderReceive() + (vliList as List<VideoListItem>)[VideoNr].VideoFileName))
+                    if (System.IO.File.Exists(ServiceFunctionsDroid.GetLocalFolderReceive() + vliList[VideoNr].VideoFileName))
                     {
                         fileLoaded = true;
                     }
