@@ -223,8 +223,7 @@ namespace valrevan.WebCam
 
             ItemDeviceTappedCommand = new Command(async (param) =>
             {
-                DeviceInfoItem tappedDeviceItem = param as DeviceInfoItem; ;
-                await OpenLiveVideo(tappedDeviceItem, null);
+                await OpenLiveVideo(param as DeviceInfoItem, null);
             });
 
             ItemTappedCommand = new Command(async (param) =>
