@@ -342,16 +342,16 @@ namespace valrevan.WebCam
 
                 foreach (DeviceInfo di in deviceInfos)
                 {
-                    string lblWidthHeight = "";
+                    string deviceStatus = "";
                     var spanTime = System.TimeSpan.FromSeconds(di.liveCamTimeSec);
 
                     if (App.Instance.GlobalOptions.productLiveCamPurchased == false)
                     {
-                        lblWidthHeight = App.Instance.GetTranslation("lblLiveCameraTime", new string[] { spanTime.ToString(@"hh\:mm") + "/" + App.Instance.LiveLicenseTime.ToString(@"hh\:mm") });
+                        deviceStatus = App.Instance.GetTranslation("lblLiveCameraTime", new string[] { spanTime.ToString(@"hh\:mm") + "/" + App.Instance.LiveLicenseTime.ToString(@"hh\:mm") });
                     }
                     else
                     {
-                        lblWidthHeight = App.Instance.GetTranslation("lblLiveCameraTime", new string[] { spanTime.ToString(@"hh\:mm") });
+                        deviceStatus = App.Instance.GetTranslation("lblLiveCameraTime", new string[] { spanTime.ToString(@"hh\:mm") });
                     }
 
                     Color connectionTextColor = Color.White;
@@ -362,7 +362,7 @@ namespace valrevan.WebCam
                         connectionColor = Color.Yellow;
                         try
                         {
-                            lblWidthHeight = di.errorMsg;
+                            deviceStatus = di.errorMsg;
                         }
                         catch { }
                     }
@@ -396,7 +396,7 @@ namespace valrevan.WebCam
                     }
 
                     dii.DeviceName = di.deviceName;
-                    dii.DeviceStatus = lblWidthHeight;
+                    dii.DeviceStatus = deviceStatus;
                     dii.MotionDetection = di.motionDetection;
                     dii.MotionOrBabyphone = di.motionOrBabyphone;
                     dii.MotionDetectionAction = di.motionDetectionAction;
@@ -417,8 +417,8 @@ namespace valrevan.WebCam
                     // The amp button is enabled only while the microphone audio is off.
                     dii.BtnAmpIsEnabled = di.connected && App.Instance.IsConnectedMyDevice && di.audioOn == false;
 
-                    var ss = di.appVersion2.Replace(".", "");
-                    if (!string.IsNullOrEmpty(ss) && int.Parse(ss) > 13115)
+                    var appVersion2Digits = di.appVersion2.Replace(".", "");
+                    if (!string.IsNullOrEmpty(appVersion2Digits) && int.Parse(appVersion2Digits) > 13115)
                     {
                         dii.OptionEnabled = di.connected && App.Instance.IsConnectedMyDevice;
                     }
@@ -1000,8 +1000,8 @@ namespace valrevan.WebCam
 
                 if (vli.ThumbFileName != notFoundOnServer)
                 {
-                    string one = ServiceFunctionsDroid.GetLocalFolderReceive() + vli.ThumbFileName;
-                    if (!File.Exists(one))
+                    string localThumbPathFileName = ServiceFunctionsDroid.GetLocalFolderReceive() + vli.ThumbFileName;
+                    if (!File.Exists(localThumbPathFileName))
                     {
                         // The queue is shared with the download loop, and the same lock is used
                         // for Monitor.Wait/Pulse. Pulse must be called while the lock is held, or
@@ -1017,7 +1017,7 @@ namespace valrevan.WebCam
                     }
                     else
                     {
-                        vli.ThumbnailPathFileName = one;
+                        vli.ThumbnailPathFileName = localThumbPathFileName;
                     }
                 }
                 else
@@ -1060,8 +1060,8 @@ namespace valrevan.WebCam
                         // already have a path, or were marked not found, are skipped.
                         if (string.IsNullOrEmpty(vi.ThumbnailPathFileName) && vi.ThumbFileName != notFoundOnServer)
                         {
-                            string one = ServiceFunctionsDroid.GetLocalFolderReceive() + vi.ThumbFileName;
-                            if (!File.Exists(one))
+                            string localThumbPathFileName = ServiceFunctionsDroid.GetLocalFolderReceive() + vi.ThumbFileName;
+                            if (!File.Exists(localThumbPathFileName))
                             {
                                 string thumbFileName = await DriveService.Instance.DownloadFileFromDriveAsync(vi.ThumbFileName, false, null, true);
                                 if (File.Exists(thumbFileName))
@@ -1098,7 +1098,7 @@ namespace valrevan.WebCam
                             {
                                 Device.BeginInvokeOnMainThread(() =>
                                 {
-                                    vi.ThumbnailPathFileName = one;
+                                    vi.ThumbnailPathFileName = localThumbPathFileName;
                                 });
                             }
                         }

@@ -274,13 +274,13 @@ namespace valrevan.WebCam
                         picPreviewSize = new System.Drawing.Size(640, 480);
                     }
 
-                    string vfn = $"{VideoNr + 1}/{vliList.Count}";
-                    string vn = $"{vliList[VideoNr].DateTime.ToShortDateString() + " " + vliList[VideoNr].DateTime.ToLongTimeString()} / {vliList[VideoNr].Detail}";
-                    lblDateTimeDevice.Text = vn;
-                    lblDateTimeDeviceSh.Text = vn;
+                    string videoNumberCount = $"{VideoNr + 1}/{vliList.Count}";
+                    string dateTimeDevice = $"{vliList[VideoNr].DateTime.ToShortDateString() + " " + vliList[VideoNr].DateTime.ToLongTimeString()} / {vliList[VideoNr].Detail}";
+                    lblDateTimeDevice.Text = dateTimeDevice;
+                    lblDateTimeDeviceSh.Text = dateTimeDevice;
 
-                    lblVideoNumberCount.Text = vfn;
-                    lblVideoNumberCountSh.Text = vfn;
+                    lblVideoNumberCount.Text = videoNumberCount;
+                    lblVideoNumberCountSh.Text = videoNumberCount;
 
                     // The play, slider and share controls are enabled only when the item's file is
                     // already in the local receive folder.
