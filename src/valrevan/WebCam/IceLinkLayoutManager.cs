@@ -8,20 +8,6 @@ using FM.IceLink;
 
 namespace valrevan.WebCam
 {
-    public partial class VideoPreview : ContentPage2
-	{
-		public enum PreviewStateEnum
-		{
-			NS,
-			StartForm,
-			DownloadFile,
-			Error,
-			Play,
-			Pause,
-			Snapshot,
-		}
-	}
-
     /// <summary>
     /// Places IceLink views in an AbsoluteLayout: on a camera the local preview, on a viewer each
     /// remote view stretched over the whole screen.
@@ -38,7 +24,7 @@ namespace valrevan.WebCam
         {
             AlContainer = alContainer;
 
-            AlContainer.SizeChanged += DeviceDisplay_MainDisplayInfoChanged;
+            AlContainer.SizeChanged += AlContainer_SizeChanged;
             AlContainer.LayoutChanged += AlContainer_LayoutChanged;
         }
         protected override void AddView(View view)
@@ -113,8 +99,7 @@ namespace valrevan.WebCam
                         AbsoluteLayout.SetLayoutBounds(remoteView, new Rectangle(0, 0, w, h));
 
                         // The cast throws if the parent is not bound to a DeviceInfoItem.
-                        var bc_aux = (DeviceInfoItem)AlContainer.Parent.BindingContext;
-                        bc_aux.CircProgressVisible = false;
+                        ((DeviceInfoItem)AlContainer.Parent.BindingContext).CircProgressVisible = false;
 
                         if (Mode == LayoutMode.FloatRemote)
                             AlContainer.RaiseChild(remoteView);
@@ -130,7 +115,7 @@ namespace valrevan.WebCam
             }
         }
 
-        void DeviceDisplay_MainDisplayInfoChanged(object sender, EventArgs e)
+        void AlContainer_SizeChanged(object sender, EventArgs e)
         {
             // Skips events raised by our own Layout call, which would otherwise loop.
             if (InLayout)
