@@ -16,7 +16,7 @@ using static TelbenoCam.Tests.StartTests;
 namespace TelbenoCam.Tests
 {
     /// <summary>
-    /// The camera's jobs (issue 12) on VideoRecorderPage, on frames handed to the camera stand-in and sound handed to the
+    /// The camera's jobs on VideoRecorderPage, on frames handed to the camera stand-in and sound handed to the
     /// microphone: with settings of its own, the app is started as a camera on Google, as a user does on MainPage.
     /// </summary>
     [Collection("App")]

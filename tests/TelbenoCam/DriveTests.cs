@@ -14,7 +14,7 @@ using static TelbenoCam.Tests.StartTests;
 namespace TelbenoCam.Tests
 {
     /// <summary>
-    /// The cloud drive through DriveService on the Google Drive replacement (issue 11); DropboxTests runs the same on Dropbox.
+    /// The cloud drive through DriveService on the Google Drive replacement; DropboxTests runs the same on Dropbox.
     /// </summary>
     [Collection("App")]
     public class DriveTests

@@ -16,7 +16,7 @@ using Xunit;
 namespace TelbenoCam.Tests
 {
     /// <summary>
-    /// Issue 11: a camera and a viewer (the example, each in its own process with its own settings, started as a user starts
+    /// A camera and a viewer (the example, each in its own process with its own settings, started as a user starts
     /// them) meet on the CamHub replacement that the test runs on 127.0.0.1, and share one drive account with this process.
     /// What each app does is read from its log (Debug output, sent to stderr).
     /// </summary>

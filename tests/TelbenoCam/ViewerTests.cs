@@ -19,7 +19,7 @@ using static TelbenoCam.Tests.StartTests;
 namespace TelbenoCam.Tests
 {
     /// <summary>
-    /// The viewer role (issue 13): the app started through MainActivity as a viewer on Google, against the CamHub
+    /// The viewer role: the app started through MainActivity as a viewer on Google, against the CamHub
     /// replacement (a child process) and the drive replacement; the camera is a second SignalR client of the hub.
     /// </summary>
     [Collection("App")]
