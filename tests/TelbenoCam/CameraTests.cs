@@ -62,7 +62,7 @@ namespace TelbenoCam.Tests
             public readonly BlockingCollection<string> Thumbs = new BlockingCollection<string>();
             public readonly BlockingCollection<DeviceInfo> Infos = new BlockingCollection<DeviceInfo>();
             static string Group => app.SignalRService.GroupName;
-            const string Name = "Viewer-j12";
+            const string Name = "Viewer";
 
             public Viewer()
             {
@@ -456,7 +456,7 @@ namespace TelbenoCam.Tests
             string Name(int minutes) { ServiceFunctions.GetVideoAndThumbAndShFileName(out _, out _, out _, out var sh, DateTime.Now.AddMinutes(minutes)); return sh; }
             var (older, newer) = (Name(10), Name(-10));
             var send = ServiceFunctionsDroid.GetLocalFolderSend();
-            var made = Directory.CreateDirectory(Path.Combine(send, "../j12-made")).FullName;
+            var made = Directory.CreateDirectory(Path.Combine(send, "../made")).FullName;
             File.WriteAllBytes(Path.Combine(made, older), new byte[100]);
             Thread.Sleep(50);
             File.WriteAllBytes(Path.Combine(made, newer), new byte[100]);

@@ -265,7 +265,7 @@ namespace TelbenoCam.Tests
                 var proxy = viewer.CreateHubProxy("CamHub");
                 proxy.On<string, string, string>("sendOptionsResponse", (g, from, json) => received.Add(JsonConvert.DeserializeObject<GlobalOptions>(json)));
                 viewer.Start().Wait();
-                var info = new valrevan.WebCam.DeviceInfo { rule = Rule.Viewer, deviceName = "Viewer-j14", name = "Viewer", drive = DriveEnum.Google, connected = true };
+                var info = new valrevan.WebCam.DeviceInfo { rule = Rule.Viewer, deviceName = "Viewer", name = "Viewer", drive = DriveEnum.Google, connected = true };
                 proxy.Invoke("JoinGroup", app.SignalRService.GroupName, "", info.deviceName, JsonConvert.SerializeObject(info)).Wait();
                 // The camera's page sends them with its purchases 3 s after it shows: that send is let through first.
                 var until = DateTime.Now.AddSeconds(8);

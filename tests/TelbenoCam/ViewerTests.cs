@@ -61,7 +61,7 @@ namespace TelbenoCam.Tests
         static readonly Lazy<Process> hub = new Lazy<Process>(StartHub);
         static string hubUrl;
         static MainActivity activity;
-        static readonly Lazy<FakeCamera> camera = new Lazy<FakeCamera>(() => new FakeCamera("Cam-j13_1", "Garden"));
+        static readonly Lazy<FakeCamera> camera = new Lazy<FakeCamera>(() => new FakeCamera("Cam-1", "Garden"));
         static VideoListModel Model => App.Instance.VideoListModelHolder;
         static VideoListViewPage Page => VideoListViewPage.Instance;
 
@@ -312,7 +312,7 @@ namespace TelbenoCam.Tests
             Assert.Equal("", Model.DeviceLoadingText);
 
             // A second camera goes offline: its tile turns red.
-            var porch = new FakeCamera("Cam-j13_2", "Porch");
+            var porch = new FakeCamera("Cam-2", "Porch");
             var porchTile = Tile(porch);
             WaitUntil(() => porchTile.ConnectionColor == Color.LightGreen, "the second camera is online");
             porch.Leave();
@@ -461,7 +461,7 @@ namespace TelbenoCam.Tests
             try
             {
                 var shown = tile.ConnectionThumbnailStream;
-                cam.SendThumb("Cam-j13_9", Jpeg(16, 12));
+                cam.SendThumb("Cam-9", Jpeg(16, 12));
                 cam.SendThumb(cam.Info.deviceName, Jpeg(16, 12));
                 WaitUntil(() => tile.ConnectionThumbnailStream != shown, "the listed camera's thumbnail is shown");
                 lock (log.Lines) Assert.DoesNotContain(log.Lines, l => l.Contains(new NullReferenceException().Message));
