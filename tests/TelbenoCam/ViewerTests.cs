@@ -331,10 +331,10 @@ namespace TelbenoCam.Tests
             var sh = Upload("Garden", today, false);
             Reload();
 
-            var groups = OnMain(() => Model.ItemsVideoListGroupingOC.Select(g => (g.Key, g.Select(i => i.VideoFileName).ToArray())).ToList());
+            var groups = OnMain(() => Model.ItemsVideoListGroupingOC.Select(g => (g.Key, Files: g.Select(i => i.VideoFileName).ToArray())).ToList());
             Assert.Equal(new[] { today.Date, today.Date.AddDays(-1) }, groups.Select(g => g.Key));
-            Assert.Equal(new[] { c }, groups[0].Item2);
-            Assert.Equal(new[] { b, a }, groups[1].Item2);
+            Assert.Equal(new[] { c }, groups[0].Files);
+            Assert.Equal(new[] { b, a }, groups[1].Files);
             Assert.Equal(new[] { sh }, Items(Model.ItemsSnapshotListGroupingOC).Select(i => i.VideoFileName));
             Assert.Equal("Garden", Items(Model.ItemsVideoListGroupingOC)[0].Detail);
             // The lists show each day's date over its items' titles and cameras.
