@@ -19,7 +19,7 @@ using static TelbenoCam.Tests.StartTests;
 namespace TelbenoCam.Tests
 {
     /// <summary>
-    /// The viewer role (issue 13): the app started through MainActivity as a viewer on Google, against the CamHub
+    /// The viewer role: the app started through MainActivity as a viewer on Google, against the CamHub
     /// replacement (a child process) and the drive replacement; the camera is a second SignalR client of the hub.
     /// </summary>
     [Collection("App")]
@@ -61,7 +61,7 @@ namespace TelbenoCam.Tests
         static readonly Lazy<Process> hub = new Lazy<Process>(StartHub);
         static string hubUrl;
         static MainActivity activity;
-        static readonly Lazy<FakeCamera> camera = new Lazy<FakeCamera>(() => new FakeCamera("Cam-j13_1", "Garden"));
+        static readonly Lazy<FakeCamera> camera = new Lazy<FakeCamera>(() => new FakeCamera("Cam-1", "Garden"));
         static VideoListModel Model => App.Instance.VideoListModelHolder;
         static VideoListViewPage Page => VideoListViewPage.Instance;
 
@@ -312,7 +312,7 @@ namespace TelbenoCam.Tests
             Assert.Equal("", Model.DeviceLoadingText);
 
             // A second camera goes offline: its tile turns red.
-            var porch = new FakeCamera("Cam-j13_2", "Porch");
+            var porch = new FakeCamera("Cam-2", "Porch");
             var porchTile = Tile(porch);
             WaitUntil(() => porchTile.ConnectionColor == Color.LightGreen, "the second camera is online");
             porch.Leave();
@@ -331,10 +331,10 @@ namespace TelbenoCam.Tests
             var sh = Upload("Garden", today, false);
             Reload();
 
-            var groups = OnMain(() => Model.ItemsVideoListGroupingOC.Select(g => (g.Key, g.Select(i => i.VideoFileName).ToArray())).ToList());
+            var groups = OnMain(() => Model.ItemsVideoListGroupingOC.Select(g => (g.Key, Files: g.Select(i => i.VideoFileName).ToArray())).ToList());
             Assert.Equal(new[] { today.Date, today.Date.AddDays(-1) }, groups.Select(g => g.Key));
-            Assert.Equal(new[] { c }, groups[0].Item2);
-            Assert.Equal(new[] { b, a }, groups[1].Item2);
+            Assert.Equal(new[] { c }, groups[0].Files);
+            Assert.Equal(new[] { b, a }, groups[1].Files);
             Assert.Equal(new[] { sh }, Items(Model.ItemsSnapshotListGroupingOC).Select(i => i.VideoFileName));
             Assert.Equal("Garden", Items(Model.ItemsVideoListGroupingOC)[0].Detail);
             // The lists show each day's date over its items' titles and cameras.
@@ -461,7 +461,7 @@ namespace TelbenoCam.Tests
             try
             {
                 var shown = tile.ConnectionThumbnailStream;
-                cam.SendThumb("Cam-j13_9", Jpeg(16, 12));
+                cam.SendThumb("Cam-9", Jpeg(16, 12));
                 cam.SendThumb(cam.Info.deviceName, Jpeg(16, 12));
                 WaitUntil(() => tile.ConnectionThumbnailStream != shown, "the listed camera's thumbnail is shown");
                 lock (log.Lines) Assert.DoesNotContain(log.Lines, l => l.Contains(new NullReferenceException().Message));
