@@ -741,12 +741,12 @@ namespace valrevan.WebCam
                                 // before the crop is computed.
                                 PinchPanVideo.CorrectOrientation(ref dx, ref dy, orientation);
 
-                                float cropX, cropY, cropW, cropH;
-                                PinchPanVideo.CalcCrop(ref dx, ref dy, fullW, fullH, zoomMult, out cropX, out cropY, out cropW, out cropH);
+                                float cropW, cropH, cropX, cropY;
+                                PinchPanVideo.CalcCrop(ref dx, ref dy, fullW, fullH, zoomMult, out cropW, out cropH, out cropX, out cropY);
 
                                 long t6 = sw2.ElapsedMilliseconds;
 
-                                VideoLib.ScaleI420Native(yBufferPlanarFull, uBufferPlanarFull, vBufferPlanarFull, fullW, fullH, buffer, (int)cropW, (int)cropX, (int)cropH, (int)cropY, avgScaleFilter);
+                                VideoLib.ScaleI420Native(yBufferPlanarFull, uBufferPlanarFull, vBufferPlanarFull, fullW, fullH, buffer, (int)cropX, (int)cropW, (int)cropY, (int)cropH, avgScaleFilter);
 
                                 long t7 = sw2.ElapsedMilliseconds;
                                 int scaleTime = (int)(t7 - t6);
