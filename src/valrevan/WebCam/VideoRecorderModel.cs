@@ -1356,9 +1356,9 @@ namespace valrevan.WebCam
                     VideoLib.YUV420SPToArgbSafe(vb, argb);
                     string fnThumb;
                     string fnVideo;
-                    string fnCommand;
+                    string fnThumbSh;
                     string fnSh;
-                    ServiceFunctions.GetVideoAndThumbAndShFileName(out fnVideo, out fnThumb, out fnCommand, out fnSh, DateTime.Now);
+                    ServiceFunctions.GetVideoAndThumbAndShFileName(out fnVideo, out fnThumb, out fnThumbSh, out fnSh, DateTime.Now);
                     VideoPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnVideo;
                     ThumbnailPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnThumb;
                     // The thumbnail is written before recording starts. If writing it fails, no
@@ -1390,14 +1390,14 @@ namespace valrevan.WebCam
                     VideoLib.YUV420SPToArgbSafe(vb, argb);
                     string fnThumb;
                     string fnVideo;
-                    string fnCommand;
+                    string fnThumbSh;
                     string fnSh;
-                    ServiceFunctions.GetVideoAndThumbAndShFileName(out fnVideo, out fnThumb, out fnCommand, out fnSh, DateTime.Now);
+                    ServiceFunctions.GetVideoAndThumbAndShFileName(out fnVideo, out fnThumb, out fnThumbSh, out fnSh, DateTime.Now);
                     VideoPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnSh;
-                    ThumbnailPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnCommand;
+                    ThumbnailPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnThumbSh;
                     // The && means the full-size picture is written only if the thumbnail succeeded.
                     // Both must exist before the upload starts. Note that the snapshot uses the
-                    // command and sh file names, not the video names.
+                    // thumbSh and sh file names, not the video names.
                     res = ConvertBitmapToJPEGFile(argb, w, h, ThumbnailPathFileName, true) && ConvertBitmapToJPEGFile(argb, w, h, VideoPathFileName, false);
                 }
                 if (res)
