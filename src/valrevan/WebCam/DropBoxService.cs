@@ -277,7 +277,7 @@ namespace valrevan.WebCam
         /// Starts browser sign-in: opens a loopback listener, launches the Dropbox authorize page
         /// and waits for the redirect. Nothing happens when Chrome is not installed.
         /// </summary>
-        public async Task AuthorizeAsync2()
+        public async Task AuthorizeAsync()
         {
             if (!await ServiceFunctions.IsChromeInstalled())
             {

@@ -210,7 +210,7 @@ namespace valrevan.WebCam {
 				// If no client can be created, sign-in is started instead of navigating; the user
 				// has to press Start again after signing in.
 				if (!await DropBoxService.Instance.CreateDriveClientAsync()) {
-					await DropBoxService.Instance.AuthorizeAsync2();
+					await DropBoxService.Instance.AuthorizeAsync();
 				} else {
 					App.Instance.OpenVideoRecorderOrVideoListPage();
 				}
@@ -226,7 +226,7 @@ namespace valrevan.WebCam {
 		private async void btnLogin_Clicked(object sender, EventArgs e)
 		{
 			if ((optDrive.SelectedIndex + 1) == 2) {
-				await DropBoxService.Instance.AuthorizeAsync2();
+				await DropBoxService.Instance.AuthorizeAsync();
 			} else {
 				await GoogleDriveService.Instance.AuthorizeAsync();
 			}
