@@ -275,9 +275,16 @@ namespace TelbenoCam.Tests
             Settle();
             Click(Button("btnRec"));
             ShowUntil(still, () => IceLinkContext.Instance.IsRecording && Model.LblRecIsVisible, "the button starts a recording");
+            // A snapshot a second into the recording leaves the clip the name of its start, which its thumbnail has.
+            Thread.Sleep(1000);
+            before = Drive("*_snapshot_*.jpg").Length;
+            Press("btnSh");
+            ShowUntil(still, () => Drive("*_snapshot_*.jpg").Length > before, "the snapshot during the recording is uploaded");
             if (Model.Record)
                 Press("btnRec");
             ShowUntil(still, () => Drive("*video*.mkv").Length > clips, "the clip is uploaded");
+            var clip = Path.GetFileName(Drive("*video*.mkv").OrderBy(File.GetLastWriteTime).Last());
+            Assert.Single(Drive(DriveService.GetThumbFileNameFromVideoName(clip)));
             Assert.False(app.MyDeviceInfo.record);
 
             // Flash: the back camera's torch.

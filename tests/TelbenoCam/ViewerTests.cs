@@ -576,6 +576,10 @@ namespace TelbenoCam.Tests
             Assert.True(cam.Receipts.TryTake(out var receipt, 10000) && receipt == file, "the viewer acknowledges the message");
             WaitUntil(() => Items(Model.ItemsVideoListGroupingOC).Any(i => i.VideoFileName == file), "the clip is listed");
             Assert.True(File.Exists(ServiceFunctionsDroid.GetLocalFolderReceive() + DriveService.GetThumbFileNameFromVideoName(file)), "the message's thumbnail is kept");
+            // A clip's message without thumbnail bytes is alerted and listed as well.
+            var bare = Upload("Garden", time.AddSeconds(1), true);
+            Assert.Contains("Toast: Motion " + bare, Output(() => cam.SendCamMessage(new CamMessage { videoFileName = bare, name = "Garden", deviceName = cam.Info.deviceName, notificationTitle = "Motion", dateTime = time.AddSeconds(1) }), o => o.Contains("Toast: Motion " + bare)));
+            WaitUntil(() => Items(Model.ItemsVideoListGroupingOC).Any(i => i.VideoFileName == bare), "the clip without thumbnail bytes is listed");
 
             // The user has left the app; tapping the clip's notification starts it with the clip and the camera, and the
             // list opens the clip's preview.

@@ -659,8 +659,9 @@ namespace valrevan.WebCam
 
                         string fileName = ServiceFunctionsDroid.GetLocalFolderReceive() + thumbFileName;
                         // An existing thumbnail is not overwritten. Only the first copy of a
-                        // repeated notification writes the file.
-                        if (!System.IO.File.Exists(fileName))
+                        // repeated notification writes the file, and a message without thumbnail
+                        // bytes writes none.
+                        if (!System.IO.File.Exists(fileName) && cm.thumbnailArray != null)
                         {
                             System.IO.File.WriteAllBytes(fileName, cm.thumbnailArray);
                         }

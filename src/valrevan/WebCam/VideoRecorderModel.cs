@@ -1381,6 +1381,8 @@ namespace valrevan.WebCam
             Task.Run(() =>
             {
                 bool res;
+                string snapshotPathFileName;
+                string thumbnailShPathFileName;
                 lock (argbLock)
                 {
                     if (argb == null || argb.Length != w * h * 4)
@@ -1393,16 +1395,17 @@ namespace valrevan.WebCam
                     string fnThumbSh;
                     string fnSh;
                     ServiceFunctions.GetVideoAndThumbAndShFileName(out fnVideo, out fnThumb, out fnThumbSh, out fnSh, DateTime.Now);
-                    VideoPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnSh;
-                    ThumbnailPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnThumbSh;
+                    snapshotPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnSh;
+                    thumbnailShPathFileName = ServiceFunctionsDroid.GetLocalFolderSend() + fnThumbSh;
                     // The && means the full-size picture is written only if the thumbnail succeeded.
                     // Both must exist before the upload starts. Note that the snapshot uses the
-                    // thumbSh and sh file names, not the video names.
-                    res = ConvertBitmapToJPEGFile(argb, w, h, ThumbnailPathFileName, true) && ConvertBitmapToJPEGFile(argb, w, h, VideoPathFileName, false);
+                    // thumbSh and sh file names in its own locals, so a recording that is running
+                    // keeps its VideoPathFileName and ThumbnailPathFileName.
+                    res = ConvertBitmapToJPEGFile(argb, w, h, thumbnailShPathFileName, true) && ConvertBitmapToJPEGFile(argb, w, h, snapshotPathFileName, false);
                 }
                 if (res)
                 {
-                    App.Instance.UploadVideoFileAndSendNotifications(VideoPathFileName, ThumbnailPathFileName);
+                    App.Instance.UploadVideoFileAndSendNotifications(snapshotPathFileName, thumbnailShPathFileName);
                 }
 
             });
